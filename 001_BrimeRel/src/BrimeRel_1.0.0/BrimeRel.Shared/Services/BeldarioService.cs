@@ -1,0 +1,11 @@
+using BrimeRel.Models;
+
+namespace BrimeRel.ViewModels
+{
+    class BeldarioService
+    {
+        public BeldarioService()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ObviFen 
+{
+    /// <summary>
+    /// Entité pathologie.
+    /// </summary>
+    public class Pathology : AbstractNamed
+    {
+    }
+}

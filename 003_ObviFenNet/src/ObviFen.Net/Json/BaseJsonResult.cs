@@ -1,0 +1,6 @@
+namespace ObviFen
+{
+    public class BaseJsonResult : AbstractJsonResult
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using ObviFen.Entity;
+using System.Collections.Generic;
+
+namespace ObviFen
+{
+    public class CaresListJsonResult : AbstractJsonResult
+    {
+        public List<Care> Cares { get; set; }
+    }
+}

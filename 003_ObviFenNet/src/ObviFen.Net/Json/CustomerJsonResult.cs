@@ -1,0 +1,7 @@
+namespace ObviFen
+{
+    public class CustomerJsonResult : AbstractJsonResult
+    {
+        public Customer Customer { get; set; }
+    }
+}

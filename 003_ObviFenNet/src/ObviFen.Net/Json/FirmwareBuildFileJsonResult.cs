@@ -1,0 +1,9 @@
+using ObviFen.Entity;
+
+namespace ObviFen
+{
+    public class FirmwareBuildFileJsonResult
+    {
+        public FirmwareBuildFile FirmwareBuildFile { get; set; }
+    }
+}

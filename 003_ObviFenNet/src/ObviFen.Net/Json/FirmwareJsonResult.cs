@@ -1,0 +1,9 @@
+using ObviFen.Entity;
+
+namespace ObviFen
+{
+    public class FirmwareJsonResult : AbstractJsonResult
+    {
+        public Firmware Firmware { get; set; }
+    }
+}

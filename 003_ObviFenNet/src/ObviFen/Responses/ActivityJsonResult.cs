@@ -1,0 +1,7 @@
+namespace ObviFen
+{
+	public class ActivityJsonResult : AbstractJsonResult
+	{
+		public Activity Activity { get; set; }
+	}
+}
