@@ -2,12 +2,10 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
 using SkiaSharp.Views.Forms;
-using BrimeRel.Services;
 using BrimeRel.Models;
 using BrimeRel.DependencyServices;
 using BrimeRel.Views.PopupDialogs;
 using DLToolkit.Forms.Controls;
-using BrimeRel.Views.RootPage;
 
 namespace BrimeRel
 {

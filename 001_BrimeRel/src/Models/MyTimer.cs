@@ -4,11 +4,11 @@ using System.Threading;
 using SQLite;
 using Xamarin.Forms;
 
-using LanguageStore;
 
 using Xamarin.Essentials;
 
 using ObviFen;
+using Device = Xamarin.Forms.Device;
 
 namespace BrimeRel.Models {
 	public class MyTimer {
@@ -201,6 +201,9 @@ namespace BrimeRel.Models {
 				} else if (endLanguage != null) {
 					endLanguage(new ObviFen.LanguageJsonResult { Ok = false, Msg = ServerTraduction.GetValue("servertimeout") });
 					endLanguage = null;
+				} else if (endRemoteFirmware != null) {
+					endRemoteFirmware(new ObviFen.FirmwareJsonResult { Ok = false, Msg = ServerTraduction.GetValue("servertimeout") });
+					endRemoteFirmware = null;
 				} 
 				
 				callinfunction = "";

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Reflection;
 
 using System.Collections.ObjectModel;
-using LanguageStore;
 
 
 namespace BrimeRel.Models {

@@ -4,10 +4,8 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
-using BrimeRel.Services;
 using BrimeRel.Converters;
 using BrimeRel.DependencyServices;
-using BrimeRel.Views.LoadingPage;
 
 namespace BrimeRel
 {

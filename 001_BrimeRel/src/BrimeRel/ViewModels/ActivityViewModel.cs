@@ -7,7 +7,6 @@ using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using System.Reflection;
 
-using BrimeRel.ViewModels.Event;
 using BrimeRel.Models;
 using BrimeRel.Themes;
 using BrimeRel.DependencyServices;

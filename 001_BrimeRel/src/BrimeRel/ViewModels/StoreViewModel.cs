@@ -1,4 +1,3 @@
-using BrimeRel.Logics;
 using Xamarin.Forms;
 
 namespace BrimeRel.ViewModels

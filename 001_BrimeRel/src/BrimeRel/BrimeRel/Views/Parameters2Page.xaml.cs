@@ -2,14 +2,11 @@ using System.Resources;
 using BrimeRel.Behaviors;
 using BrimeRel.DependencyServices;
 using BrimeRel.Models;
-using BrimeRel.Services;
 using BrimeRel.ViewModels;
 using Xamarin.Forms;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Xamarin.Forms.Xaml;
-using BeldarioServerCom;
-using BrimeRel.Services.DataService;
 using System.Linq;
 
 namespace BrimeRel.Views

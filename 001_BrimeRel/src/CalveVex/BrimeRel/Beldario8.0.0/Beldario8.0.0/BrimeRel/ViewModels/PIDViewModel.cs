@@ -6,7 +6,6 @@ using Xamarin.Essentials;
 
 
 using System.Windows.Input;
-using BrimeRel.CustomControl;
 using ObviFen;
 
 namespace BrimeRel.ViewModels

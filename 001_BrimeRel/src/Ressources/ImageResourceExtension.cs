@@ -1,0 +1,7 @@
+namespace BrimeRel.Models
+{
+    /// <summary>Names the APP's assembly, where ImageSource.FromResource finds the embedded images.</summary>
+    public class ImageResourceExtension
+    {
+    }
+}
