@@ -4,6 +4,7 @@ using Xunit;
 
 namespace BrimeRel.Tests
 {
+    [Collection("Forms")]
     public class ConverterTests
     {
         sealed class Row : System.ComponentModel.INotifyPropertyChanged
@@ -18,6 +19,7 @@ namespace BrimeRel.Tests
         [Fact]
         public void ConvertersDriveBoundViews()
         {
+            Xamarin.Forms.Internals.FormsHost.RunPending(); // makes this thread the main thread, where bindings apply at once
             var row = new Row();
             var label = new Label { BindingContext = row };
             label.SetBinding(Grid.ColumnSpanProperty, new Binding(nameof(Row.Wide), converter: new BoolToColumnSpanConverter()));
