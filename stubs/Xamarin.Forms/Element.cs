@@ -127,9 +127,13 @@ namespace Xamarin.Forms
             base.OnBindingContextChanged();
         }
 
+        // For the platform (Xamarin.Forms.Platform.Android): an element joined the tree.
+        internal static Action<Element> ChildAdded;
+
         internal void AddLogicalChild(Element child)
         {
             child.Parent = this;
+            ChildAdded?.Invoke(child);
         }
 
         internal void RemoveLogicalChild(Element child)

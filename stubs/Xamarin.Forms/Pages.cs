@@ -80,12 +80,16 @@ namespace Xamarin.Forms
         // Host-facing: the platform's back key.
         public bool SendBackButtonPressed() => OnBackButtonPressed();
 
+        // For the platform (Xamarin.Forms.Platform.Android): a page is about to appear.
+        internal static Action<Page> Showing;
+
         // Host-facing: the platform shows the page.
         public void SendAppearing()
         {
             if (_hasAppeared)
                 return;
             _hasAppeared = true;
+            Showing?.Invoke(this);
             OnAppearing();
             Appearing?.Invoke(this, EventArgs.Empty);
             ShownChildPage?.SendAppearing();
