@@ -86,6 +86,7 @@ namespace Plugin.BluetoothLE.Server
         static int imageLength;
         static uint imageCrc;
         static int nextPacket;
+        static bool dfuConnected;
 
         static BeldarioConsole()
         {
@@ -208,12 +209,62 @@ namespace Plugin.BluetoothLE.Server
 
         internal static bool InRange => Advertising && Adapter.Instance.Status == AdapterStatus.PoweredOn;
 
+        // ---- The Nordic DFU target (for the Xamarin.Nordic.DFU.Android stand-in, which connects on its own) ----
+
+        // The DFU library connects to the console at that address: it must be in DFU mode and in range. While it is
+        // connected, the console does not advertise.
+        internal static bool ConnectDfu(string address)
+        {
+            lock (Gate)
+            {
+                if (mode != eMode.DfuTarget || !InRange || dfuConnected || !string.Equals(address, MacAddress, StringComparison.OrdinalIgnoreCase))
+                {
+                    return false;
+                }
+                dfuConnected = true;
+                return true;
+            }
+        }
+
+        internal static bool DfuLinkUp
+        {
+            get
+            {
+                lock (Gate)
+                {
+                    return dfuConnected && InRange;
+                }
+            }
+        }
+
+        // The new nRF firmware is in: the console reboots into its application (and advertises again).
+        internal static void CompleteDfu(string nrfVersion)
+        {
+            lock (Gate)
+            {
+                if (nrfVersion != null)
+                {
+                    NrfVersion = nrfVersion;
+                }
+                Reboot(eMode.Application);
+            }
+        }
+
+        // The transfer failed: the console stays in DFU mode and advertises again.
+        internal static void DisconnectDfu()
+        {
+            lock (Gate)
+            {
+                dfuConnected = false;
+            }
+        }
+
         // Advertising: the name of the mode, manufacturer data = company id then the 6 bytes of the MAC address.
         internal static IScanResult Advertisement()
         {
             lock (Gate)
             {
-                if (!InRange || ConsoleDevice.Instance.Status != ConnectionStatus.Disconnected)
+                if (!InRange || dfuConnected || ConsoleDevice.Instance.Status != ConnectionStatus.Disconnected)
                 {
                     return null;
                 }
@@ -569,6 +620,7 @@ namespace Plugin.BluetoothLE.Server
         static void Reboot(eMode newMode)
         {
             mode = newMode;
+            dfuConnected = false;
             ConsoleDevice.Instance.Drop();
             state = eConsoleBelvivexState.IdleStateID;
             SessionMinutes = 0;
