@@ -19,27 +19,11 @@ namespace BrimeRel
 {
     public partial class App : Application
     {
-        public App()
-        {
-            InitializeComponent();
-        }
-
         private static Page _PageRoot;
         private const int midleCount = 2;
         private const int navBarCount = 2;
         #region On Xamarin start
 
-        protected override  void OnStart()
-        {
-            var date = Preferences.Get("shareDate", new TimeHelper().GetCurrentDateTimeShareFormat());
-
-            if(TimeHelper.CompareDate(date, new TimeHelper().GetCurrentDateTimeShareFormat()) == TimeHelper.Timeafter)
-            {
-                Preferences.Set("shareDate", new TimeHelper().GetCurrentDateTimeShareFormat());
-                Preferences.Set("numberOfShare", 0);
-            }
-            
-        }
 
         #endregion On Xamarin start
 

@@ -20,32 +20,6 @@ namespace BrimeRel
     public partial class App : Application
     {
         public static LocalizationResourceManager LocalizationResourceManager { get; set; }
-        public App()
-        {
-            InitializeComponent();
-            LocalizationResourceManager = LocalizationResourceManager.Current;
-
-            LocalizationResourceManager.Instance.PropertyChanged += (sender1, e1) =>
-            {
-                ServerTraduction.TextLanguage = LocalizationResourceManager.Instance.Culture.TwoLetterISOLanguageName.ToString();
-            };
-
-            System.Diagnostics.Trace.WriteLine("app start");
-
-        }
-
-        protected override void OnStart() { }
-
-        protected override void OnSleep()
-        {
-            System.Diagnostics.Trace.WriteLine("app sleep");
-
-        }
-
-        protected override void OnResume()
-        {
-        }
-
         private sealed partial class j
         {
             internal object LoadDataTemplate()

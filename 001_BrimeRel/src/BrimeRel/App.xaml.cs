@@ -12,23 +12,6 @@ namespace BrimeRel
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class App : Application
     {
-        public App()
-        {
-            InitializeComponent();
-            FlowListView.Init();
-            SKGLView skv = new SKGLView();
-            
-            RootPage rootPage = new RootPage();
-
-#if DEBUG
-            NavigationService.SetMainPage(rootPage);
-            NavigationService.NavigateTo(PagesPath.MainPage);
-#else
-            NavigationService.SetMainPage(rootPage);
-            NavigationService.NavigateTo(PagesPath.MainPage);
-#endif
-        }
-
         private static string Translate(string key)
         {
             return (string)((IMarkupExtension)new ServerTraduction { Text = key }).ProvideValue(null);

@@ -64,7 +64,7 @@ namespace BrimeRel.Models {
 			serverCmd = servercmd;
 		}
 
-		public MyTimer(TimeSpan timeSpan, Action<ObviFen.ProfilJsonResult> endProfilRequest, Action servercmd) {
+		public MyTimer(TimeSpan timeSpan, Action<ObviFen.ProfilJsonResult> endProfilRequest, Action servercmd = null) {
 			this.timespan = timeSpan;
 			this.endProfilRequest = endProfilRequest;
 			cancellation = new CancellationTokenSource();
@@ -72,7 +72,7 @@ namespace BrimeRel.Models {
 			serverCmd = servercmd;
 		}
 
-		public MyTimer(TimeSpan timeSpan, Action<BaseJsonResult> endBaseRequest, Action servercmd) {
+		public MyTimer(TimeSpan timeSpan, Action<BaseJsonResult> endBaseRequest, Action servercmd = null) {
 			this.timespan = timeSpan;
 			this.endBaseRequest = endBaseRequest;
 			cancellation = new CancellationTokenSource();
@@ -80,7 +80,7 @@ namespace BrimeRel.Models {
 			serverCmd = servercmd;
 		}
 
-		public MyTimer(TimeSpan timeSpan, Action<ActivityJsonResult> endActivityRequest, Action servercmd) {
+		public MyTimer(TimeSpan timeSpan, Action<ActivityJsonResult> endActivityRequest, Action servercmd = null) {
 			this.timespan = timeSpan;
 			this.endActivityRequest = endActivityRequest;
 			cancellation = new CancellationTokenSource();

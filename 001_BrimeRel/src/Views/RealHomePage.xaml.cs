@@ -29,7 +29,7 @@ namespace BrimeRel.Views
         {
             PopupDialogView popupDialog = null;
             Layout layout = (Layout)this.Content;
-            ContentView contentView = FindByName<ContentView>(name);
+            ContentView contentView = this.FindByName<ContentView>(name);
             foreach (Element child in ((Layout)contentView).Children)
             {
                 if (child is PopupDialogView)
@@ -45,7 +45,7 @@ namespace BrimeRel.Views
         {
             PopupEntryView popupDialog = null;
             Layout layout = (Layout)this.Content;
-            ContentView contentView = FindByName<ContentView>(name);
+            ContentView contentView = this.FindByName<ContentView>(name);
             if (contentView != null)
             {
                 foreach (Element child in ((Layout)contentView).Children)

@@ -4,6 +4,7 @@ using BrimeRel.Models;
 using ObviFen;
 using Newtonsoft.Json;
 using Xamarin.Forms;
+using Device = Xamarin.Forms.Device;
 
 
 namespace BrimeRel.ViewModels

@@ -20,12 +20,6 @@ namespace BrimeRel
 
         public static double BackgroundMaskOpacity = 0.8;
         private static bool _ifEverStarted = false;
-        public App()
-        {
-            InitializeComponent();
-            MainPage = new FirstAccessPage();
-        }
-
         private void InitializeComponent()
         {
             var resources = new ResourceDictionary();
@@ -41,13 +35,13 @@ namespace BrimeRel
                 "Themes/Mask.xaml", typeof(App).GetTypeInfo().Assembly, null);
             resources.MergedDictionaries.Add(maskDictionary);
 
-            resources.Add("size40Pts", new OnPlatform<double> { Android = 14d, iOS = 14d });
-            resources.Add("size45Pts", new OnPlatform<double> { Android = 16d, iOS = 16d });
-            resources.Add("size50Pts", new OnPlatform<double> { Android = 18d, iOS = 19d });
-            resources.Add("size55Pts", new OnPlatform<double> { Android = 20d, iOS = 20d });
-            resources.Add("size60Pts", new OnPlatform<double> { Android = 22d, iOS = 24d });
-            resources.Add("size65Pts", new OnPlatform<double> { Android = 25d, iOS = 26d });
-            resources.Add("size70Pts", new OnPlatform<double> { Android = 28d, iOS = 28d });
+            resources.Add("size40Pts", (double)new OnPlatform<double> { Android = 14d, iOS = 14d });
+            resources.Add("size45Pts", (double)new OnPlatform<double> { Android = 16d, iOS = 16d });
+            resources.Add("size50Pts", (double)new OnPlatform<double> { Android = 18d, iOS = 19d });
+            resources.Add("size55Pts", (double)new OnPlatform<double> { Android = 20d, iOS = 20d });
+            resources.Add("size60Pts", (double)new OnPlatform<double> { Android = 22d, iOS = 24d });
+            resources.Add("size65Pts", (double)new OnPlatform<double> { Android = 25d, iOS = 26d });
+            resources.Add("size70Pts", (double)new OnPlatform<double> { Android = 28d, iOS = 28d });
 
             var navigationPageStyle = new Style(typeof(NavigationPage)) { ApplyToDerivedTypes = true };
             navigationPageStyle.Setters.Add(new Setter { Property = NavigationPage.BarBackgroundColorProperty, Value = new DynamicResource("BackgroundColor") });
@@ -118,33 +112,6 @@ namespace BrimeRel
             resources.Add("SelectedItemConverter", new SelectedItemEventArgsToSelectedItemConverter());
             resources.Add("CustomNavigationTitle", new ControlTemplate(LoadCustomNavigationTitle));
             resources.Add("PopUpSAVControlTemplate", new ControlTemplate(LoadPopUpSAVControlTemplate));
-        }
-
-        protected override void OnStart()
-        {
-            // Handle when your app starts
-            FirstAccessPage.FirstAccessPageInstance.UpdateVibration();
-        }
-
-        protected override void OnSleep()
-        {
-            
-            // App goes into background
-            if (BluetoothManager.instance != null)
-                BluetoothManager.instance.CloseUnbindSession();
-        }
-
-        protected override void OnResume()
-        {
-            // RECONNECTION HERE
-            // App back in foreground
-            if (FirstAccessPage.FirstAccessPageInstance.ChosenBoxPage != null) {
-                if (BluetoothManager.instance != null && Every.instance != null)
-                {
-                    if (Every.instance.ifBluetoothConnected)
-                        BluetoothManager.instance._CreateConnection(Every.instance.device.device);
-                }
-            }
         }
 
         #region Resources

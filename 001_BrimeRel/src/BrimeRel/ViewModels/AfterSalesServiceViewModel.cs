@@ -241,7 +241,7 @@ namespace BrimeRel.ViewModels
                 mPage = (AfterSalesServicePage)CustomViewExtensions.GetCurrentPage();
 
                 mPopupContentView = mPage.FindByName<ContentView>("popupContentView");
-                mPopupDialogView = mPage.FindDialogView("popupContentView");
+                mPopupDialogView = ((AfterSalesServicePage)mPage).FindDialogView("popupContentView");
                 mMainAbsoluteLayout = mPage.FindByName<AbsoluteLayout>("mainAbsoluteLayout");
 
                 SetPermissionAction(StartConnection, OnBack, ServerTraduction.GetValue("stop"), ServerTraduction.GetValue("errorlocationsav"),

@@ -6,6 +6,7 @@ using BrimeRel.Models;
 using BrimeRel.Views;
 using ObviFen;
 using Xamarin.Forms;
+using Device = Xamarin.Forms.Device;
 
 namespace BrimeRel.ViewModels
 {

@@ -16,6 +16,7 @@ using BrimeRel.Views;
 using ObviFen;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Device = Xamarin.Forms.Device;
 
 namespace BrimeRel.ViewModels
 {
@@ -277,9 +278,9 @@ namespace BrimeRel.ViewModels
             {
                 if (App.appParam.Langue == "zh" || App.appParam.Langue == "tw")
                 {
-                    return (OnPlatform<double>)Application.Current.Resources["size55Pts"];
+                    return (double)Application.Current.Resources["size55Pts"];
                 }
-                return (OnPlatform<double>)Application.Current.Resources["size60Pts"];
+                return (double)Application.Current.Resources["size60Pts"];
             }
         }
 
@@ -989,7 +990,7 @@ namespace BrimeRel.ViewModels
                 ConsoleState = eConsoleState.Idle;
 
                 // layout & ui initialisation
-                mPage = (SessionPage)Navigation.GetCurrentPage();
+                mPage = (SessionPage)CustomViewExtensions.GetCurrentPage();
                 mPopupContentView = ((SessionPage)mPage).FindByName<ContentView>("popupContentView");
                 mPopupDialogView = ((SessionPage)mPage).FindDialogView("popupContentView");
 

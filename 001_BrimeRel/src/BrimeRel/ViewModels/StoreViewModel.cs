@@ -1,4 +1,5 @@
 using Xamarin.Forms;
+using BrimeRel.Views;
 
 namespace BrimeRel.ViewModels
 {

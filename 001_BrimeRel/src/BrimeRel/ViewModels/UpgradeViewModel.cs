@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Device = Xamarin.Forms.Device;
 using BrimeRel.DependencyServices;
 using BrimeRel.Models;
 using BrimeRel.Views;
@@ -1104,7 +1105,7 @@ namespace BrimeRel.ViewModels
                   });
                   },
                   null,
-                  null
+                  false
                   );
                         return (false);
                     });

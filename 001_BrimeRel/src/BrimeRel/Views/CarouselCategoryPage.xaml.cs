@@ -89,7 +89,7 @@ namespace BrimeRel.Views
                     Text = App.CategoryList[i].Name.ToUpper(),                    
                     HorizontalOptions = LayoutOptions.Center,
                     VerticalOptions = LayoutOptions.FillAndExpand,
-                    FontSize = (OnPlatform<double>)(Application.Current.Resources["size50Pts"]),
+                    FontSize = (double)(Application.Current.Resources["size50Pts"]),
                     TextColor = (Color)(Application.Current.Resources["PassiveColor"])
                 };
 

@@ -35,7 +35,7 @@ namespace BrimeRel.Views
 
             var layout = Content as Layout<View>;
 
-            var contentView = FindByName<ContentView>(name);
+            var contentView = this.FindByName<ContentView>(name);
 
             if (contentView != null)
             {
@@ -58,7 +58,7 @@ namespace BrimeRel.Views
 
             var layout = Content as Layout<View>;
 
-            var contentView = FindByName<ContentView>(name);
+            var contentView = this.FindByName<ContentView>(name);
 
             if (contentView != null)
             {

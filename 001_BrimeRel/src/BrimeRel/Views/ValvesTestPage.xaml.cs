@@ -29,7 +29,7 @@ namespace BrimeRel.Views
         {
             PopupDialogView PopupDialog = null;
 
-            foreach (var view in ((Layout)FindByName<ContentView>(name)).Children)
+            foreach (var view in ((Layout)this.FindByName<ContentView>(name)).Children)
             {
                 if (view is PopupDialogView)
                 {

@@ -2,6 +2,7 @@ using BrimeRel.Models;
 using System;
 using System.Windows.Input;
 using Xamarin.Forms;
+using Device = Xamarin.Forms.Device;
 using ObviFen;
 using BrimeRel.Views;
 using System.Threading.Tasks;

@@ -37,8 +37,8 @@ namespace BrimeRel.ViewModels
             PopUpEntryIsPassword = false;
             pageaccess_m = App.appParam.AppVersion + ServerTraduction.GetValue("loginscreen");
 
-            PopUpViewModel.EyeActivated = ImageSource.FromResource("BrimeRel.Images." + ThemeManager.CurrentThemeFile() + ".pwdshown.png", null);
-            PopUpViewModel.EyeDisabled = ImageSource.FromResource("BrimeRel.Images." + ThemeManager.CurrentThemeFile() + ".pwdhidden.png", null);
+            PopUpViewModel.EyeActivated = ImageSource.FromResource("BrimeRel.Images." + ThemeManager.CurrentThemeFile() + ".pwdshown.png");
+            PopUpViewModel.EyeDisabled = ImageSource.FromResource("BrimeRel.Images." + ThemeManager.CurrentThemeFile() + ".pwdhidden.png");
 
             Eye = PopUpViewModel.EyeActivated;
             PwdEyeAcces = ServerTraduction.GetValue("taptoshowpwd");
@@ -802,15 +802,15 @@ namespace BrimeRel.ViewModels
                         mPage = (LoginScreen)CustomViewExtensions.GetCurrentPage();
 
                         mPopupContentView = mPage.FindByName<ContentView>("popupContentView");
-                        mPopupDialogView = mPage.FindDialogView("popupContentView");
+                        mPopupDialogView = ((LoginScreen)mPage).FindDialogView("popupContentView");
                         mMainAbsoluteLayout = mPage.FindByName<AbsoluteLayout>("mainAbsoluteLayout");
                         mPopupEntryContentView = mPage.FindByName<ContentView>("popupEntryContentView");
-                        mPopupEntryView = mPage.FindEntryView("popupEntryContentView");
+                        mPopupEntryView = ((LoginScreen)mPage).FindEntryView("popupEntryContentView");
 
                         LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "before SetPermissionAction");
 
                         SetPermissionAction(GetLocation, GetLocation, ServerTraduction.GetValue("stop"), ServerTraduction.GetValue("errorlocationhome"), ServerTraduction.GetValue("errorblepermhome"));
-                        SetFocusOnAppearing(mPage.FocusOnAppearing);
+                        SetFocusOnAppearing(((LoginScreen)mPage).FocusOnAppearing);
                         if (App.com == null) // Check Write permission on first display
                         {
                             CheckWritePerm();

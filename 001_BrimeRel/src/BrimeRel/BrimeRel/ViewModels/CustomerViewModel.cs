@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Input;
 using ObviFen;
 using Xamarin.Forms;
+using Device = Xamarin.Forms.Device;
 using Xamarin.Essentials;
 using System.Text.RegularExpressions;
 using BrimeRel.Views;
@@ -603,8 +604,8 @@ namespace BrimeRel.ViewModels
         public CustomerViewModel(CustomerType type)
         {
             customertype_m = type;
-            Checked = ImageSource.FromResource("BrimeRel.Images." + Themes.ThemeManager.CurrentThemeFile() + ".yesnewsletter.png", null);
-            UnChecked = ImageSource.FromResource("BrimeRel.Images." + Themes.ThemeManager.CurrentThemeFile() + ".nonewsletter.png", null);
+            Checked = ImageSource.FromResource("BrimeRel.Images." + Themes.ThemeManager.CurrentThemeFile() + ".yesnewsletter.png");
+            UnChecked = ImageSource.FromResource("BrimeRel.Images." + Themes.ThemeManager.CurrentThemeFile() + ".nonewsletter.png");
 
             if (type == CustomerType.Creation)
             {

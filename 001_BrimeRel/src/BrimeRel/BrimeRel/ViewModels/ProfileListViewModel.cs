@@ -81,7 +81,7 @@ namespace BrimeRel.ViewModels
                 return;
             }
             isbusy_m = true;
-            Navigate(GetCurrentPage(), new RealProfileEditionPage(ProfileViewModel.ProfileType.Creation));
+            CustomViewExtensions.Navigate(GetCurrentPage(), new RealProfileEditionPage(ProfileViewModel.ProfileType.Creation));
         }
         private void OnModify()
         {
@@ -104,7 +104,7 @@ namespace BrimeRel.ViewModels
                 }
                 return;
             }
-            Navigate(mPage, new RealProfileEditionPage(ProfileViewModel.ProfileType.Modification));
+            CustomViewExtensions.Navigate(mPage, new RealProfileEditionPage(ProfileViewModel.ProfileType.Modification));
         }
 
         private void UpdateBorderColor()
@@ -136,7 +136,7 @@ namespace BrimeRel.ViewModels
             string savedPwd = Crypto.DESDecrypt(Preferences.Get("lastUserPwd", ""), App.secretkey);
             if (PopUpEntryInput == savedPwd)
             {
-                Navigate(mPage, new RealProfileEditionPage(ProfileViewModel.ProfileType.Modification));
+                CustomViewExtensions.Navigate(mPage, new RealProfileEditionPage(ProfileViewModel.ProfileType.Modification));
             }
             else
             {
@@ -170,7 +170,7 @@ namespace BrimeRel.ViewModels
                 App.lastHistoric = null;
             }
 
-            Navigate(mPage, new RealHomePage());
+            CustomViewExtensions.Navigate(mPage, new RealHomePage());
         }
         public void OnTouch(object obj)
         {
@@ -562,7 +562,7 @@ namespace BrimeRel.ViewModels
                         App.selectedDevice.MacAddress = "";
                         BLEService.Instance.ResetDevice();
                         // Navigate to Login page
-                        Navigate(mPage, new LoginScreen());
+                        CustomViewExtensions.Navigate(mPage, new LoginScreen());
                     }
                 },
                 () =>
@@ -574,7 +574,7 @@ namespace BrimeRel.ViewModels
                     App.selectedDevice.MacAddress = "";
                     BLEService.Instance.ResetDevice();
                     // Navigate to Login page
-                    Navigate(mPage, new LoginScreen());
+                    CustomViewExtensions.Navigate(mPage, new LoginScreen());
                 });
             }
             else
@@ -582,11 +582,11 @@ namespace BrimeRel.ViewModels
                 App.currentSelectedUser = App.currentUser;
                 if (App.isVelbeNix)
                 {
-                    Navigate(mPage, new RealHomePage());
+                    CustomViewExtensions.Navigate(mPage, new RealHomePage());
                 }
                 else
                 {
-                    Navigate(mPage, new CustomerPage(CustomerViewModel.CustomerType.Display));
+                    CustomViewExtensions.Navigate(mPage, new CustomerPage(CustomerViewModel.CustomerType.Display));
                 }
             }
         }
@@ -642,7 +642,7 @@ namespace BrimeRel.ViewModels
                 else
                 {
                     App.currentSelectedUser = App.currentUser;
-                    Navigate(mPage, new RealHomePage());
+                    CustomViewExtensions.Navigate(mPage, new RealHomePage());
                     return true;
                 }
             }
@@ -672,7 +672,7 @@ namespace BrimeRel.ViewModels
             App.selectedDevice.MacAddress = "";
             BLEService.Instance.ResetDevice();
             // Navigate to Login page
-            Navigate(mPage, new LoginScreen());
+            CustomViewExtensions.Navigate(mPage, new LoginScreen());
         }
         public void OnAppearing(object sender, EventArgs e)
         {

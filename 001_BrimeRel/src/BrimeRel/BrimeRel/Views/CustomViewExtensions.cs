@@ -45,7 +45,7 @@ namespace BrimeRel.Views
             return null;
         }
 
-        public static void Navigate(Page lastpage, Page nextpage)
+        public static void Navigate(this Page lastpage, Page nextpage)
         {
             try
             {

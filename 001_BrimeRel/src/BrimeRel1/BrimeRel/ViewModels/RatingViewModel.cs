@@ -11,6 +11,7 @@ namespace BrimeRel.ViewModels
     using BrimeRel.Views;
     using ObviFen;
     using Xamarin.Forms;
+    using Device = Xamarin.Forms.Device;
 
 ///*****************************************************************************
 ///*** \~english class RatingViewModel -- Maintains in view for user rating.

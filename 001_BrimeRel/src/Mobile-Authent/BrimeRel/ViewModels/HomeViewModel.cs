@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;
+using Device = Xamarin.Forms.Device;
 using Xamarin.Forms.Internals;
 using Xamarin.Essentials;
 using BrimeRel.Models;
@@ -612,9 +613,9 @@ namespace BrimeRel.ViewModels
                 {
                     mPage = (RealHomePage)CustomViewExtensions.GetCurrentPage();
                     mPopupContentView = mPage.FindByName<ContentView>("popupContentView");
-                    mPopupDialogView = mPage.FindDialogView("popupContentView");
+                    mPopupDialogView = ((RealHomePage)mPage).FindDialogView("popupContentView");
                     mPopupEntryContentView = mPage.FindByName<ContentView>("popupEntryContentView");
-                    mPopupEntryView = mPage.FindEntryView("popupEntryContentView");
+                    mPopupEntryView = ((RealHomePage)mPage).FindEntryView("popupEntryContentView");
                     mMainAbsoluteLayout = mPage.FindByName<AbsoluteLayout>("mainAbsoluteLayout");
                     SetPermissionAction(() => SearchDevices(),
                                         () =>

@@ -201,7 +201,7 @@ namespace BrimeRel.ViewModels
                 this.PopListOnSelect_m();
 
                 // SHOW BACK BUTTON
-                BaseViewModel.NavBackImgSrc = BaseViewModel.BackImgSrc;
+                this.NavBackImgSrc = BaseViewModel.BackImgSrc;
 
                 this.mPopupListView.HideDialog();
                 this.PageAccessibility = true;
@@ -293,7 +293,7 @@ namespace BrimeRel.ViewModels
         }
 
 
-        public void DisplayDialog(string title, string message, string okButtonText, string cancelButtonText, Action cmd1, Action cmd2, bool isfollowed = false)
+        public void DisplayDialog(string title, string message, string okButtonText, string cancelButtonText = null, Action cmd1 = null, Action cmd2 = null, bool isfollowed = false)
         {
             if (this.mPopupDialogView != null)
             {
@@ -302,13 +302,13 @@ namespace BrimeRel.ViewModels
                 this.mPopupDialogView.IsModal = true;
                 this.mPopupDialogView.SetAccess(title + "." + message);
 
-                ImageSource tempImgSrc = BaseViewModel.NavBackImgSrc;
+                ImageSource tempImgSrc = this.NavBackImgSrc;
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
 
                     // get rid of navbutton
-                    BaseViewModel.NavBackImgSrc = null;
+                    this.NavBackImgSrc = null;
                     this.PageAccessibility = false;
 
                     this.PopUpTitleText = title;
@@ -430,7 +430,7 @@ namespace BrimeRel.ViewModels
                             this.mPopupDialogView.HideDialog();
                             this.PageAccessibility = true;
 
-                            BaseViewModel.NavBackImgSrc = tempImgSrc;
+                            this.NavBackImgSrc = tempImgSrc;
                         });
 
                         if (cmd2 != null)
@@ -460,7 +460,7 @@ namespace BrimeRel.ViewModels
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     // get rid of navbutton
-                    BaseViewModel.NavBackImgSrc = null;
+                    this.NavBackImgSrc = null;
 
                     this.PageAccessibility = false;
 
@@ -537,7 +537,7 @@ namespace BrimeRel.ViewModels
                     this.PageAccessibility = false;
 
                     // get rid of navbutton
-                    BaseViewModel.NavBackImgSrc = null;
+                    this.NavBackImgSrc = null;
 
                     this.PopUpListTitleText = title;
 
@@ -591,11 +591,11 @@ namespace BrimeRel.ViewModels
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     // get rid of navbutton
-                    BaseViewModel.NavBackImgSrc = null;
+                    this.NavBackImgSrc = null;
 
                     this.PageAccessibility = false;
 
-                    BaseViewModel.NavBackImgSrc = null;
+                    this.NavBackImgSrc = null;
 
                     if (!this.mPopupSAVDialogView.IsOpen)
                     {
@@ -628,7 +628,7 @@ namespace BrimeRel.ViewModels
                             this.PageAccessibility = true;
 
                             // SHOW BACK BUTTON
-                            BaseViewModel.NavBackImgSrc = BaseViewModel.BackImgSrc;
+                            this.NavBackImgSrc = BaseViewModel.BackImgSrc;
                         });
                     });
             }

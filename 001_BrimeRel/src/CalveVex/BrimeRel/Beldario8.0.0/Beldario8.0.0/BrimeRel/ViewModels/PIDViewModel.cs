@@ -2,6 +2,7 @@ using System;
 using BrimeRel.Models;
 using BrimeRel.Views;
 using Xamarin.Forms;
+using Device = Xamarin.Forms.Device;
 using Xamarin.Essentials;
 
 
