@@ -223,6 +223,9 @@ namespace Xamarin.Forms
                 return;
             if (!string.IsNullOrEmpty(e.PropertyName) && Array.FindIndex(_parts, part => part.Trim() == e.PropertyName) < 0)
                 return;
+            // One way to source: the source's own value is not read, so its change is not pushed back (as in Xamarin.Forms).
+            if (Mode == BindingMode.OneWayToSource && sender == _leafObject && e.PropertyName == _leafProperty?.Name)
+                return;
             if (Internals.FormsHost.IsMainThread)
                 Evaluate();
             else

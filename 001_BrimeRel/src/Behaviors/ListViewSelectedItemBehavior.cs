@@ -48,7 +48,11 @@ namespace BrimeRel.Behaviors
             if (Command != null && Command.CanExecute(e.SelectedItem))
                 Command.Execute(e.SelectedItem);
             if (!StayColoredOnSelect)
-                AssociatedObject.SelectedItem = null;
+            {
+                // once the selection has reached what the list's SelectedItem is bound to
+                ListView listView = AssociatedObject;
+                Device.BeginInvokeOnMainThread(() => listView.SelectedItem = null);
+            }
         }
     }
 }
