@@ -55,8 +55,9 @@ namespace Android.App
             set => s_packageDirectory = value;
         }
 
-        // Location (GPS) on or off; TalkBack on or off.
+        // Location (GPS) on or off; Wi-Fi on or off; TalkBack on or off.
         public static bool LocationOn { get; set; } = true;
+        public static bool WifiOn { get; set; } = true;
         public static bool AccessibilityOn { get; set; }
 
         // Where logcat's lines go (Android.Util.Log); nowhere by default.
@@ -221,6 +222,8 @@ namespace Android.App
                     return LocationManager.Instance;
                 case Context.AccessibilityService:
                     return AccessibilityManager.Instance;
+                case Context.WifiService:
+                    return Android.Net.Wifi.WifiManager.Instance;
                 default:
                     return null;
             }

@@ -14,6 +14,7 @@ namespace Android.Content
         public const string AccessibilityService = "accessibility";
         public const string LocationService = "location";
         public const string NotificationService = "notification";
+        public const string WifiService = "wifi";
 
         public virtual AssetManager Assets => InstalledPackage.Assets;
 

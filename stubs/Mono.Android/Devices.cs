@@ -1,6 +1,6 @@
-// Stand-in for Mono.Android: the phone's radios as 002 uses them (Android.Bluetooth, Android.Locations). The Bluetooth
-// device is the simulated console of the Plugin.BluetoothLE stand-in. Android.Media and Android.Speech.Tts are imported
-// by 002, which calls nothing in them.
+// Stand-in for Mono.Android: the phone's radios as 002 uses them (Android.Bluetooth, Android.Locations,
+// Android.Net.Wifi). The Bluetooth device is the simulated console of the Plugin.BluetoothLE stand-in. Android.Media and
+// Android.Speech.Tts are imported by 002, which calls nothing in them.
 using Plugin.BluetoothLE.Server;
 
 namespace Android.Bluetooth
@@ -65,6 +65,27 @@ namespace Android.Locations
         public bool IsProviderEnabled(string provider)
         {
             return provider == GpsProvider && Android.App.AndroidHost.LocationOn;
+        }
+    }
+}
+
+namespace Android.Net.Wifi
+{
+    // The Wi-Fi is on or off as AndroidHost.WifiOn says; the app may switch it on.
+    public sealed class WifiManager : Java.Lang.Object
+    {
+        internal static readonly WifiManager Instance = new WifiManager();
+
+        WifiManager()
+        {
+        }
+
+        public bool IsWifiEnabled => Android.App.AndroidHost.WifiOn;
+
+        public bool SetWifiEnabled(bool enabled)
+        {
+            Android.App.AndroidHost.WifiOn = enabled;
+            return true;
         }
     }
 }
