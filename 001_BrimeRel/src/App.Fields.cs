@@ -65,7 +65,7 @@ namespace BrimeRel
         public static bool isLogFileActive;
         public static bool isUsureTest;
         public static Page lastPage;
-        private static string curlogFile;
+        public static string curlogFile;
         private static Dictionary<string, string> CurrentTrad;
         private static Dictionary<string, string> traductions;
 

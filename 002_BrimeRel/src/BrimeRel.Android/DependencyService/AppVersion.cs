@@ -1,6 +1,7 @@
 using Android.Content;
 using NativeApp = Android.App.Application;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BrimeRel.Droid.DependencyServices.AppVersion))]
 namespace BrimeRel.Droid.DependencyServices
 {
     public class AppVersion : BrimeRel.DependencyServices.IAppVersion

@@ -2,6 +2,7 @@ using Android.Bluetooth;
 using Plugin.BluetoothLE;
 using Xamarin.Nordic.DFU.Android;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BrimeRel.Droid.DependencyServices.DfuService))]
 namespace BrimeRel.Droid.DependencyServices
 {
     public class DfuLogListener : Java.Lang.Object, IDfuLogListener

@@ -5,6 +5,7 @@ using Android.Views;
 using Android.Widget;
 using BrimeRel.Droid.DependencyServices;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BrimeRel.Droid.DependencyServices.ExitService))]
 namespace BrimeRel.Droid.DependencyServices
 {
     public class ExitService : BrimeRel.DependencyServices.IExitService

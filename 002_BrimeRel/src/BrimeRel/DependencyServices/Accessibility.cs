@@ -5,6 +5,7 @@ using Android.Views.Accessibility;
 using Android.Speech.Tts;
 using View = Android.Views.View;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BrimeRel.Droid.DependencyServices.Accessibility))]
 namespace BrimeRel.Droid.DependencyServices
 {
     public class Accessibility : BrimeRel.DependencyServices.IAccessibility

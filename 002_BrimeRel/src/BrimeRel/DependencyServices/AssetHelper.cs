@@ -2,6 +2,7 @@ using System.IO;
 using Xamarin.Forms.Xaml;
 using NativeApp = Android.App.Application;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BrimeRel.Droid.DependencyServices.AssetHelper))]
 namespace BrimeRel.Droid.DependencyServices
 {
     public class AssetHelper : BrimeRel.DependencyServices.IAssetHelper

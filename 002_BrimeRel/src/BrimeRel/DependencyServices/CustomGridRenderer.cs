@@ -8,6 +8,7 @@ using BrimeRel.DependencyServices;
 using View = Xamarin.Forms.View;
 using Android.Widget;
 
+[assembly: ExportRenderer(typeof(CustomGrid), typeof(BrimeRel.Droid.DependencyServices.CustomGridRenderer))]
 namespace BrimeRel.Droid.DependencyServices
 {
     public class CustomGridRenderer : ViewRenderer

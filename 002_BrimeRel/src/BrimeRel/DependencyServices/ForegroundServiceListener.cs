@@ -1,5 +1,6 @@
 using System;
 using BrimeRel.ViewModels;
+using BrimeRel.Models;
 
 namespace BrimeRel.Droid.DependencyServices
 {

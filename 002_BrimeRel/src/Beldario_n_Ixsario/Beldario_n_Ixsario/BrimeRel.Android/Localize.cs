@@ -1,12 +1,12 @@
 using System;
 using System.Globalization;
 using Android.Util;
-using BrimeRel.Android;
+using BrimeRel.Droid;
 using BrimeRel.i18n;
 using Java.Util;
 
 [assembly: Xamarin.Forms.Dependency(typeof(Localize))]
-namespace BrimeRel.Android
+namespace BrimeRel.Droid
 {
 	public class Localize : ILocalize
 	{

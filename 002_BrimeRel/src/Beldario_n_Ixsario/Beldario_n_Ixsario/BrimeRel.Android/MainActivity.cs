@@ -11,7 +11,7 @@ using Android.Util;
 using Android.Content.PM;
 using Android.Views;
 using Android;
-using BrimeRel.Android;
+using BrimeRel.Droid;
 using BrimeRel.Models;
 using OpenNETCF.IoC;
 using Plugin.CurrentActivity;
@@ -19,6 +19,7 @@ using UniversalBeacon.Library.Core.Interfaces;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Switch), typeof(BrimeRel.Droid.MySwitchRenderer))]
 namespace BrimeRel.Droid
 {
     [Activity(NoHistory = false, MainLauncher = false, ConfigurationChanges = global::Android.Content.PM.ConfigChanges.ScreenLayout, ScreenOrientation = ScreenOrientation.Portrait, LaunchMode = global::Android.Content.PM.LaunchMode.SingleTop)]

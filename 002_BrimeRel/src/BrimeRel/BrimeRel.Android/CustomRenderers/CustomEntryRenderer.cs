@@ -12,6 +12,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Color = Android.Graphics.Color;
 
+[assembly: ExportRenderer(typeof(BrimeRel.DependencyServices.CustomEntry), typeof(BrimeRel.Droid.DependencyServices.CustomEntryRenderer))]
 namespace BrimeRel.Droid.DependencyServices
 {
     public class CustomEntryRenderer : EntryRenderer
@@ -32,7 +33,7 @@ namespace BrimeRel.Droid.DependencyServices
 
                 Control.SetRawInputType(InputTypes.TextFlagNoSuggestions);
 
-                if (ThemeManager.CurrentTheme() == ThemeManager.Themes.V1)
+                if (ThemeManager.CurrentTheme() == ThemeManager.Themes.BeldarioV1)
                     Control.SetHintTextColor(Android.Content.Res.ColorStateList.ValueOf(Color.Argb(255, 0, 1, 1)));
                 else Control.SetHintTextColor(Android.Content.Res.ColorStateList.ValueOf(Color.Argb(255, 226, 183, 166)));
 

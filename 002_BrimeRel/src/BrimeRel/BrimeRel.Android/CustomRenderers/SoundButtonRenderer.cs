@@ -16,6 +16,7 @@ using System.ComponentModel;
 using BrimeRel.Themes;
 using Application = Android.App.Application;
 
+[assembly: ExportRenderer(typeof(SoundButton), typeof(BrimeRel.Droid.DependencyServices.SoundButtonRenderer))]
 namespace BrimeRel.Droid.DependencyServices
 {
     class SoundButtonRenderer : ButtonRenderer

@@ -17,6 +17,7 @@ using BrimeRel.Themes;
 using Xamarin.Forms.Internals;
 using Android.Util;
 
+[assembly: ExportRenderer(typeof(SoundImageButton), typeof(BrimeRel.Droid.DependencyServices.SoundImageButtonRenderer))]
 namespace BrimeRel.Droid.DependencyServices
 {
 

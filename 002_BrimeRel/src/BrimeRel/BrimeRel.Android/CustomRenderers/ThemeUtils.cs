@@ -8,6 +8,7 @@ using Android.App;
 using Xamarin.Forms.Platform.Android.AppCompat;
 using static BrimeRel.Themes.ThemeManager;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BrimeRel.Droid.DependencyServices.ThemeUtils))]
 namespace BrimeRel.Droid.DependencyServices
 {
     public class ThemeUtils : IThemeUtils

@@ -3,6 +3,7 @@ using System.IO;
 using BrimeRel.DependencyServices;
 using Android.OS;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BrimeRel.Droid.DependencyServices.FileService))]
 namespace BrimeRel.Droid.DependencyServices
 {
     public class FileService : IFileService

@@ -18,7 +18,6 @@ using Application = Android.App.Application;
 using Abs = System.IO;
 using ObviFen;
 using System.Linq;
-using BrimeRel.ResModel;
 
 namespace BrimeRel.Droid.DependencyServices
 {

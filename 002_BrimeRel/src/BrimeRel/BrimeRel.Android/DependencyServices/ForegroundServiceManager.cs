@@ -1,5 +1,6 @@
 using BrimeRel.DependencyServices;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BrimeRel.Droid.DependencyServices.ForegroundServiceManager))]
 namespace BrimeRel.Droid.DependencyServices
 {
     class ForegroundServiceManager : IForegroundServiceManager

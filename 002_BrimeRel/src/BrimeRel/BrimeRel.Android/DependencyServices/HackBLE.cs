@@ -2,6 +2,7 @@ using BrimeRel.DependencyServices;
 using Android.Bluetooth;
 using Plugin.BluetoothLE;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BrimeRel.Droid.DependencyServices.HackBLE))]
 namespace BrimeRel.Droid.DependencyServices
 {
     class HackBLE : IServiceRefreshBLE

@@ -5,6 +5,7 @@ using Plugin.CurrentActivity;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BrimeRel.Droid.DependencyServices.LocationService))]
 namespace BrimeRel.Droid.DependencyServices
 {
     public class LocationService : ILocationService

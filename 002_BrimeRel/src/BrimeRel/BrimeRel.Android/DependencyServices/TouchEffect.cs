@@ -3,6 +3,8 @@ using Android.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ResolutionGroupName("BrimeRel")]
+[assembly: ExportEffect(typeof(BrimeRel.Droid.DependencyServices.TouchEffect), "TouchEffect")]
 namespace BrimeRel.Droid.DependencyServices
 {
     public class TouchEffect : PlatformEffect
