@@ -201,7 +201,7 @@ namespace BrimeRel
             if (isSimplyAsia)
                 LoadDatabase();
 
-            ObviFen.BeldarioServerCom.UrlBase = "https://appserver.example";
+            ObviFen.BeldarioServerCom.UrlBase = Environment.GetEnvironmentVariable("BELDARIO_URL") ?? "https://appserver.example";
 
             GetAccountAndProfil();
             Navigate();

@@ -286,7 +286,7 @@ namespace Xamarin.Forms
         public static ImageSource FromResource(string resource, Assembly sourceAssembly = null)
         {
             sourceAssembly ??= Assembly.GetCallingAssembly();
-            return new StreamImageSource { Stream = token => Task.FromResult(sourceAssembly.GetManifestResourceStream(resource)) };
+            return new StreamImageSource { Stream = token => Task.FromResult(sourceAssembly.GetManifestResourceStream(resource)), Resource = resource };
         }
 
         public static ImageSource FromStream(Func<Stream> stream)
@@ -305,11 +305,19 @@ namespace Xamarin.Forms
     public sealed class StreamImageSource : ImageSource
     {
         internal Func<CancellationToken, Task<Stream>> Stream { get; set; }
+
+        // The embedded resource it reads, if it came from one.
+        internal string Resource { get; set; }
+
+        // Host-facing: what the image shows, for a host that prints the screen.
+        public override string ToString() => Resource != null ? "Resource: " + Resource : base.ToString();
     }
 
     public sealed class FileImageSource : ImageSource
     {
         public string File { get; set; }
+
+        public override string ToString() => "File: " + File;
     }
 
     public sealed class ImageSourceConverter : TypeConverter

@@ -212,21 +212,23 @@ namespace Xamarin.Forms.Internals
             RunPending();
         }
 
-        // Runs the main thread in real time for span: the clock follows the wall clock, work posted from other threads runs as it comes.
-        public static void Pump(TimeSpan span)
+        // Runs the main thread in real time for span: the clock follows the wall clock, work posted from other threads
+        // runs as it comes. Returns how many actions and timers ran.
+        public static int Pump(TimeSpan span)
         {
             var watch = System.Diagnostics.Stopwatch.StartNew();
             TimeSpan start;
             lock (s_lock)
                 start = s_now;
+            int count = 0;
             while (true)
             {
                 lock (s_lock)
                     s_now = start + watch.Elapsed;
-                RunPending();
+                count += RunPending();
                 TimeSpan left = span - watch.Elapsed;
                 if (left <= TimeSpan.Zero)
-                    return;
+                    return count;
                 lock (s_lock)
                 {
                     Timer next = s_timers.OrderBy(t => t.Due).FirstOrDefault();

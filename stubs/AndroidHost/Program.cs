@@ -1,0 +1,145 @@
+// The start, a stand-in for Android's part in running the app: `dotnet run --project stubs/AndroidHost [options]`.
+// Launches the app on the stand-in phone, prints the screen, then reads commands from standard input, one a line, and
+// prints the screen after each. Standard output carries the screens; the app's own console lines (and logcat, with
+// --logcat) go to standard error.
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Threading;
+using Android.App;
+using Xamarin.Forms.Internals;
+
+namespace BrimeRel.Start
+{
+    public static class Program
+    {
+        const string Usage = "usage: AndroidHost [--data DIR] [--bluetooth on|off] [--network on|off] [--link URI] [--logcat]\n"
+            + "commands: tap NAME|TEXT, type NAME TEXT, toggle NAME, back, wait SECONDS, answer yes|no, show, quit";
+
+        public static int Main(string[] args)
+        {
+            string data = null;
+            string link = null;
+            bool bluetoothOn = true;
+            bool networkOn = true;
+            for (int index = 0; index < args.Length; index++)
+            {
+                string value = index + 1 < args.Length ? args[index + 1] : null;
+                switch (args[index])
+                {
+                    case "--data" when value != null:
+                        data = value;
+                        index++;
+                        break;
+                    case "--link" when value != null:
+                        link = value;
+                        index++;
+                        break;
+                    case "--bluetooth" when value == "on" || value == "off":
+                        bluetoothOn = value == "on";
+                        index++;
+                        break;
+                    case "--network" when value == "on" || value == "off":
+                        networkOn = value == "on";
+                        index++;
+                        break;
+                    case "--logcat":
+                        AndroidHost.Logcat = Console.Error;
+                        break;
+                    default:
+                        Console.Error.WriteLine(Usage);
+                        return 2;
+                }
+            }
+
+            TextWriter screen = Console.Out;
+            Console.SetOut(Console.Error);
+            bool echo = Console.IsInputRedirected;
+            using (var phone = new Phone(data, bluetoothOn, networkOn))
+            {
+                screen.WriteLine("phone data: " + phone.DataDirectory + (data == null ? " (fresh, removed at the end)" : ""));
+                screen.WriteLine("server: " + phone.ServerUrl + (phone.Server != null ? " (stand-in)" : ""));
+                if (!Run(screen, () => { phone.Launch(link); return null; }, phone))
+                    return 1;
+                BlockingCollection<string> lines = ReadLines();
+                while (phone.Running)
+                {
+                    string line;
+                    // While the user thinks, the phone runs on.
+                    while (!lines.TryTake(out line, 0) && !lines.IsCompleted)
+                        FormsHost.Pump(TimeSpan.FromMilliseconds(100));
+                    if (line == null || line.Trim() == "quit")
+                        break;
+                    if (line.Trim() == "")
+                        continue;
+                    if (echo)
+                        screen.WriteLine("> " + line);
+                    if (!Run(screen, () => Command(phone, line.Trim()), phone))
+                        return 1;
+                }
+            }
+            return 0;
+        }
+
+        // Runs a step, then prints what stood in its way and the screen, or the app's crash.
+        static bool Run(TextWriter screen, Func<string> step, Phone phone)
+        {
+            try
+            {
+                string problem = step();
+                if (problem != null)
+                    screen.WriteLine("! " + problem);
+            }
+            catch (Exception exception)
+            {
+                screen.WriteLine("(the app crashed) " + exception);
+                return false;
+            }
+            screen.Write(Screen.Describe(phone));
+            screen.Flush();
+            return true;
+        }
+
+        static string Command(Phone phone, string line)
+        {
+            string[] words = line.Split(' ', 2);
+            string argument = words.Length > 1 ? words[1] : "";
+            switch (words[0])
+            {
+                case "tap":
+                    return phone.Tap(argument);
+                case "type":
+                    string[] nameAndText = argument.Split(' ', 2);
+                    return phone.Type(nameAndText[0], nameAndText.Length > 1 ? nameAndText[1] : "");
+                case "toggle":
+                    return phone.Toggle(argument);
+                case "back":
+                    phone.Back();
+                    return null;
+                case "wait" when double.TryParse(argument, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double seconds):
+                    phone.Wait(TimeSpan.FromSeconds(seconds));
+                    return null;
+                case "answer" when argument == "yes" || argument == "no":
+                    return phone.Answer(argument == "yes");
+                case "show":
+                    return null;
+                default:
+                    return "unknown command: " + line + "\n" + Usage;
+            }
+        }
+
+        // Standard input, read on its own thread so that the main thread runs meanwhile.
+        static BlockingCollection<string> ReadLines()
+        {
+            var lines = new BlockingCollection<string>();
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.In.ReadLine()) != null)
+                    lines.Add(line);
+                lines.CompleteAdding();
+            }) { IsBackground = true, Name = "stdin" }.Start();
+            return lines;
+        }
+    }
+}
