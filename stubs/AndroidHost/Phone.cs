@@ -3,18 +3,18 @@
 // the main thread run, and the user's touches, typing and keys. The program (Program.cs) and the tests use it alike.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using Android.App;
 using BrimeRel.Views.PopupDialogs;
 using Plugin.BluetoothLE.Server;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
+using AndroidHost = Android.App.AndroidHost;
+using Platform = Xamarin.Forms.Platform.Android.Platform;
 using AView = Android.Views.View;
 
 namespace BrimeRel.Start
@@ -106,8 +106,8 @@ namespace BrimeRel.Start
         // Runs the main thread until nothing has happened for QuietTime, at most SettleLimit.
         public void Settle()
         {
-            var total = Stopwatch.StartNew();
-            var quiet = Stopwatch.StartNew();
+            var total = System.Diagnostics.Stopwatch.StartNew();
+            var quiet = System.Diagnostics.Stopwatch.StartNew();
             while (quiet.Elapsed < QuietTime && total.Elapsed < SettleLimit && !Ended)
             {
                 if (FormsHost.Pump(TimeSpan.FromMilliseconds(50)) > 0)

@@ -58,46 +58,38 @@ namespace BrimeRel.Start
             using (var phone = new Phone(data, bluetoothOn, networkOn))
             {
                 screen.WriteLine("phone data: " + phone.DataDirectory + (data == null ? " (fresh, removed at the end)" : ""));
-                screen.WriteLine("server: " + phone.ServerUrl + (phone.Server != null ? " (stand-in)" : ""));
-                if (!Run(screen, () => { phone.Launch(link); return null; }, phone))
-                    return 1;
-                BlockingCollection<string> lines = ReadLines();
-                while (phone.Running)
+                screen.WriteLine("server: " + phone.ServerUrl + (!networkOn ? " (network off: nothing answers)" : phone.Server != null ? " (stand-in)" : ""));
+                try
                 {
-                    string line;
-                    // While the user thinks, the phone runs on.
-                    while (!lines.TryTake(out line, 0) && !lines.IsCompleted)
-                        FormsHost.Pump(TimeSpan.FromMilliseconds(100));
-                    if (line == null || line.Trim() == "quit")
-                        break;
-                    if (line.Trim() == "")
-                        continue;
-                    if (echo)
-                        screen.WriteLine("> " + line);
-                    if (!Run(screen, () => Command(phone, line.Trim()), phone))
-                        return 1;
+                    phone.Launch(link);
+                    screen.Write(Screen.Describe(phone));
+                    BlockingCollection<string> lines = ReadLines();
+                    while (phone.Running)
+                    {
+                        string line;
+                        // While the user thinks, the phone runs on.
+                        while (!lines.TryTake(out line, 0) && !lines.IsCompleted)
+                            FormsHost.Pump(TimeSpan.FromMilliseconds(100));
+                        if (line == null || line.Trim() == "quit")
+                            break;
+                        if (line.Trim() == "")
+                            continue;
+                        if (echo)
+                            screen.WriteLine("> " + line);
+                        string problem = Command(phone, line.Trim());
+                        if (problem != null)
+                            screen.WriteLine("! " + problem);
+                        screen.Write(Screen.Describe(phone));
+                        screen.Flush();
+                    }
+                }
+                catch (Exception exception)
+                {
+                    screen.WriteLine("(the app crashed) " + exception);
+                    return 1;
                 }
             }
             return 0;
-        }
-
-        // Runs a step, then prints what stood in its way and the screen, or the app's crash.
-        static bool Run(TextWriter screen, Func<string> step, Phone phone)
-        {
-            try
-            {
-                string problem = step();
-                if (problem != null)
-                    screen.WriteLine("! " + problem);
-            }
-            catch (Exception exception)
-            {
-                screen.WriteLine("(the app crashed) " + exception);
-                return false;
-            }
-            screen.Write(Screen.Describe(phone));
-            screen.Flush();
-            return true;
         }
 
         static string Command(Phone phone, string line)

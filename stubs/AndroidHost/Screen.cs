@@ -1,6 +1,7 @@
-// The start, a stand-in for Android's part in running the app: the phone's screen as text. The page on top of the
-// main page, then each modal page over it, each visible element with its x:Name, type and text or value (elements
-// with neither are left out, their children kept), open popups, open alerts and the status bar's notifications.
+// The start, a stand-in for Android's part in running the app: the phone's screen as text. The pages under the top one
+// by name (the main page's, then the modal pages), then the top page's visible elements, each with its x:Name, type and
+// text or value (elements with neither are left out, their children kept), its open popups, then open alerts and the
+// status bar's notifications.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,10 +28,12 @@ namespace BrimeRel.Start
                 IReadOnlyList<Page> pages = phone.Pages;
                 if (pages.Count == 0)
                     text.AppendLine("(" + AndroidHost.CurrentActivity.GetType().Name + ", no page)");
-                for (int index = 0; index < pages.Count; index++)
+                for (int index = 0; index < pages.Count - 1; index++)
+                    text.AppendLine("== " + pages[index].GetType().Name + " (under the next page) ==");
+                if (pages.Count > 0)
                 {
-                    text.AppendLine("== " + pages[index].GetType().Name + (index > 0 ? " (over " + pages[index - 1].GetType().Name + ")" : "") + " ==");
-                    foreach (Element child in ((IElementController)pages[index]).LogicalChildren)
+                    text.AppendLine("== " + pages[pages.Count - 1].GetType().Name + " ==");
+                    foreach (Element child in ((IElementController)pages[pages.Count - 1]).LogicalChildren)
                         DescribeTree(text, child, 1);
                 }
             }
@@ -104,7 +107,7 @@ namespace BrimeRel.Start
                 }
                 return;
             }
-            else if (element is VisualElement && (element.StyleId != null || TextOf(element) != null))
+            else if (element is VisualElement && (element.StyleId != null || !string.IsNullOrEmpty(TextOf(element))))
             {
                 text.Append(' ', depth * 2).AppendLine(Line(element));
             }
