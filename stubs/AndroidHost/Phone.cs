@@ -34,8 +34,8 @@ namespace BrimeRel.Start
 
         // dataDirectory: the app's data folder; null gives a fresh one, removed on Dispose. The server stand-in starts
         // on a free 127.0.0.1 port unless BELDARIO_URL names a server; with the network off, the app's server address
-        // leads nowhere (a closed port on 127.0.0.1).
-        public Phone(string dataDirectory = null, bool bluetoothOn = true, bool networkOn = true)
+        // leads nowhere (a closed port on 127.0.0.1). consoleOn: the Beldario console is on and in range (advertising).
+        public Phone(string dataDirectory = null, bool bluetoothOn = true, bool networkOn = true, bool consoleOn = true)
         {
             temporaryDataDirectory = dataDirectory == null;
             DataDirectory = Path.GetFullPath(dataDirectory ?? Path.Combine(Path.GetTempPath(), "BrimeRel-phone-" + Guid.NewGuid().ToString("N")));
@@ -43,6 +43,7 @@ namespace BrimeRel.Start
             EssentialsHost.AppDataDirectory = AndroidHost.DataDirectory;
             AndroidHost.EndProcess = () => Ended = true;
             BeldarioConsole.AdapterOn = bluetoothOn;
+            BeldarioConsole.Advertising = consoleOn;
             EssentialsHost.NetworkAccess = networkOn ? NetworkAccess.Internet : NetworkAccess.None;
 
             previousServerUrl = Environment.GetEnvironmentVariable(ServerUrlSetting);
@@ -60,6 +61,20 @@ namespace BrimeRel.Start
                 ServerUrl = Server.Url;
             }
             Environment.SetEnvironmentVariable(ServerUrlSetting, ServerUrl);
+            // Each phone runs the app in a new process: the backend client the app keeps (its single instance) is made
+            // anew for this phone's server, as in a new process (with the network off, the app never gets to it; a
+            // server that does not answer, the app finds out about itself).
+            if (networkOn)
+            {
+                ObviFen.BeldarioServerCom.UrlBase = ServerUrl;
+                try
+                {
+                    ObviFen.BeldarioServerCom.GetInstance(true);
+                }
+                catch (AggregateException)
+                {
+                }
+            }
         }
 
         public string DataDirectory { get; }
@@ -210,8 +225,13 @@ namespace BrimeRel.Start
                 ?? (byText ? candidates.FirstOrDefault(element => string.Equals(Screen.TextOf(element), nameOrText, StringComparison.OrdinalIgnoreCase)) : null);
         }
 
+        // The phone put away: the app's task is removed (its activities destroyed) and its process ends with what it left
+        // on the main thread (timers, posted work, alerts), so that the next phone starts afresh.
         public void Dispose()
         {
+            if (AndroidHost.CurrentActivity != null)
+                OnMainThread(AndroidHost.RemoveTask);
+            FormsHost.Reset();
             Server?.Dispose();
             Environment.SetEnvironmentVariable(ServerUrlSetting, previousServerUrl);
             if (temporaryDataDirectory)

@@ -13,7 +13,7 @@ namespace BrimeRel.Start
 {
     public static class Program
     {
-        const string Usage = "usage: AndroidHost [--data DIR] [--bluetooth on|off] [--network on|off] [--link URI] [--logcat]\n"
+        const string Usage = "usage: AndroidHost [--data DIR] [--bluetooth on|off] [--network on|off] [--console on|off] [--link URI] [--logcat]\n"
             + "commands: tap NAME|TEXT, type NAME TEXT, toggle NAME, back, wait SECONDS, answer yes|no, show, quit";
 
         public static int Main(string[] args)
@@ -22,6 +22,7 @@ namespace BrimeRel.Start
             string link = null;
             bool bluetoothOn = true;
             bool networkOn = true;
+            bool consoleOn = true;
             for (int index = 0; index < args.Length; index++)
             {
                 string value = index + 1 < args.Length ? args[index + 1] : null;
@@ -43,6 +44,10 @@ namespace BrimeRel.Start
                         networkOn = value == "on";
                         index++;
                         break;
+                    case "--console" when value == "on" || value == "off":
+                        consoleOn = value == "on";
+                        index++;
+                        break;
                     case "--logcat":
                         AndroidHost.Logcat = Console.Error;
                         break;
@@ -55,7 +60,7 @@ namespace BrimeRel.Start
             TextWriter screen = Console.Out;
             Console.SetOut(Console.Error);
             bool echo = Console.IsInputRedirected;
-            using (var phone = new Phone(data, bluetoothOn, networkOn))
+            using (var phone = new Phone(data, bluetoothOn, networkOn, consoleOn))
             {
                 screen.WriteLine("phone data: " + phone.DataDirectory + (data == null ? " (fresh, removed at the end)" : ""));
                 screen.WriteLine("server: " + phone.ServerUrl + (!networkOn ? " (network off: nothing answers)" : phone.Server != null ? " (stand-in)" : ""));
@@ -92,7 +97,8 @@ namespace BrimeRel.Start
             return 0;
         }
 
-        static string Command(Phone phone, string line)
+        // Does one command (as typed on standard input); returns null, or why it could not be done. Tests use it too.
+        public static string Command(Phone phone, string line)
         {
             string[] words = line.Split(' ', 2);
             string argument = words.Length > 1 ? words[1] : "";

@@ -88,6 +88,7 @@ namespace Xamarin.Forms.Internals
     // - RuntimePlatform is what Device.RuntimePlatform answers (the platform sets "Android").
     // - Alerts lists the pending DisplayAlert calls; answer one with AlertArguments.SetResult.
     // - SendBackButtonPressed() is the back key: the top modal page or the main page decides.
+    // - Reset() drops what an app whose process ended left behind: posted work, timers, open alerts.
     public static class FormsHost
     {
         sealed class Timer
@@ -237,6 +238,16 @@ namespace Xamarin.Forms.Internals
                     if (s_posted.Count == 0 && left > TimeSpan.Zero)
                         Monitor.Wait(s_lock, left);
                 }
+            }
+        }
+
+        public static void Reset()
+        {
+            lock (s_lock)
+            {
+                s_posted.Clear();
+                s_timers.Clear();
+                s_alerts.Clear();
             }
         }
 
