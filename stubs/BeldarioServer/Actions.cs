@@ -72,10 +72,18 @@ namespace BeldarioServer
         private JsonObject AppInstallCheck(IFormCollection form, Session session)
         {
             JsonObject reply = LanguageSet(form, session);
-            reply["must_upgrade"] = false;
+            reply["must_upgrade"] = OlderThan(Field(form, "app_version"), store.MinAppVersion);
             reply["debug"] = 0;
             reply["changelog"] = "";
             return reply;
+        }
+
+        /// <summary>The app sends "name_vX.Y"; a version that does not read as one is not told to upgrade.</summary>
+        private static bool OlderThan(string appVersion, string minimum)
+        {
+            int index = appVersion?.LastIndexOf("_v", StringComparison.Ordinal) ?? -1;
+            return index >= 0 && Version.TryParse(appVersion.Substring(index + 2), out Version version)
+                && Version.TryParse(minimum, out Version lowest) && version < lowest;
         }
 
         private JsonObject AppLogCreation(IFormCollection form, Session session)

@@ -1,7 +1,8 @@
 // Stand-in for the maker's server behind ObviFen.BeldarioServerCom.UrlBase (the app's backend): an ASP.NET Core host on
 // 127.0.0.1 only. GET / answers the redirect check of BeldarioServerCom.GetInstance; every call is a multipart POST to
 // /index.php dispatched on its `action` field; a cookie marks the login session.
-// Start: dotnet run --project stubs/BeldarioServer [--urls http://127.0.0.1:PORT], or Server.Start(url) in-process.
+// Start: dotnet run --project stubs/BeldarioServer [--urls http://127.0.0.1:PORT] [--min-app-version X.Y], or
+// Server.Start(url) in-process.
 using System;
 using System.IO;
 using System.Linq;
@@ -20,6 +21,9 @@ namespace BeldarioServer
     {
         public const string Controller = "index.php";
         private const string CookieName = "beldario_session";
+        // An answer is never there at once, as over a phone's network: the app sends a request, then starts the timer
+        // its reply handler checks (MyTimer); an answer faster than that would be dropped.
+        private static readonly TimeSpan RoundTrip = TimeSpan.FromMilliseconds(20);
 
         private readonly WebApplication app;
         private readonly Store store;
@@ -39,6 +43,11 @@ namespace BeldarioServer
         {
             int index = Array.IndexOf(args, "--urls");
             Server server = Start(index >= 0 && index + 1 < args.Length ? args[index + 1] : "http://127.0.0.1:5080");
+            index = Array.IndexOf(args, "--min-app-version");
+            if (index >= 0 && index + 1 < args.Length)
+            {
+                server.MinAppVersion = args[index + 1];
+            }
             Console.WriteLine("Beldario server stand-in listening on " + server.Url + " (Ctrl+C stops it)");
             server.app.WaitForShutdown();
         }
@@ -82,6 +91,25 @@ namespace BeldarioServer
             }
         }
 
+        /// <summary>The lowest app version the server serves: AppInstallCheck tells an older app to upgrade.</summary>
+        public string MinAppVersion
+        {
+            get
+            {
+                lock (store)
+                {
+                    return store.MinAppVersion;
+                }
+            }
+            set
+            {
+                lock (store)
+                {
+                    store.MinAppVersion = value;
+                }
+            }
+        }
+
         /// <summary>The mails the server has sent (password reset codes, new passwords).</summary>
         public Mail[] Mails()
         {
@@ -99,6 +127,7 @@ namespace BeldarioServer
                 return;
             }
             IFormCollection form = await context.Request.ReadFormAsync();
+            await Task.Delay(RoundTrip);
             if (form["_method"] != "POST")
             {
                 context.Response.StatusCode = StatusCodes.Status405MethodNotAllowed;

@@ -213,6 +213,7 @@ namespace BeldarioServer
         };
 
         // Seeded from seed.json.
+        public string MinAppVersion { get; set; }
         public List<Customer> Customers { get; set; } = new List<Customer>();
         public List<Profil> Profils { get; set; } = new List<Profil>();
         public List<Pathology> Pathologies { get; set; } = new List<Pathology>();

@@ -247,7 +247,7 @@ namespace BrimeRel.ViewModels
             {
                 IsWaiting = true;
                 ObviFen.BeldarioServerCom.Callback(App.com.AppInstallCheck(App.appParam.GUID, App.appParam.Manufacturer, App.appParam.OS, App.appParam.Model, App.appParam.Height, App.appParam.Width, App.appParam.AppVersion, mylang), EndCheckAppInstall);
-                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndCheckAppInstall(res),
+                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndCheckAppInstall,
                     () =>
                     {
                         ObviFen.BeldarioServerCom.Callback(App.com.AppInstallCheck(App.appParam.GUID, App.appParam.Manufacturer, App.appParam.OS, App.appParam.Model, App.appParam.Height, App.appParam.Width, App.appParam.AppVersion, mylang), EndCheckAppInstall);
@@ -316,7 +316,7 @@ namespace BrimeRel.ViewModels
                                     try
                                     {
                                         IsWaiting = true;
-                                        App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndSetDefaultLanguage(res),
+                                        App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndSetDefaultLanguage,
                                             () =>
                                             {
                                                 ObviFen.BeldarioServerCom.Callback(App.com.LanguageSet(App.appParam.Langue), EndSetDefaultLanguage);
