@@ -20,6 +20,7 @@ namespace BrimeRel.Tests
         {
             BelvivexDataBaseSync.DbPath = path;
             db = App.localdb = new BelvivexDataBaseSync();
+            App.Log = null; // not the log of an app launched by an earlier test, whose phone's folder is gone
         }
 
         public void Dispose()
