@@ -20,6 +20,7 @@ namespace BeldarioServer
     {
         public const string Controller = "index.php";
         private const string CookieName = "beldario_session";
+        private static readonly TimeSpan RoundTrip = TimeSpan.FromMilliseconds(20);
 
         private readonly WebApplication app;
         private readonly Store store;
@@ -99,6 +100,9 @@ namespace BeldarioServer
                 return;
             }
             IFormCollection form = await context.Request.ReadFormAsync();
+            // A network's round trip: no answer reaches the app before its call has returned (the app arms a call's
+            // reply guard just after making the call, as a phone allows; an instant answer on 127.0.0.1 could beat it).
+            await Task.Delay(RoundTrip);
             if (form["_method"] != "POST")
             {
                 context.Response.StatusCode = StatusCodes.Status405MethodNotAllowed;
