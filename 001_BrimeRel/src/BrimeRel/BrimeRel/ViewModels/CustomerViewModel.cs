@@ -927,7 +927,7 @@ namespace BrimeRel.ViewModels
             {
                 IsWaiting = true;
                 ObviFen.BeldarioServerCom.Callback<CustomerJsonResult>(App.com.AccountCreation(email_m, firstname_m, lastname_m, newsletter, tmppwd, tmppwd), (result) => EndAccountCreation(result));
-                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (result) => EndAccountCreation(result),
+                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndAccountCreation,
                 () =>
                 {
                     ObviFen.BeldarioServerCom.Callback<CustomerJsonResult>(App.com.AccountCreation(email_m, firstname_m, lastname_m, newsletter, tmppwd, tmppwd), (result) => EndAccountCreation(result));
@@ -1003,6 +1003,7 @@ namespace BrimeRel.ViewModels
                     {
                         Preferences.Set("lastUserPwd", "");
                     }
+                    App.isUserLogged = true;
                     CheckNetwork(() =>
                             {
                                 GettingProfilsList();
@@ -1313,10 +1314,7 @@ namespace BrimeRel.ViewModels
                             EndProfilList(result);
                         });
                 App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout),
-                                    (result) =>
-                                    {
-                                        EndProfilList(result);
-                                    },
+                                    EndProfilList,
                                     () =>
                                     {
                                         ObviFen.BeldarioServerCom.Callback<ProfilsListJsonResult>(App.com.ProfilsList(),
