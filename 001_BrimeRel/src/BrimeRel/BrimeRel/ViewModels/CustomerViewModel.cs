@@ -1359,7 +1359,7 @@ namespace BrimeRel.ViewModels
             {
                 IsWaiting = true;
                 ObviFen.BeldarioServerCom.Callback<CustomerJsonResult>(App.com.AccountEdition(email_m, firstname_m, lastname_m, newsletter, confirm, tmppwd, tmppwd), (result) => EndAccountCreation(result));
-                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (result) => EndAccountCreation(result),
+                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndAccountCreation,
                 () =>
                 {
                     ObviFen.BeldarioServerCom.Callback<CustomerJsonResult>(App.com.AccountEdition(email_m, firstname_m, lastname_m, newsletter, confirm, tmppwd, tmppwd), (result) => EndAccountCreation(result));
