@@ -16,6 +16,7 @@ using Xamarin.Forms.Platform.Android;
 using AndroidHost = Android.App.AndroidHost;
 using Platform = Xamarin.Forms.Platform.Android.Platform;
 using AView = Android.Views.View;
+using MotionEventActions = Android.Views.MotionEventActions;
 
 namespace BrimeRel.Start
 {
@@ -154,6 +155,29 @@ namespace BrimeRel.Start
             return "nothing reacts to a tap on \"" + nameOrText + "\"";
         }
 
+        // The user holds a finger on the element of that name, else of that text, for the span (a long press): down,
+        // the moves Android reports for a held finger, every 100 ms, then up, on the first view that takes touches (a
+        // native control, or a view with a touch effect) at or above the element.
+        public string Hold(string nameOrText, TimeSpan span)
+        {
+            VisualElement element = Find(nameOrText);
+            if (element == null)
+                return "no \"" + nameOrText + "\" on " + TopPage?.GetType().Name;
+            AView view = null;
+            for (Element target = element; view == null && target != null && !(target is Page); target = target.Parent)
+                view = NativeControl(target) ?? (target is VisualElement visual && visual.Effects.Count > 0 ? Platform.GetRenderer(visual) as AView : null);
+            if (view == null)
+                return "nothing takes a held finger on \"" + nameOrText + "\"";
+            var held = System.Diagnostics.Stopwatch.StartNew();
+            for (var action = MotionEventActions.Down; held.Elapsed < span; action = MotionEventActions.Move)
+            {
+                Device.BeginInvokeOnMainThread(() => AndroidHost.Touch(view, action));
+                FormsHost.Pump(TimeSpan.FromMilliseconds(100));
+            }
+            OnMainThread(() => AndroidHost.Touch(view, MotionEventActions.Up));
+            return null;
+        }
+
         // The user types text into the entry of that name (replacing what it held).
         public string Type(string name, string text)
         {
@@ -196,14 +220,15 @@ namespace BrimeRel.Start
             return null;
         }
 
-        // The visible element of that name on the top page (in an open popup first), else (byText) of that text.
+        // The visible element of that name on the top page (in an open popup first, the one drawn on top first), else
+        // (byText) of that text.
         public VisualElement Find(string nameOrText, bool byText = true)
         {
             Page page = TopPage;
             if (page == null)
                 return null;
             List<VisualElement> visible = Screen.VisibleTree(page).OfType<VisualElement>().ToList();
-            List<VisualElement> popups = visible.OfType<PopupDialogView>().Where(popup => popup.IsOpen)
+            List<VisualElement> popups = visible.OfType<PopupDialogView>().Where(popup => popup.IsOpen).Reverse()
                 .SelectMany(popup => Screen.VisibleTree(popup).OfType<VisualElement>()).ToList();
             IEnumerable<VisualElement> candidates = popups.Concat(visible);
             return candidates.FirstOrDefault(element => element.StyleId == nameOrText)

@@ -14,7 +14,7 @@ namespace BrimeRel.Start
     public static class Program
     {
         const string Usage = "usage: AndroidHost [--data DIR] [--bluetooth on|off] [--network on|off] [--link URI] [--logcat]\n"
-            + "commands: tap NAME|TEXT, type NAME TEXT, toggle NAME, back, wait SECONDS, answer yes|no, show, quit";
+            + "commands: tap NAME|TEXT, hold SECONDS NAME|TEXT, type NAME TEXT, toggle NAME, back, wait SECONDS, answer yes|no, show, quit";
 
         public static int Main(string[] args)
         {
@@ -100,6 +100,11 @@ namespace BrimeRel.Start
             {
                 case "tap":
                     return phone.Tap(argument);
+                case "hold":
+                    string[] secondsAndName = argument.Split(' ', 2);
+                    if (secondsAndName.Length < 2 || !double.TryParse(secondsAndName[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double held))
+                        return "usage: hold SECONDS NAME|TEXT";
+                    return phone.Hold(secondsAndName[1], TimeSpan.FromSeconds(held));
                 case "type":
                     string[] nameAndText = argument.Split(' ', 2);
                     return phone.Type(nameAndText[0], nameAndText.Length > 1 ? nameAndText[1] : "");

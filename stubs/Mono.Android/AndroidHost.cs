@@ -157,6 +157,13 @@ namespace Android.App
             view.DispatchTouch(MotionEventActions.Up);
         }
 
+        // One event of a finger on the view (a long press: Down, Moves while it is held, Up), through its Touch
+        // handlers; an Up also clicks.
+        public static void Touch(View view, MotionEventActions action)
+        {
+            view.DispatchTouch(action);
+        }
+
         public sealed class ShownNotification
         {
             internal ShownNotification(int id, Notification notification)

@@ -184,7 +184,9 @@ namespace Android.Views
     public enum MotionEventActions
     {
         Down = 0,
-        Up = 1
+        Up = 1,
+        // A finger on the view moved (Android also reports a held finger so): a long press is Down, Moves, Up.
+        Move = 2
     }
 
     public sealed class MotionEvent : Java.Lang.Object
