@@ -171,7 +171,8 @@ namespace BrimeRel.Start
             var held = System.Diagnostics.Stopwatch.StartNew();
             for (var action = MotionEventActions.Down; held.Elapsed < span; action = MotionEventActions.Move)
             {
-                Device.BeginInvokeOnMainThread(() => AndroidHost.Touch(view, action));
+                MotionEventActions now = action;
+                Device.BeginInvokeOnMainThread(() => AndroidHost.Touch(view, now));
                 FormsHost.Pump(TimeSpan.FromMilliseconds(100));
             }
             OnMainThread(() => AndroidHost.Touch(view, MotionEventActions.Up));
