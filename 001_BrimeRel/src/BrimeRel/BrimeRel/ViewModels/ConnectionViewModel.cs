@@ -155,7 +155,7 @@ namespace BrimeRel.ViewModels
                 {
                     IsWaiting = true;
                     ObviFen.BeldarioServerCom.Callback(App.com.Login(tmpemail,tmppwd), EndLogin);
-                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndLogin(res),
+                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndLogin,
                     () =>
                     {
                         ObviFen.BeldarioServerCom.Callback(App.com.Login(tmpemail, tmppwd), EndLogin);
@@ -183,7 +183,7 @@ namespace BrimeRel.ViewModels
                           {
                               IsWaiting = true;
                               ObviFen.BeldarioServerCom.Callback(App.com.Login(tmpemail, tmppwd), EndLogin);
-                              App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndLogin(res),
+                              App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndLogin,
                               () =>
                               {
                                   ObviFen.BeldarioServerCom.Callback(App.com.Login(tmpemail, tmppwd), EndLogin);
@@ -1133,7 +1133,7 @@ namespace BrimeRel.ViewModels
                 {
                     IsWaiting = true;
                     ObviFen.BeldarioServerCom.Callback(App.com.ProfilsList(), EndProfilList);
-                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndProfilList(res),
+                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndProfilList,
                     () =>
                     {
                         ObviFen.BeldarioServerCom.Callback(App.com.ProfilsList(), EndProfilList);
