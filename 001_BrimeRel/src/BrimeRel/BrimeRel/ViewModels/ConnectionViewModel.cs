@@ -1157,7 +1157,7 @@ namespace BrimeRel.ViewModels
                 {
                     IsWaiting = true;
                     ObviFen.BeldarioServerCom.Callback(App.com.PasswordReset(email_m), EndPasswordReset);
-                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndPasswordReset(res),
+                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndPasswordReset,
                     () =>
                     {
                         ObviFen.BeldarioServerCom.Callback(App.com.PasswordReset(email_m), EndPasswordReset);
@@ -1181,7 +1181,7 @@ namespace BrimeRel.ViewModels
                 {
                     IsWaiting = true;
                     ObviFen.BeldarioServerCom.Callback(App.com.PasswordResetValidation(email_m, PopUpEntryInput), EndPasswordResetValidation);
-                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndPasswordResetValidation(res),
+                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndPasswordResetValidation,
                     () =>
                     {
                         ObviFen.BeldarioServerCom.Callback(App.com.PasswordResetValidation(email_m, PopUpEntryInput), EndPasswordResetValidation);
