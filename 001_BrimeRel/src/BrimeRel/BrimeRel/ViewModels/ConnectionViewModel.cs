@@ -155,7 +155,7 @@ namespace BrimeRel.ViewModels
                 {
                     IsWaiting = true;
                     ObviFen.BeldarioServerCom.Callback(App.com.Login(tmpemail,tmppwd), EndLogin);
-                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndLogin(res),
+                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndLogin,
                     () =>
                     {
                         ObviFen.BeldarioServerCom.Callback(App.com.Login(tmpemail, tmppwd), EndLogin);
@@ -183,7 +183,7 @@ namespace BrimeRel.ViewModels
                           {
                               IsWaiting = true;
                               ObviFen.BeldarioServerCom.Callback(App.com.Login(tmpemail, tmppwd), EndLogin);
-                              App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndLogin(res),
+                              App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndLogin,
                               () =>
                               {
                                   ObviFen.BeldarioServerCom.Callback(App.com.Login(tmpemail, tmppwd), EndLogin);
@@ -247,7 +247,7 @@ namespace BrimeRel.ViewModels
             {
                 IsWaiting = true;
                 ObviFen.BeldarioServerCom.Callback(App.com.AppInstallCheck(App.appParam.GUID, App.appParam.Manufacturer, App.appParam.OS, App.appParam.Model, App.appParam.Height, App.appParam.Width, App.appParam.AppVersion, mylang), EndCheckAppInstall);
-                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndCheckAppInstall(res),
+                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndCheckAppInstall,
                     () =>
                     {
                         ObviFen.BeldarioServerCom.Callback(App.com.AppInstallCheck(App.appParam.GUID, App.appParam.Manufacturer, App.appParam.OS, App.appParam.Model, App.appParam.Height, App.appParam.Width, App.appParam.AppVersion, mylang), EndCheckAppInstall);
@@ -316,7 +316,7 @@ namespace BrimeRel.ViewModels
                                     try
                                     {
                                         IsWaiting = true;
-                                        App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndSetDefaultLanguage(res),
+                                        App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndSetDefaultLanguage,
                                             () =>
                                             {
                                                 ObviFen.BeldarioServerCom.Callback(App.com.LanguageSet(App.appParam.Langue), EndSetDefaultLanguage);
@@ -1133,7 +1133,7 @@ namespace BrimeRel.ViewModels
                 {
                     IsWaiting = true;
                     ObviFen.BeldarioServerCom.Callback(App.com.ProfilsList(), EndProfilList);
-                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndProfilList(res),
+                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndProfilList,
                     () =>
                     {
                         ObviFen.BeldarioServerCom.Callback(App.com.ProfilsList(), EndProfilList);
@@ -1157,7 +1157,7 @@ namespace BrimeRel.ViewModels
                 {
                     IsWaiting = true;
                     ObviFen.BeldarioServerCom.Callback(App.com.PasswordReset(email_m), EndPasswordReset);
-                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndPasswordReset(res),
+                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndPasswordReset,
                     () =>
                     {
                         ObviFen.BeldarioServerCom.Callback(App.com.PasswordReset(email_m), EndPasswordReset);
@@ -1181,7 +1181,7 @@ namespace BrimeRel.ViewModels
                 {
                     IsWaiting = true;
                     ObviFen.BeldarioServerCom.Callback(App.com.PasswordResetValidation(email_m, PopUpEntryInput), EndPasswordResetValidation);
-                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (res) => EndPasswordResetValidation(res),
+                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndPasswordResetValidation,
                     () =>
                     {
                         ObviFen.BeldarioServerCom.Callback(App.com.PasswordResetValidation(email_m, PopUpEntryInput), EndPasswordResetValidation);
