@@ -28,6 +28,9 @@ namespace BeldarioServer
         /// <summary>The address it listens on, with the port it was given.</summary>
         public string Url { get; private set; }
 
+        /// <summary>For tests only: the data it keeps (lock it while changing it).</summary>
+        internal Store Store => store;
+
         private Server(WebApplication app, Store store)
         {
             this.app = app;

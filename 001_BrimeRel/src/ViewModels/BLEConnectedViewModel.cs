@@ -1816,7 +1816,7 @@ namespace BrimeRel.ViewModels
                 IsWaiting = true;
                 BeldarioServerCom.Callback(App.com.CareCategoryList(App.selectedDevice.Id.Value), result => EndCategoryList(result));
 
-                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverLongTimeout), (result) => { EndCategoryList(result); }, () =>
+                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverLongTimeout), EndCategoryList, () =>
                 {
                     BeldarioServerCom.Callback(App.com.CareCategoryList(App.selectedDevice.Id.Value), result => EndCategoryList(result));
                 });
@@ -1853,7 +1853,7 @@ namespace BrimeRel.ViewModels
                 IsWaiting = true;
                 BeldarioServerCom.Callback(App.com.ActivityLast(App.currentUser.ID, App.selectedDevice.Id.Value), result => EndActivityLast(result));
 
-                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (result) => { EndActivityLast(result); }, () =>
+                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndActivityLast, () =>
                 {
                     BeldarioServerCom.Callback(App.com.ActivityLast(App.currentUser.ID, App.selectedDevice.Id.Value), result => EndActivityLast(result));
                 });
@@ -1886,7 +1886,7 @@ namespace BrimeRel.ViewModels
                 IsWaiting = true;
                 BeldarioServerCom.Callback(App.com.DeviceCheck(addr, null), result => EndDevicesCheck(result));
 
-                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (result) => { EndDevicesCheck(result); }, () =>
+                App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndDevicesCheck, () =>
                 {
                     BeldarioServerCom.Callback(App.com.DeviceCheck(addr, null), result => EndDevicesCheck(result));
                 });
