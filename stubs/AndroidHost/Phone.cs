@@ -75,6 +75,8 @@ namespace BrimeRel.Start
                 {
                 }
             }
+            // Nor is there a page left from an earlier run's theme change (App.OnStart would take it for a restart).
+            App.lastPage = null;
         }
 
         public string DataDirectory { get; }
@@ -231,6 +233,8 @@ namespace BrimeRel.Start
         {
             if (AndroidHost.CurrentActivity != null)
                 OnMainThread(AndroidHost.RemoveTask);
+            // The ended process's log file is closed: what the Bluetooth link still tells its listeners goes to no file.
+            App.curlogFile = null;
             FormsHost.Reset();
             Server?.Dispose();
             Environment.SetEnvironmentVariable(ServerUrlSetting, previousServerUrl);

@@ -92,12 +92,16 @@ namespace Plugin.BluetoothLE
             }, ConnectionTime);
         }
 
+        // As on a phone, the link goes down a moment later, on the link thread: until then Status is unchanged.
         public void CancelConnection()
         {
-            lock (BeldarioConsole.Gate)
+            Link.Run(() =>
             {
-                Drop();
-            }
+                lock (BeldarioConsole.Gate)
+                {
+                    Drop();
+                }
+            }, Link.ConnectionInterval);
         }
 
         // The link ends (the app cancels, the radio goes off, or the console reboots).

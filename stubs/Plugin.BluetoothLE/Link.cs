@@ -32,6 +32,10 @@ namespace Plugin.BluetoothLE
             }
         }
 
+        // An operation (or the end of the link) is done at the link's next connection event, as over the air: the app's
+        // code that asked for it goes on meanwhile.
+        public static readonly TimeSpan ConnectionInterval = TimeSpan.FromMilliseconds(15);
+
         // An operation run when subscribed to (write, enabling notifications, MTU, pairing): one result, then the end.
         public static IObservable<T> Call<T>(Func<T> operation)
         {
@@ -56,7 +60,7 @@ namespace Plugin.BluetoothLE
                     }
                     observer.OnNext(result);
                     observer.OnCompleted();
-                });
+                }, ConnectionInterval);
                 return cancel;
             });
         }
