@@ -14,7 +14,7 @@ namespace BrimeRel.Start
     public static class Program
     {
         const string Usage = "usage: AndroidHost [--data DIR] [--bluetooth on|off] [--network on|off] [--console on|off] [--link URI] [--logcat]\n"
-            + "commands: tap NAME|TEXT, type NAME TEXT, toggle NAME, back, wait SECONDS, answer yes|no, show, quit";
+            + "commands: tap NAME|TEXT, type NAME TEXT, toggle NAME, back, wait SECONDS, answer yes|no, console on|off, show, quit";
 
         public static int Main(string[] args)
         {
@@ -119,6 +119,10 @@ namespace BrimeRel.Start
                     return null;
                 case "answer" when argument == "yes" || argument == "no":
                     return phone.Answer(argument == "yes");
+                case "console" when argument == "on" || argument == "off":
+                    // The user switches the console on (or presses its button: it advertises again), or off.
+                    Plugin.BluetoothLE.Server.BeldarioConsole.Advertising = argument == "on";
+                    return null;
                 case "show":
                     return null;
                 default:
