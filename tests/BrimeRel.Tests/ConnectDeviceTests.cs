@@ -21,10 +21,7 @@ namespace BrimeRel.Tests
         internal static void LogIn(Phone phone)
         {
             phone.Launch();
-            phone.Tap("Accept");
-            phone.Type("email", "demo@example.org");
-            phone.Type("password", "demo1234");
-            phone.Tap("connectbtn");
+            phone.Run("tap Accept", "type email " + PhoneCommands.Email, "type password " + PhoneCommands.Password, "tap connectbtn");
         }
 
         // What the app itself sends the server (ObviFen, logged in as the seeded user), before the phone starts.
@@ -32,7 +29,7 @@ namespace BrimeRel.Tests
         {
             ObviFen.BeldarioServerCom.UrlBase = phone.ServerUrl;
             ObviFen.BeldarioServerCom com = ObviFen.BeldarioServerCom.GetInstance(true);
-            Assert.True(com.Login("demo@example.org", "demo1234").Result.Ok);
+            Assert.True(com.Login(PhoneCommands.Email, PhoneCommands.Password).Result.Ok);
             device = com.DeviceCheck(Mac).Result.Device.Id.Value;
             return com;
         }
