@@ -151,8 +151,8 @@ namespace BrimeRel
             okButton.SetBinding(Button.PaddingProperty, new TemplateBinding("BindingContext.PopUpCancelPadding"));
             okButton.SetValue(SoundButton.MyTextAlignProperty, 2);
             okButton.SetBinding(Button.CommandProperty, new TemplateBinding("BindingContext.PopUpOkButtonCommand"));
-            okButton.SetBinding(VisualElement.IsVisibleProperty, new TemplateBinding("BindingContext.PopUpOKAccess"));
-            okButton.SetBinding(AutomationProperties.IsInAccessibleTreeProperty, new TemplateBinding("BindingContext.PopUpOKAccess"));
+            okButton.SetBinding(VisualElement.IsVisibleProperty, new TemplateBinding("BindingContext.PopUpOkAccess"));
+            okButton.SetBinding(AutomationProperties.IsInAccessibleTreeProperty, new TemplateBinding("BindingContext.PopUpOkAccess"));
             buttonsGrid.Children.Add(okButton);
 
             dialogStack.Children.Add(buttonsGrid);
