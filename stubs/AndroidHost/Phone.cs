@@ -222,6 +222,20 @@ namespace BrimeRel.Start
             return null;
         }
 
+        // The user touches the canvas view of that name at the point (x, y) of its surface, in pixels: pressed, then released.
+        public string Touch(string name, float x, float y)
+        {
+            if (!(Find(name, byText: false) is SkiaSharp.Views.Forms.SKCanvasView canvas))
+                return "no canvas \"" + name + "\" on " + TopPage?.GetType().Name;
+            var point = new SkiaSharp.SKPoint(x, y);
+            OnMainThread(() =>
+            {
+                canvas.SendTouch(SkiaSharp.Views.Forms.SKTouchAction.Pressed, point);
+                canvas.SendTouch(SkiaSharp.Views.Forms.SKTouchAction.Released, point);
+            });
+            return null;
+        }
+
         // The hardware back key.
         public void Back()
         {

@@ -14,7 +14,7 @@ namespace BrimeRel.Start
     public static class Program
     {
         const string Usage = "usage: AndroidHost [--data DIR] [--bluetooth on|off] [--network on|off] [--console on|off] [--link URI] [--logcat]\n"
-            + "commands: tap NAME|TEXT, hold SECONDS NAME|TEXT, type NAME TEXT, toggle NAME, back, wait SECONDS, answer yes|no, console on|off, show, quit";
+            + "commands: tap NAME|TEXT, hold SECONDS NAME|TEXT, type NAME TEXT, toggle NAME, touch NAME X Y, back, wait SECONDS, answer yes|no, console on|off, show, quit";
 
         public static int Main(string[] args)
         {
@@ -116,6 +116,13 @@ namespace BrimeRel.Start
                     return phone.Type(nameAndText[0], nameAndText.Length > 1 ? nameAndText[1] : "");
                 case "toggle":
                     return phone.Toggle(argument);
+                case "touch":
+                    string[] nameAndPoint = argument.Split(' ');
+                    var invariant = System.Globalization.CultureInfo.InvariantCulture;
+                    if (nameAndPoint.Length != 3 || !float.TryParse(nameAndPoint[1], System.Globalization.NumberStyles.Float, invariant, out float x)
+                        || !float.TryParse(nameAndPoint[2], System.Globalization.NumberStyles.Float, invariant, out float y))
+                        return "usage: touch NAME X Y";
+                    return phone.Touch(nameAndPoint[0], x, y);
                 case "back":
                     phone.Back();
                     return null;

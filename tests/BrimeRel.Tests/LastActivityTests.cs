@@ -14,7 +14,7 @@ namespace BrimeRel.Tests
     public class LastActivityTests
     {
         // Credits bought (the server's own call), then cares run and paid for on the server, as the app records them.
-        static void RunCares(Phone phone, long credits, params (int Care, int Minutes, DateTime Start)[] cares)
+        internal static void RunCares(Phone phone, long credits, params (int Care, int Minutes, DateTime Start)[] cares)
         {
             phone.Server.GrantCredits(Mac, credits);
             ObviFen.BeldarioServerCom com = SignedIn(phone, out int device);
@@ -23,7 +23,7 @@ namespace BrimeRel.Tests
             com.Logout().Wait();
         }
 
-        static void LogInAndConnect(Phone phone)
+        internal static void LogInAndConnect(Phone phone)
         {
             LogIn(phone);
             Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));

@@ -850,8 +850,7 @@ namespace BrimeRel.ViewModels
                     {
                         IsWaiting = true;
                         ObviFen.BeldarioServerCom.Callback<ObviFen.ActivitiesListJsonResult>(App.com.ActivitiesList(App.currentUser.ID, App.selectedDevice.Id.Value, startDate, endDate, "date_start", "asc", 0, 0), EndActivityList);
-                        App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverLongTimeout), (result) =>
-                            EndActivityList(result), () =>
+                        App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverLongTimeout), EndActivityList, () =>
                             {
                                 ObviFen.BeldarioServerCom.Callback<ObviFen.ActivitiesListJsonResult>(App.com.ActivitiesList(App.currentUser.ID, App.selectedDevice.Id.Value, startDate, endDate, "date_start", "asc", 0, 0), EndActivityList);
                             });
@@ -999,7 +998,7 @@ namespace BrimeRel.ViewModels
                     App.currentActivity.UserID = SessionList[selectedLine].ID;
 
                     index = App.currentCare.Times.FindIndex(x => x.Time == App.currentActivity.Duration);
-                    if (index < -1)
+                    if (index < 0)
                     {
                         found_care = false;
                         DisplayDialog(ServerTraduction.GetValue("error"), ServerTraduction.GetValue("durationnotfordevice"),
