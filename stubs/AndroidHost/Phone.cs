@@ -236,6 +236,21 @@ namespace BrimeRel.Start
             return null;
         }
 
+        // What the canvas view of that name shows, saved as a PNG file.
+        public string Snapshot(string name, string file)
+        {
+            if (!(Find(name, byText: false) is SkiaSharp.Views.Forms.SKCanvasView canvas))
+                return "no canvas \"" + name + "\" on " + TopPage?.GetType().Name;
+            using (SkiaSharp.SKImage image = canvas.Snapshot())
+            {
+                if (image == null)
+                    return "\"" + name + "\" has not been painted";
+                using (SkiaSharp.SKData png = image.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
+                    File.WriteAllBytes(file, png.ToArray());
+            }
+            return null;
+        }
+
         // The hardware back key.
         public void Back()
         {

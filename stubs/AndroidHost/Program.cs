@@ -14,7 +14,7 @@ namespace BrimeRel.Start
     public static class Program
     {
         const string Usage = "usage: AndroidHost [--data DIR] [--bluetooth on|off] [--network on|off] [--console on|off] [--link URI] [--logcat]\n"
-            + "commands: tap NAME|TEXT, hold SECONDS NAME|TEXT, type NAME TEXT, toggle NAME, touch NAME X Y, back, wait SECONDS, answer yes|no, console on|off, show, quit";
+            + "commands: tap NAME|TEXT, hold SECONDS NAME|TEXT, type NAME TEXT, toggle NAME, touch NAME X Y, snapshot NAME FILE, back, wait SECONDS, answer yes|no, console on|off, show, quit";
 
         public static int Main(string[] args)
         {
@@ -123,6 +123,11 @@ namespace BrimeRel.Start
                         || !float.TryParse(nameAndPoint[2], System.Globalization.NumberStyles.Float, invariant, out float y))
                         return "usage: touch NAME X Y";
                     return phone.Touch(nameAndPoint[0], x, y);
+                case "snapshot":
+                    string[] nameAndFile = argument.Split(' ', 2);
+                    if (nameAndFile.Length != 2)
+                        return "usage: snapshot NAME FILE";
+                    return phone.Snapshot(nameAndFile[0], nameAndFile[1]);
                 case "back":
                     phone.Back();
                     return null;

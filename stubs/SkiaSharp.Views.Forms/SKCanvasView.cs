@@ -2,7 +2,7 @@
 // InvalidateSurface() asks for a paint, which runs on the main thread (as the platform's draw pass does) and raises
 // PaintSurface with a surface of the view's size (Width/Height: its requested size, or the size the host laid out;
 // DefaultSize when it has none); the surface keeps what was drawn until the next paint.
-// Touches come from the host (SendTouch) when EnableTouchEvents is set.
+// Touches come from the host (SendTouch) when EnableTouchEvents is set; the host reads what it shows with Snapshot.
 using System;
 using System.Threading;
 using Xamarin.Forms;
@@ -38,6 +38,12 @@ namespace SkiaSharp.Views.Forms
             var args = new SKTouchEventArgs(actionType, location);
             Touch?.Invoke(this, args);
             return args.Handled;
+        }
+
+        // Host-facing: what the view shows, as last painted (null before its first paint).
+        public SKImage Snapshot()
+        {
+            return _surface?.Snapshot();
         }
 
         void Paint()

@@ -5,6 +5,7 @@ using BrimeRel.Models;
 using BrimeRel.Start;
 using BrimeRel.ViewModels;
 using BrimeRel.Views;
+using Xamarin.Essentials;
 using Xunit;
 using static BrimeRel.Tests.ConnectDeviceTests;
 using static BrimeRel.Tests.LastActivityTests;
@@ -79,6 +80,9 @@ namespace BrimeRel.Tests
 
                 phone.Run("tap plotS");
                 Assert.Equal(new[] { 10 }, Durations);
+                // A touch beside the bars selects nothing.
+                phone.Run("touch canvasView 5 5");
+                Assert.Null(phone.Find(ServerTraduction.GetValue("duration") + ": 10 min"));
                 phone.Run("tap beldarioV1.previous.png");
                 Assert.Equal(new[] { 20 }, Durations);
                 Assert.Single(Bars);
@@ -87,6 +91,23 @@ namespace BrimeRel.Tests
                 Assert.Empty(Durations);
                 Assert.Empty(Bars);
                 Assert.Null(phone.Find(ServerTraduction.GetValue("duration") + ": 10 min"));
+            }
+        }
+
+        [Fact]
+        public void WithoutNetworkThePeriodIsFetchedOnRetry()
+        {
+            using (var phone = new Phone())
+            {
+                OpenHistory(phone, 2, (31, 20, Month.AddDays(-10)));
+
+                EssentialsHost.NetworkAccess = NetworkAccess.None;
+                phone.Run("tap beldarioV1.previous.png", "wait 1");
+                Assert.Equal(ServerTraduction.GetValue("servernetworkerror"), PopupMessage(phone));
+                Assert.Empty(Durations);
+                EssentialsHost.NetworkAccess = NetworkAccess.Internet;
+                phone.Run("tap " + ServerTraduction.GetValue("retry"), "wait 1");
+                Assert.Equal(new[] { 20 }, Durations);
             }
         }
 
