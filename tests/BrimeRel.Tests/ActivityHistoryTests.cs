@@ -78,7 +78,8 @@ namespace BrimeRel.Tests
             {
                 OpenHistory(phone, 3, (12, 10, DateTime.Today), (11, 20, DateTime.Today.AddDays(-7)));
 
-                phone.Run("tap plotS");
+                // Month, already shown, then Week.
+                phone.Run("tap plotM", "tap plotS");
                 Assert.Equal(new[] { 10 }, Durations);
                 // A touch beside the bars selects nothing.
                 phone.Run("touch canvasView 5 5");

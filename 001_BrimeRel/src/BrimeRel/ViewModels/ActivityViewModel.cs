@@ -617,6 +617,8 @@ namespace BrimeRel.ViewModels
                     ShowDateRange();
                     GetHistorical();
                 }
+                else
+                    IsNavigating_m = false;
             }
             else
             {
@@ -634,6 +636,8 @@ namespace BrimeRel.ViewModels
                     ShowDateRange();
                     GetHistorical();
                 }
+                else
+                    IsNavigating_m = false;
             }
 
         }
