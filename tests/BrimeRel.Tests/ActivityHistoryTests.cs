@@ -130,5 +130,24 @@ namespace BrimeRel.Tests
                 Assert.IsType<DurationPage>(phone.TopPage);
             }
         }
+
+        [Fact]
+        public void RelaunchOfACareNoLongerOfferedLeadsToTheCategories()
+        {
+            using (var phone = new Phone())
+            {
+                RunCares(phone, 1, (21, 10, Month.AddHours(9)));
+                lock (phone.Server.Store)
+                    phone.Server.Store.CareCategories.RemoveAll(category => category.Id == 2);
+                LogInAndConnect(phone);
+                phone.Run("tap Activity");
+
+                TouchBar(phone, Assert.Single(Bars));
+                phone.Run("tap " + ServerTraduction.GetValue("duration") + ": 10 min");
+                Assert.Equal(ServerTraduction.GetValue("carenotfordevice"), PopupMessage(phone));
+                phone.Run("tap OK");
+                Assert.IsType<CategoryPage>(phone.TopPage);
+            }
+        }
     }
 }
