@@ -192,6 +192,14 @@ namespace Xamarin.Forms
             CurrentPageChanged?.Invoke(this, EventArgs.Empty);
         }
 
+        // The back key goes to the page shown first.
+        protected override bool OnBackButtonPressed()
+        {
+            if (_currentPage != null && _currentPage.SendBackButtonPressed())
+                return true;
+            return base.OnBackButtonPressed();
+        }
+
         void OnChildrenChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             InternalChildren.Clear();

@@ -102,6 +102,13 @@ namespace BrimeRel.Tests
                 OnDurations(phone, 1);
                 Assert.IsType<DurationPage>(phone.TopPage);
 
+                // Back, step by step, to Home (the back key on the categories goes to the category page shown).
+                phone.Run("back", "back");
+                Assert.IsType<CategoryPage>(phone.TopPage);
+                phone.Run("back");
+                Assert.IsType<RealHomePage>(phone.TopPage);
+                phone.Run("tap Cares", "tap RECOVERY", "tap Legs recovery");
+
                 // 20 min costs 2 credits: refused; 10 min: its cost shown, Cancel, then OK.
                 phone.Run("tap 20 min");
                 Assert.Equal(ServerTraduction.GetValue("nosessiontoken"), PopupMessage(phone));
