@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BrimeRel.Models;
 using BrimeRel.Start;
 using BrimeRel.ViewModels;
@@ -81,17 +82,23 @@ namespace BrimeRel.Tests
                 // Month, already shown, then Week.
                 phone.Run("tap plotM", "tap plotS");
                 Assert.Equal(new[] { 10 }, Durations);
-                // A touch beside the bars selects nothing.
+                // A touch beside the bars selects nothing; on a bar, its session.
+                string session = ServerTraduction.GetValue("duration") + ": 10 min";
                 phone.Run("touch canvasView 5 5");
-                Assert.Null(phone.Find(ServerTraduction.GetValue("duration") + ": 10 min"));
-                phone.Run("tap beldarioV1.previous.png");
+                Assert.Null(phone.Find(session));
+                TouchBar(phone, Assert.Single(Bars));
+                Assert.NotNull(phone.Find(session));
+
+                // The week before: the session shown and its play button go (the next-period arrow stays).
+                string screen = phone.Run("tap beldarioV1.previous.png");
                 Assert.Equal(new[] { 20 }, Durations);
                 Assert.Single(Bars);
+                Assert.Null(phone.Find(session));
+                Assert.Single(Regex.Matches(screen, "startSession"));
 
                 phone.Run("tap beldarioV1.startSession.png", "tap beldarioV1.startSession.png");
                 Assert.Empty(Durations);
                 Assert.Empty(Bars);
-                Assert.Null(phone.Find(ServerTraduction.GetValue("duration") + ": 10 min"));
             }
         }
 

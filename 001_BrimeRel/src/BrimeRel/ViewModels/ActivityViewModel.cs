@@ -923,6 +923,7 @@ namespace BrimeRel.ViewModels
             SelectedCare = null;
             SelectedDate = "";
             SelectedDuration = "";
+            LaunchAccess = false;
         }
         public void OnAppearing(object sender, System.EventArgs e)
         {
