@@ -20,21 +20,24 @@ namespace Xamarin.Forms
             _owner = owner;
         }
 
-        public bool CanExecute { get; private set; } = true;
+        // Asked each time IsEnabled is worked out (when it is set, and when the command says CanExecute changed), as
+        // Xamarin.Forms asks the command, not a value kept from its last CanExecuteChanged.
+        public bool CanExecute => _command == null || _command.CanExecute(Parameter);
 
-        public void OnCommandChanged(ICommand command, object parameter)
+        object Parameter => _owner.GetValue(_owner is Button ? Button.CommandParameterProperty : ImageButton.CommandParameterProperty);
+
+        public void OnCommandChanged(ICommand command)
         {
             if (_command != null)
                 _command.CanExecuteChanged -= OnCanExecuteChanged;
             _command = command;
             if (_command != null)
                 _command.CanExecuteChanged += OnCanExecuteChanged;
-            Refresh(parameter);
+            Refresh();
         }
 
-        public void Refresh(object parameter)
+        public void Refresh()
         {
-            CanExecute = _command == null || _command.CanExecute(parameter);
             _owner.RefreshIsEnabled();
         }
 
@@ -46,7 +49,7 @@ namespace Xamarin.Forms
 
         void OnCanExecuteChanged(object sender, EventArgs e)
         {
-            Refresh(_owner.GetValue(_owner is Button ? Button.CommandParameterProperty : ImageButton.CommandParameterProperty));
+            Refresh();
         }
     }
 
@@ -85,9 +88,9 @@ namespace Xamarin.Forms
         public static readonly BindableProperty PaddingProperty = BindableProperty.Create(nameof(Padding), typeof(Thickness), typeof(Button), default(Thickness));
         public static readonly BindableProperty BorderColorProperty = BindableProperty.Create(nameof(BorderColor), typeof(Color), typeof(Button), Color.Default);
         public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(Button), null,
-            propertyChanged: (bindable, oldValue, newValue) => ((Button)bindable)._command.OnCommandChanged((ICommand)newValue, ((Button)bindable).CommandParameter));
+            propertyChanged: (bindable, oldValue, newValue) => ((Button)bindable)._command.OnCommandChanged((ICommand)newValue));
         public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(Button), null,
-            propertyChanged: (bindable, oldValue, newValue) => ((Button)bindable)._command.Refresh(newValue));
+            propertyChanged: (bindable, oldValue, newValue) => ((Button)bindable)._command.Refresh());
 
         readonly CommandBinding _command;
 
@@ -126,9 +129,9 @@ namespace Xamarin.Forms
         public static readonly BindableProperty PaddingProperty = BindableProperty.Create(nameof(Padding), typeof(Thickness), typeof(ImageButton), default(Thickness));
         public static readonly BindableProperty BorderColorProperty = BindableProperty.Create(nameof(BorderColor), typeof(Color), typeof(ImageButton), Color.Default);
         public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(ImageButton), null,
-            propertyChanged: (bindable, oldValue, newValue) => ((ImageButton)bindable)._command.OnCommandChanged((ICommand)newValue, ((ImageButton)bindable).CommandParameter));
+            propertyChanged: (bindable, oldValue, newValue) => ((ImageButton)bindable)._command.OnCommandChanged((ICommand)newValue));
         public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(ImageButton), null,
-            propertyChanged: (bindable, oldValue, newValue) => ((ImageButton)bindable)._command.Refresh(newValue));
+            propertyChanged: (bindable, oldValue, newValue) => ((ImageButton)bindable)._command.Refresh());
 
         readonly CommandBinding _command;
 

@@ -149,9 +149,15 @@ namespace BrimeRel.Tests
         {
             using (var phone = new Phone())
             {
+                // No finger on the console's sensor yet: no pulse, no play.
+                BeldarioConsole.HeartRate = 0;
                 OnSessionPage(phone);
-                Assert.Equal(4, BeldarioConsole.State);
                 Assert.Equal(3, BeldarioConsole.SessionPoints.Count);
+                Assert.NotNull(phone.Find(ServerTraduction.GetValue("putfinger")));
+                Assert.False(Enabled(phone, "startPauseStopImage"));
+                BeldarioConsole.HeartRate = 70;
+                Seconds(phone, 2);
+                Assert.Equal(4, BeldarioConsole.State);
                 Assert.Equal("70", ((Label)phone.Find("heartRateLabel")).Text);
 
                 // Play: the console inflates (no button), then treats; the remaining time counts down.
