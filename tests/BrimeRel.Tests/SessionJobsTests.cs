@@ -31,12 +31,18 @@ namespace BrimeRel.Tests
             BeldarioConsole.HeartRate = 70;
         }
 
-        // Credits bought (the server's own call); the user logs in, Home connects, then Cares, Recovery, its first care.
-        static void OnDurations(Phone phone, long credits)
+        // Credits bought (the server's own call); the user logs in and Home connects.
+        static void Home(Phone phone, long credits)
         {
             phone.Server.GrantCredits(Mac, credits);
             LogIn(phone);
             Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
+        }
+
+        // Home, then Cares, Recovery (two cares), its first care: the durations.
+        static void OnDurations(Phone phone, long credits)
+        {
+            Home(phone, credits);
             phone.Run("tap Cares", "tap RECOVERY", "tap Legs recovery");
         }
 
@@ -135,12 +141,16 @@ namespace BrimeRel.Tests
                     phone.Server.Store.Devices[0].Contract.BusinessPlan = "unlimited";
                     phone.Server.Store.Devices[0].RealTimeUsageInSeconds = 3564001;
                 }
-                OnDurations(phone, 0);
+                // Relaxation has one care: straight to its durations.
+                Home(phone, 0);
+                phone.Run("tap Cares", "tap RELAXATION");
+                Assert.IsType<DurationPage>(phone.TopPage);
                 phone.Run("tap 20 min");
 
                 Assert.Equal(ServerTraduction.GetValue("nosuittoken"), PopupMessage(phone));
                 phone.Run("tap OK");
                 Assert.IsType<SessionPage>(phone.TopPage);
+                Assert.NotNull(phone.Find("Relax"));
             }
         }
 
@@ -152,7 +162,7 @@ namespace BrimeRel.Tests
                 // No finger on the console's sensor yet: no pulse, no play.
                 BeldarioConsole.HeartRate = 0;
                 OnSessionPage(phone);
-                Assert.Equal(3, BeldarioConsole.SessionPoints.Count);
+                Assert.Equal((10, 60, 3), (BeldarioConsole.SessionMinutes, BeldarioConsole.RefPressure, BeldarioConsole.SessionPoints.Count));
                 Assert.NotNull(phone.Find(ServerTraduction.GetValue("putfinger")));
                 Assert.False(Enabled(phone, "startPauseStopImage"));
                 BeldarioConsole.HeartRate = 70;
@@ -228,6 +238,10 @@ namespace BrimeRel.Tests
                 Assert.IsType<RealHomePage>(phone.TopPage);
                 lock (phone.Server.Store)
                     Assert.Equal(5, phone.Server.Store.Activities.Single().Rating);
+
+                // The credit the session cost is counted at the next choice.
+                phone.Run("tap Cares", "tap RECOVERY", "tap Legs recovery");
+                Assert.Equal(ServerTraduction.GetValue("nosessiontoken"), PopupMessage(phone));
             }
         }
 
