@@ -47,12 +47,12 @@ namespace BrimeRel.Tests
         }
 
         // The session page of Legs recovery for 10 min, the console waiting for play.
-        SessionPage OnSessionPage(Phone phone)
+        void OnSessionPage(Phone phone)
         {
             OnDurations(phone, 1);
             phone.Run("tap 10 min", "tap OK");
             Seconds(phone, 2);
-            return Assert.IsType<SessionPage>(phone.TopPage);
+            Assert.IsType<SessionPage>(phone.TopPage);
         }
 
         // The console runs for that many seconds; the phone handles what it sent.
