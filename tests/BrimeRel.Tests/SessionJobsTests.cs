@@ -93,11 +93,16 @@ namespace BrimeRel.Tests
             return phone.Find(name).IsEnabled;
         }
 
-        // The states the app sent the server for the session's activity.
-        static string[] States(Phone phone)
+        // The states the app sent the server for the session's activity (sent in the background), once the last came.
+        static string[] States(Phone phone, string last)
         {
-            lock (phone.Server.Store)
-                return phone.Server.Store.Activities.Single().States.Select(state => state.State).ToArray();
+            Func<string[]> states = () =>
+            {
+                lock (phone.Server.Store)
+                    return phone.Server.Store.Activities.Single().States.Select(state => state.State).ToArray();
+            };
+            Until(phone, () => states().LastOrDefault() == last);
+            return states();
         }
 
         [Fact]
@@ -189,7 +194,7 @@ namespace BrimeRel.Tests
                 clock.AdvanceBy(TimeSpan.FromSeconds(600));
                 phone.Wait(TimeSpan.FromSeconds(1));
                 Assert.IsType<EndSessionPage>(phone.TopPage);
-                Assert.Equal(new[] { "PLAY", "PROGRESS", "PAUSE" }.Concat(Enumerable.Repeat("PROGRESS", 10)).Append("STOP"), States(phone));
+                Assert.Equal(new[] { "PLAY", "PROGRESS", "PAUSE" }.Concat(Enumerable.Repeat("PROGRESS", 10)).Append("STOP"), States(phone, "STOP"));
             }
         }
 
@@ -207,7 +212,7 @@ namespace BrimeRel.Tests
                 phone.Run("tap startPauseStopImage", "tap " + ServerTraduction.GetValue("yes"));
                 Assert.IsType<RealHomePage>(phone.TopPage);
                 Assert.Equal(1, BeldarioConsole.State);
-                Assert.Equal("STOP", States(phone).Last());
+                Assert.Equal("STOP", States(phone, "STOP").Last());
             }
         }
 
@@ -221,7 +226,7 @@ namespace BrimeRel.Tests
                 phone.Settle();
 
                 Assert.Equal(ServerTraduction.GetValue("maxPressureExceeded"), PopupMessage(phone));
-                Assert.Equal("ERROR", States(phone).Last());
+                Assert.Equal("ERROR", States(phone, "ERROR").Last());
                 phone.Run("tap OK");
                 Assert.IsType<RealHomePage>(phone.TopPage);
             }
