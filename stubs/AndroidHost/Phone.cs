@@ -222,6 +222,17 @@ namespace BrimeRel.Start
             return null;
         }
 
+        // The user drags the slider of that name to the value.
+        public string Slide(string name, double value)
+        {
+            if (!(Find(name, byText: false) is Slider slider))
+                return "no slider \"" + name + "\" on " + TopPage?.GetType().Name;
+            if (!slider.IsEnabled)
+                return "\"" + name + "\" is disabled";
+            OnMainThread(() => ((IElementController)slider).SetValueFromRenderer(Slider.ValueProperty, value));
+            return null;
+        }
+
         // The hardware back key.
         public void Back()
         {
@@ -239,7 +250,7 @@ namespace BrimeRel.Start
         }
 
         // The visible element of that name on the top page (in an open popup first, the one drawn on top first), else
-        // (byText) of that text.
+        // (byText) of that text, else, for an element without a name, "Type" or "Type#N": the first or Nth of that type.
         public VisualElement Find(string nameOrText, bool byText = true)
         {
             Page page = TopPage;
@@ -249,8 +260,12 @@ namespace BrimeRel.Start
             List<VisualElement> popups = visible.OfType<PopupDialogView>().Where(popup => popup.IsOpen).Reverse()
                 .SelectMany(popup => Screen.VisibleTree(popup).OfType<VisualElement>()).ToList();
             IEnumerable<VisualElement> candidates = popups.Concat(visible);
+            string[] typeAndNumber = nameOrText.Split('#');
+            int number = 1;
             return candidates.FirstOrDefault(element => element.StyleId == nameOrText)
-                ?? (byText ? candidates.FirstOrDefault(element => string.Equals(Screen.TextOf(element), nameOrText, StringComparison.OrdinalIgnoreCase)) : null);
+                ?? (byText ? candidates.FirstOrDefault(element => string.Equals(Screen.TextOf(element), nameOrText, StringComparison.OrdinalIgnoreCase)) : null)
+                ?? (typeAndNumber.Length <= 2 && (typeAndNumber.Length == 1 || int.TryParse(typeAndNumber[1], out number))
+                    ? visible.Where(element => element.GetType().Name == typeAndNumber[0]).Skip(number - 1).FirstOrDefault() : null);
         }
 
         // The phone put away: the app's task is removed (its activities destroyed) and its process ends with what it left

@@ -14,7 +14,7 @@ namespace BrimeRel.Start
     public static class Program
     {
         const string Usage = "usage: AndroidHost [--data DIR] [--bluetooth on|off] [--network on|off] [--console on|off] [--link URI] [--logcat]\n"
-            + "commands: tap NAME|TEXT, hold SECONDS NAME|TEXT, type NAME TEXT, toggle NAME, back, wait SECONDS, answer yes|no, console on|off, show, quit";
+            + "commands: tap NAME|TEXT, hold SECONDS NAME|TEXT, type NAME TEXT, toggle NAME, slide NAME VALUE, back, wait SECONDS, answer yes|no, console on|off, show, quit";
 
         public static int Main(string[] args)
         {
@@ -116,6 +116,11 @@ namespace BrimeRel.Start
                     return phone.Type(nameAndText[0], nameAndText.Length > 1 ? nameAndText[1] : "");
                 case "toggle":
                     return phone.Toggle(argument);
+                case "slide":
+                    string[] nameAndValue = argument.Split(' ', 2);
+                    if (nameAndValue.Length < 2 || !double.TryParse(nameAndValue[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value))
+                        return "usage: slide NAME VALUE";
+                    return phone.Slide(nameAndValue[0], value);
                 case "back":
                     phone.Back();
                     return null;
