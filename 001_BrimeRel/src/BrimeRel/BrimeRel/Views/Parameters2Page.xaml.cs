@@ -308,6 +308,10 @@ namespace BrimeRel.Views
             AbsoluteLayout.SetLayoutFlags(popupContentView, AbsoluteLayoutFlags.All);
             mainAbsoluteLayout.Children.Add(popupContentView);
 
+            Xamarin.Forms.Internals.INameScope nameScope = new Xamarin.Forms.Internals.NameScope();
+            Xamarin.Forms.Internals.NameScope.SetNameScope(this, nameScope);
+            nameScope.RegisterName("mainAbsoluteLayout", mainAbsoluteLayout);
+            nameScope.RegisterName("popupContentView", popupContentView);
             Content = mainAbsoluteLayout;
         }
 
