@@ -52,6 +52,26 @@ namespace BrimeRel.Views
             return dialog;
         }
 
+        public PopupDialogView FindDialogView(string name)
+        {
+            PopupDialogView dialog = default;
+
+            var contentView = this.FindByName<ContentView>(name);
+
+            if (contentView != null)
+            {
+                foreach (Element child in contentView.Children)
+                {
+                    if (child is PopupDialogView)
+                    {
+                        dialog = (PopupDialogView)child;
+                        break;
+                    }
+                }
+            }
+            return dialog;
+        }
+
         public PopupEntryView FindEntryView(string name)
         {
             PopupEntryView entry = default;

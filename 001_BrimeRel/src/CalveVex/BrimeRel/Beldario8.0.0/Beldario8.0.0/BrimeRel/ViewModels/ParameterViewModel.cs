@@ -164,6 +164,7 @@ namespace BrimeRel.ViewModels
                     mPage.Navigate(new Parameters2Page());
                     break;
                 case (Int32)ParamPage.Upgrade:
+                    pwdcheck_m = ePwdCheck.Upgrade;
                     if (Preferences.Get("secureaccess", false) == true)
                     {
                         CheckNetwork(()=> { ShowPwdPopup(); },() => 
@@ -182,6 +183,7 @@ namespace BrimeRel.ViewModels
                 case (Int32)ParamPage.Reinit:
                     if (App.isVelbeNix == false)
                     {
+                        pwdcheck_m = ePwdCheck.Reset;
                         if (Preferences.Get("secureaccess", false) == true)
                         {
                             CheckNetwork(() => { ShowPwdPopup(); }, () =>
@@ -236,6 +238,8 @@ namespace BrimeRel.ViewModels
                 mMainAbsoluteLayout = mPage.FindByName<AbsoluteLayout>("mainAbsoluteLayout");
                 mPopupEntryContentView = mPage.FindByName<ContentView>("popupEntryContentView");
                 mPopupEntryView = ((ParametersPage)mPage).FindEntryView("popupEntryContentView");
+                mPopupContentView = mPage.FindByName<ContentView>("popupContentView");
+                mPopupDialogView = ((ParametersPage)mPage).FindDialogView("popupContentView");
             }
             else
             {
@@ -314,7 +318,6 @@ namespace BrimeRel.ViewModels
         {
             if (mPopupEntryView != null)
             {
-                pwdcheck_m = ePwdCheck.Upgrade;
                 PopUpEntryIsPassword = true;
                 DisplayEntryDialog(ServerTraduction.GetValue("confirmation"), ServerTraduction.GetValue("password"), "", OnPwdConfirmed,
                     () => 
