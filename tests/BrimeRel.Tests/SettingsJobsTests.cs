@@ -120,6 +120,7 @@ namespace BrimeRel.Tests
                 Assert.IsType<Parameters2Page>(phone.TopPage);
 
                 EssentialsHost.NetworkAccess = NetworkAccess.None;
+                Assert.Equal(0.3, phone.Find("User guide").Opacity, 3);
                 phone.Run("tap User guide");
                 Assert.Equal(Text("nointernet"), PopupMessage(phone));
                 Assert.IsType<Parameters2Page>(phone.TopPage);
