@@ -1117,11 +1117,11 @@ namespace BrimeRel.ViewModels
 
         public override void OnMtuChanged(int size)
         {
-            DisableResponseTimeOut();
             LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "On MTU CHanged " + size.ToString());
 
             if (bleComStatus_m == eComBleState.ComReady)
             {
+                DisableResponseTimeOut();
                 if (mPopupDialogView.IsOpen == true)
                 {
                     mPopupDialogView.HideDialog();
