@@ -270,6 +270,9 @@ namespace BeldarioServer
             }
             if (!file.Filename.EndsWith(".zip"))
             {
+                // A firmware image starts with its version stamp, the file's name ("BeldarioFW_2.0_1"), as the console reads it.
+                byte[] stamp = Encoding.ASCII.GetBytes(Path.GetFileNameWithoutExtension(file.Filename) + "\0");
+                Array.Copy(stamp, image, Math.Min(stamp.Length, image.Length));
                 return image;
             }
             using (MemoryStream memory = new MemoryStream())

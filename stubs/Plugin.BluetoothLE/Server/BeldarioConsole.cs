@@ -558,6 +558,7 @@ namespace Plugin.BluetoothLE.Server
                 else
                 {
                     FlashedImage = image.Take(imageLength).ToArray();
+                    Versions = StampedVersion(FlashedImage, Versions.Split(':')[0]) + Versions.Substring(Versions.IndexOf(':'));
                     Link.Run(() =>
                     {
                         lock (Gate)
@@ -572,6 +573,14 @@ namespace Plugin.BluetoothLE.Server
                 response = eFlashResponse.Failed;
             }
             Send((byte)(eDataType.SMARTDEVICE_TO_BLE_START + (byte)opCode), (byte)response);
+        }
+
+        // The firmware version an image carries: its stamp "BeldarioFW_<version>_<build>" at the start (as the server's images
+        // and the files named so carry it); without one, the version it had.
+        static string StampedVersion(byte[] flashed, string previous)
+        {
+            string[] stamp = Encoding.ASCII.GetString(flashed, 0, Math.Min(flashed.Length, 32)).Split('\0')[0].Split('_');
+            return stamp.Length == 3 && stamp[0] == "BeldarioFW" && Version.TryParse(stamp[1], out _) ? stamp[1] : previous;
         }
 
         // CRC-16/CCITT-FALSE: polynomial 0x1021, initial 0xFFFF, no reflection, no final xor.
