@@ -18,12 +18,14 @@ namespace BrimeRel.Tests
     [Collection("Forms")]
     public class UpgradeJobsTests : IDisposable
     {
-        // The console as it left the factory, for the next test.
+        // The console as it left the factory, and the next phone's app (a new process) not in download mode.
         public void Dispose()
         {
+            BLEService.Instance.SetDownloadMode(false);
             BeldarioConsole.Mode = BeldarioConsole.eMode.Application;
             BeldarioConsole.Versions = "1.5:1";
             BeldarioConsole.NrfVersion = "1.0";
+            BeldarioConsole.DamagedFlashFrames = 0;
         }
 
         // The seeded user on Home, connected, then Settings → Update.
@@ -56,6 +58,7 @@ namespace BrimeRel.Tests
                 Assert.Equal(ServerTraduction.GetValue("majdispo") + ": \nfw: 2.0 ", upgrade.MAJLabel);
                 phone.Run("tap beldarioV1.session_start.png");
                 Assert.Equal(ServerTraduction.GetValue("upgradeconfirm"), PopupMessage(phone));
+                BeldarioConsole.DamagedFlashFrames = 2; // SetInfos is sent again
                 phone.Run("tap OK");
                 Assert.Equal(ServerTraduction.GetValue("switchtobootloader"), PopupMessage(phone));
 
@@ -79,6 +82,7 @@ namespace BrimeRel.Tests
                     entry.Write(new byte[1000]);
                 byte[] image = Encoding.ASCII.GetBytes("BeldarioFW_2.1_7\0").Concat(new byte[700]).ToArray();
                 File.WriteAllBytes(Path.Combine(storage, "BeldarioFW_2.1_7.bin"), image);
+                File.WriteAllBytes(Path.Combine(storage, "BeldarioFW_9.9.bin"), new byte[64]); // not the pattern: ignored
 
                 // The BLE chip's file found, the update starts: the console restarts as DfuTarg, DFU to completion.
                 OnUpgradePage(phone);
@@ -94,6 +98,19 @@ namespace BrimeRel.Tests
                 phone.Run("tap beldarioV1.session_start.png", "tap OK");
                 Assert.True(Advancing(phone, () => BeldarioConsole.Versions == "2.1:1"));
                 Assert.Equal(image, BeldarioConsole.FlashedImage);
+            }
+        }
+
+        [Fact]
+        public void FlashFramesDamagedTooOftenStopTheUpdate()
+        {
+            using (var phone = new Phone())
+            {
+                OnUpgradePage(phone);
+                BeldarioConsole.DamagedFlashFrames = 10;
+                phone.Run("tap beldarioV1.session_start.png", "tap OK");
+                Assert.True(Advancing(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("sendfwerror")));
+                Assert.Equal("1.5:1", BeldarioConsole.Versions);
             }
         }
 

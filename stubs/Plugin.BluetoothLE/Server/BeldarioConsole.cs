@@ -161,6 +161,9 @@ namespace Plugin.BluetoothLE.Server
             }
         }
 
+        // Radio noise: the next frames the bootloader receives arrive damaged (their CRC-16 no longer matches).
+        public static int DamagedFlashFrames { get; set; }
+
         // ---- What the console holds ----
 
         // Whether phone and console are bonded (PairingRequest bonds; the "forget bond" frame unbonds).
@@ -519,7 +522,12 @@ namespace Plugin.BluetoothLE.Server
             var opCode = (eFlashCommandOpCode)(frame[0] - (byte)eDataType.SMARTDEVICE_TO_BLE_START);
             int count = frame[1];
             var response = eFlashResponse.OK;
-            if (frame.Length < count + 4 || Crc16(frame, 2, count) != ReadBigEndian(frame, 2 + count, 2))
+            bool damaged = DamagedFlashFrames > 0;
+            if (damaged)
+            {
+                DamagedFlashFrames--;
+            }
+            if (damaged || frame.Length < count + 4 || Crc16(frame, 2, count) != ReadBigEndian(frame, 2 + count, 2))
             {
                 response = eFlashResponse.CRC_Failed;
             }
