@@ -102,6 +102,20 @@ namespace BrimeRel.Tests
         }
 
         [Fact]
+        public void ConsoleLeftInItsBootloaderIsFlashedWhenHomeConnects()
+        {
+            // An update cut short: the console restarts in its bootloader and answers no version.
+            BeldarioConsole.Mode = BeldarioConsole.eMode.Bootloader;
+            using (var phone = new Phone())
+            {
+                LogIn(phone);
+                Assert.True(Advancing(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("onbtl")));
+                phone.Run("tap OK");
+                Assert.True(Advancing(phone, () => BeldarioConsole.Versions == "2.0:1"));
+            }
+        }
+
+        [Fact]
         public void FlashFramesDamagedTooOftenStopTheUpdate()
         {
             using (var phone = new Phone())
