@@ -196,10 +196,10 @@ namespace BrimeRel.Start
             return null;
         }
 
-        // The user types text into the entry of that name (replacing what it held).
+        // The user types text into the entry of that name, else the one showing that text (replacing what it held).
         public string Type(string name, string text)
         {
-            if (!(Find(name, byText: false) is Entry entry))
+            if (!(Find(name) is Entry entry))
                 return "no entry \"" + name + "\" on " + TopPage?.GetType().Name;
             if (!entry.IsEnabled)
                 return "\"" + name + "\" is disabled";

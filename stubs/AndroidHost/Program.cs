@@ -14,7 +14,7 @@ namespace BrimeRel.Start
     public static class Program
     {
         const string Usage = "usage: AndroidHost [--data DIR] [--bluetooth on|off] [--network on|off] [--console on|off] [--link URI] [--logcat]\n"
-            + "commands: tap NAME|TEXT, hold SECONDS NAME|TEXT, type NAME TEXT, toggle NAME, back, wait SECONDS, answer yes|no, console on|off, show, quit";
+            + "commands: tap NAME|TEXT, hold SECONDS NAME|TEXT, type NAME|TEXT TEXT, toggle NAME, back, wait SECONDS, answer yes|no, console on|off, show, quit";
 
         public static int Main(string[] args)
         {

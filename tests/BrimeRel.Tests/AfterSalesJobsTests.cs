@@ -1,0 +1,135 @@
+using System.Collections.Generic;
+using BrimeRel.Models;
+using BrimeRel.Start;
+using BrimeRel.Views;
+using Plugin.BluetoothLE.Server;
+using Xamarin.Essentials;
+using Xamarin.Forms.Internals;
+using Xunit;
+using static BrimeRel.Tests.ConnectDeviceTests;
+
+namespace BrimeRel.Tests
+{
+    /// <summary>J20-J22: the after-sales entry (contact, self-tests), the valve test, PID and audio; then their rules.</summary>
+    [Collection("Forms")]
+    public class AfterSalesJobsTests
+    {
+        static string Text(string key) => ServerTraduction.GetValue(key);
+
+        // The seeded account is the admin's (App.AdminEmail) on the server: logged in, connected, on the after-sales page.
+        static void AfterSalesPage(Phone phone)
+        {
+            lock (phone.Server.Store)
+                phone.Server.Store.Customers[0].Email = App.AdminEmail;
+            phone.Launch();
+            phone.Run("tap Accept", "type email " + App.AdminEmail, "type password " + PhoneCommands.Password, "tap connectbtn");
+            Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
+            phone.Run("tap Settings", "tap " + Text("sav"), "wait 0.5");
+            Assert.IsType<AfterSalesServicePage>(phone.TopPage);
+        }
+
+        [Fact]
+        public void AdminRunsTheMotorSpO2AndLedTests()
+        {
+            using (var phone = new Phone())
+            {
+                lock (phone.Server.Store)
+                    phone.Server.Store.Devices[0].Params["ledstate"] = "40";
+                AfterSalesPage(phone);
+
+                // Motors: every valve open, the motor at 75 mbar, the temperatures read from the console while it runs.
+                phone.Run("tap Moteurs");
+                FormsHost.Pump(System.TimeSpan.FromSeconds(1.5));
+                Assert.Equal(75, BeldarioConsole.Pressure);
+                Assert.Equal(new[] { true, true, true, true, true, true }, BeldarioConsole.Valves);
+                Assert.True(Preferences.Get("tempmotor1", 0) > 0);
+                Assert.Contains(Text("motor") + " 1 : " + Preferences.Get("tempmotor1", 0) + "°C", PopupMessage(phone));
+                phone.Run("tap OK", "wait 1");
+                Assert.Equal(0, BeldarioConsole.Pressure);
+                Assert.Equal(new bool[6], BeldarioConsole.Valves);
+
+                phone.Run("tap SpO2", "wait 1.5");
+                Assert.Equal(Text("heartbeat") + " : 70 " + Text("bpm") + "\n" + Text("oxymetry") + " : 98 %", PopupMessage(phone));
+                phone.Run("tap OK");
+
+                // LEDs: they blink between 100 and 1 until OK, then go back to the device's stored level.
+                phone.Run("tap Leds");
+                var levels = new HashSet<int>();
+                for (int step = 0; step < 15; step++)
+                {
+                    FormsHost.Pump(System.TimeSpan.FromMilliseconds(100));
+                    levels.Add(BeldarioConsole.Led);
+                }
+                Assert.Superset(new HashSet<int> { 1, 100 }, levels);
+                phone.Run("tap OK");
+                Assert.Equal(40, BeldarioConsole.Led);
+                Assert.Null(PopupMessage(phone));
+            }
+        }
+
+        [Fact]
+        public void ValveTestAsksForEachZoneAndKeepsTheResult()
+        {
+            using (var phone = new Phone())
+            {
+                AfterSalesPage(phone);
+                phone.Run("tap Vannes", "wait 1");
+                Assert.IsType<ValvesTestPage>(phone.TopPage);
+                Assert.Equal(Text("questionvalvetest"), PopupMessage(phone));
+                Assert.Equal((75, true), (BeldarioConsole.Pressure, BeldarioConsole.Valves[0]));
+                phone.Run("tap " + Text("stopinflation"));
+                Assert.Equal(0, BeldarioConsole.Pressure);
+
+                phone.Run("tap " + Text("yes"), "wait 1", "tap " + Text("no"), "wait 1");
+                Assert.NotNull(phone.Find("beldarioV1.valveok.png"));
+                Assert.NotNull(phone.Find("beldarioV1.valveko.png"));
+                Assert.Equal(75, BeldarioConsole.Pressure);
+                Assert.Equal(new[] { false, false, true, false, false, false }, BeldarioConsole.Valves);
+                for (int zone = 3; zone <= 6; zone++)
+                    phone.Run("tap " + Text("yes"), "wait 1");
+
+                Assert.IsType<AfterSalesServicePage>(phone.TopPage);
+                Assert.Equal(2, Preferences.Get("Vannes", 0));
+                Assert.Equal(0, BeldarioConsole.Pressure);
+                Assert.Equal(new bool[6], BeldarioConsole.Valves);
+            }
+        }
+
+        [Fact]
+        public void PidIsReadSentAndSavedWithTheSoundThenTheConsoleReconnects()
+        {
+            using (var phone = new Phone())
+            {
+                try
+                {
+                    lock (phone.Server.Store)
+                    {
+                        phone.Server.Store.Devices[0].Params["PID_P"] = "0.8";
+                        phone.Server.Store.Devices[0].Params["PID_I"] = "2.5";
+                    }
+                    AfterSalesPage(phone);
+                    phone.Run("tap PID", "wait 1");
+                    Assert.IsType<PIDPage>(phone.TopPage);
+                    Assert.NotNull(phone.Find("beldarioV1.back.png"));
+                    Assert.Equal("2.5", ((Xamarin.Forms.Entry)phone.Find("i")).Text);
+
+                    phone.Run("type 0.8 1.2", "type i 4.5", "tap Sending PID", "wait 1");
+                    Assert.Equal((1.2, 4.5), (BeldarioConsole.PidP, BeldarioConsole.PidI));
+                    phone.Run("tap off", "tap beldarioV1.back.png", "wait 1");
+                    Assert.Equal(Text("audioset"), PopupMessage(phone));
+                    Assert.True(BeldarioConsole.Audio);
+                    lock (phone.Server.Store)
+                        Assert.Equal(("1.2", "4.5", "True"), (phone.Server.Store.Devices[0].Params["PID_P"],
+                            phone.Server.Store.Devices[0].Params["PID_I"], phone.Server.Store.Devices[0].Params["audio"]));
+                    phone.Run("tap OK", "wait 1");
+                    Assert.IsType<RealHomePage>(phone.TopPage);
+                    Assert.False(Connected());
+                }
+                finally
+                {
+                    BeldarioConsole.Audio = false;
+                }
+            }
+        }
+    }
+}
