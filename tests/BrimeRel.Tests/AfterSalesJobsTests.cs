@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using BrimeRel.Models;
 using BrimeRel.Start;
 using BrimeRel.Views;
@@ -128,6 +129,98 @@ namespace BrimeRel.Tests
                 finally
                 {
                     BeldarioConsole.Audio = false;
+                }
+            }
+        }
+
+        [Fact]
+        public void ACustomerWhoIsNotTheAdminGetsTheAfterSalesContact()
+        {
+            using (var phone = new Phone())
+            {
+                lock (phone.Server.Store)
+                    phone.Server.Store.Languages[0].Urls["sav_phone"] = "+44 1632 960000";
+                LogIn(phone);
+                Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
+                string screen = phone.Run("tap Settings", "tap " + Text("sav"));
+
+                Assert.Contains("Label \"+44 1632 960000\"", screen);
+                Assert.Contains("MAC : " + Mac, screen);
+                phone.Run("tap OK");
+                Assert.IsType<ParametersPage>(phone.TopPage);
+                Assert.Null(phone.Find("+44 1632 960000"));
+            }
+        }
+
+        [Fact]
+        public void SpO2WithoutAFingerEndsAtItsTimeoutAndNoOtherTestStartsMeanwhile()
+        {
+            using (var phone = new Phone())
+            {
+                try
+                {
+                    BeldarioConsole.HeartRate = 0;
+                    AfterSalesPage(phone);
+                    phone.Run("tap SpO2", "wait 1", "tap Moteurs", "wait 1");
+                    Assert.Equal(Text("putfinger2"), PopupMessage(phone));
+                    Assert.Equal(0, BeldarioConsole.Pressure);
+
+                    FormsHost.Advance(System.TimeSpan.FromSeconds(10));
+                    phone.Settle();
+                    Assert.Null(PopupMessage(phone));
+                    phone.Run("tap Leds");
+                    Assert.Equal(Text("stopblinkingleds"), PopupMessage(phone));
+                    phone.Run("tap OK");
+                }
+                finally
+                {
+                    BeldarioConsole.HeartRate = 70;
+                }
+            }
+        }
+
+        [Fact]
+        public void OnAMaskTheValveTestInflatesTheReferencePocketUntilOk()
+        {
+            using (var phone = new Phone())
+            {
+                lock (phone.Server.Store)
+                {
+                    phone.Server.Store.Devices[0].Model.SpareType = "mask";
+                    phone.Server.Store.AllCares().SelectMany(item => item.Care.CarePoints).ToList().ForEach(point => point.SpareZone.Refzone = 3);
+                }
+                AfterSalesPage(phone);
+                phone.Run("tap Vannes", "wait 1");
+                Assert.Equal(Text("stopvalvetest"), PopupMessage(phone));
+                Assert.Equal(20, BeldarioConsole.Pressure);
+                Assert.Equal(new[] { false, false, false, true, false, false }, BeldarioConsole.Valves);
+
+                phone.Run("tap OK", "wait 1");
+                Assert.IsType<AfterSalesServicePage>(phone.TopPage);
+                Assert.Equal(0, BeldarioConsole.Pressure);
+                Assert.Equal(new bool[6], BeldarioConsole.Valves);
+            }
+        }
+
+        [Fact]
+        public void BeforeFirmware15ThePidPageHasNoSoundAndBackWithoutChangeReturnsAtOnce()
+        {
+            using (var phone = new Phone())
+            {
+                try
+                {
+                    BeldarioConsole.Versions = "1.4:1";
+                    AfterSalesPage(phone);
+                    string screen = phone.Run("tap PID", "wait 1");
+                    Assert.DoesNotContain("Label \"" + Text("audio") + "\"", screen);
+                    Assert.DoesNotContain("Switch", screen);
+
+                    phone.Run("tap beldarioV1.back.png");
+                    Assert.IsType<AfterSalesServicePage>(phone.TopPage);
+                }
+                finally
+                {
+                    BeldarioConsole.Versions = "1.5:1";
                 }
             }
         }
