@@ -224,5 +224,23 @@ namespace BrimeRel.Tests
                 }
             }
         }
+
+        [Fact]
+        public void ALostConnectionIsToldAndOkReconnectsForTheNextTest()
+        {
+            using (var phone = new Phone())
+            {
+                AfterSalesPage(phone);
+                BeldarioConsole.Mode = BeldarioConsole.eMode.Application;
+                phone.Run("wait 0.5");
+                Assert.Equal(Text("connectionlost"), PopupMessage(phone));
+
+                phone.Run("tap OK");
+                Assert.True(Until(phone, Connected));
+                phone.Run("wait 0.5", "tap Leds");
+                Assert.Equal(Text("stopblinkingleds"), PopupMessage(phone));
+                phone.Run("tap OK");
+            }
+        }
     }
 }
