@@ -74,22 +74,26 @@ namespace BrimeRel.Tests
             using (var phone = new Phone())
             {
                 AfterSalesPage(phone);
-                phone.Run("tap Vannes", "wait 1");
+                phone.Run("tap Vannes");
                 Assert.IsType<ValvesTestPage>(phone.TopPage);
-                Assert.Equal(Text("questionvalvetest"), PopupMessage(phone));
-                Assert.Equal((75, true), (BeldarioConsole.Pressure, BeldarioConsole.Valves[0]));
-                phone.Run("tap " + Text("stopinflation"));
-                Assert.Equal(0, BeldarioConsole.Pressure);
+                string[] answers = { "yes", "no", "yes", "yes", "yes", "yes" };
+                for (int zone = 0; zone < answers.Length; zone++)
+                {
+                    Assert.True(Until(phone, () => PopupMessage(phone) == Text("questionvalvetest")));
+                    Assert.Equal(75, BeldarioConsole.Pressure);
+                    Assert.True(BeldarioConsole.Valves[zone]);
+                    if (zone == 2)
+                    {
+                        Assert.NotNull(phone.Find("beldarioV1.valveok.png"));
+                        Assert.NotNull(phone.Find("beldarioV1.valveko.png"));
+                        Assert.Equal(new[] { false, false, true, false, false, false }, BeldarioConsole.Valves);
+                        phone.Run("tap " + Text("stopinflation"));
+                        Assert.Equal(0, BeldarioConsole.Pressure);
+                    }
+                    phone.Run("tap " + Text(answers[zone]));
+                }
 
-                phone.Run("tap " + Text("yes"), "wait 1", "tap " + Text("no"), "wait 1");
-                Assert.NotNull(phone.Find("beldarioV1.valveok.png"));
-                Assert.NotNull(phone.Find("beldarioV1.valveko.png"));
-                Assert.Equal(75, BeldarioConsole.Pressure);
-                Assert.Equal(new[] { false, false, true, false, false, false }, BeldarioConsole.Valves);
-                for (int zone = 3; zone <= 6; zone++)
-                    phone.Run("tap " + Text("yes"), "wait 1");
-
-                Assert.IsType<AfterSalesServicePage>(phone.TopPage);
+                Assert.True(Until(phone, () => phone.TopPage is AfterSalesServicePage));
                 Assert.Equal(2, Preferences.Get("Vannes", 0));
                 Assert.Equal(0, BeldarioConsole.Pressure);
                 Assert.Equal(new bool[6], BeldarioConsole.Valves);
@@ -109,21 +113,21 @@ namespace BrimeRel.Tests
                         phone.Server.Store.Devices[0].Params["PID_I"] = "2.5";
                     }
                     AfterSalesPage(phone);
-                    phone.Run("tap PID", "wait 1");
+                    phone.Run("tap PID");
                     Assert.IsType<PIDPage>(phone.TopPage);
-                    Assert.NotNull(phone.Find("beldarioV1.back.png"));
+                    Assert.True(Until(phone, () => phone.Find("beldarioV1.back.png") != null));
                     Assert.Equal("2.5", ((Xamarin.Forms.Entry)phone.Find("i")).Text);
 
-                    phone.Run("type 0.8 1.2", "type i 4.5", "tap Sending PID", "wait 1");
-                    Assert.Equal((1.2, 4.5), (BeldarioConsole.PidP, BeldarioConsole.PidI));
-                    phone.Run("tap off", "tap beldarioV1.back.png", "wait 1");
-                    Assert.Equal(Text("audioset"), PopupMessage(phone));
+                    phone.Run("type 0.8 1.2", "type i 4.5", "tap Sending PID");
+                    Assert.True(Until(phone, () => (BeldarioConsole.PidP, BeldarioConsole.PidI) == (1.2, 4.5)));
+                    phone.Run("tap off", "tap beldarioV1.back.png");
+                    Assert.True(Until(phone, () => PopupMessage(phone) == Text("audioset")));
                     Assert.True(BeldarioConsole.Audio);
                     lock (phone.Server.Store)
                         Assert.Equal(("1.2", "4.5", "True"), (phone.Server.Store.Devices[0].Params["PID_P"],
                             phone.Server.Store.Devices[0].Params["PID_I"], phone.Server.Store.Devices[0].Params["audio"]));
-                    phone.Run("tap OK", "wait 1");
-                    Assert.IsType<RealHomePage>(phone.TopPage);
+                    phone.Run("tap OK");
+                    Assert.True(Until(phone, () => phone.TopPage is RealHomePage));
                     Assert.False(Connected());
                 }
                 finally
@@ -190,8 +194,8 @@ namespace BrimeRel.Tests
                     phone.Server.Store.AllCares().SelectMany(item => item.Care.CarePoints).ToList().ForEach(point => point.SpareZone.Refzone = 3);
                 }
                 AfterSalesPage(phone);
-                phone.Run("tap Vannes", "wait 1");
-                Assert.Equal(Text("stopvalvetest"), PopupMessage(phone));
+                phone.Run("tap Vannes");
+                Assert.True(Until(phone, () => PopupMessage(phone) == Text("stopvalvetest")));
                 Assert.Equal(20, BeldarioConsole.Pressure);
                 Assert.Equal(new[] { false, false, false, true, false, false }, BeldarioConsole.Valves);
 
