@@ -49,8 +49,8 @@ namespace BrimeRel.Tests
                 Assert.Equal(0, BeldarioConsole.Pressure);
                 Assert.Equal(new bool[6], BeldarioConsole.Valves);
 
-                phone.Run("tap SpO2", "wait 1.5");
-                Assert.Equal(Text("heartbeat") + " : 70 " + Text("bpm") + "\n" + Text("oxymetry") + " : 98 %", PopupMessage(phone));
+                phone.Run("tap SpO2");
+                Assert.True(Until(phone, () => PopupMessage(phone) == Text("heartbeat") + " : 70 " + Text("bpm") + "\n" + Text("oxymetry") + " : 98 %"));
                 phone.Run("tap OK");
 
                 // LEDs: they blink between 100 and 1 until OK, then go back to the device's stored level.
