@@ -272,8 +272,16 @@ namespace BrimeRel.Start
         // on the main thread (timers, posted work, alerts), so that the next phone starts afresh.
         public void Dispose()
         {
-            if (AndroidHost.CurrentActivity != null)
-                OnMainThread(AndroidHost.RemoveTask);
+            try
+            {
+                if (AndroidHost.CurrentActivity != null)
+                    OnMainThread(AndroidHost.RemoveTask);
+            }
+            catch (Exception)
+            {
+                // The process is ending: work it had queued that fails on the way out (a Bluetooth write after the link
+                // was closed) ends with it, as on the phone.
+            }
             // The ended process's log file is closed: what the Bluetooth link still tells its listeners goes to no file.
             App.curlogFile = null;
             FormsHost.Reset();
