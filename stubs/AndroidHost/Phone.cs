@@ -76,8 +76,10 @@ namespace BrimeRel.Start
                 {
                 }
             }
-            // Nor is there a page left from an earlier run's theme change (App.OnStart would take it for a restart).
+            // Nor is there a page left from an earlier run's theme change (App.OnStart would take it for a restart),
+            // nor a language an earlier run's link forced.
             App.lastPage = null;
+            BrimeRel.Droid.Localize.ForcedLanguage = null;
         }
 
         public string DataDirectory { get; }
@@ -262,6 +264,9 @@ namespace BrimeRel.Start
             // The ended process's log file is closed: what the Bluetooth link still tells its listeners goes to no file.
             App.curlogFile = null;
             FormsHost.Reset();
+            // Nor its database connection (offline mode's SQLite file, opened once by the process).
+            App.localdb?.CloseConnection();
+            App.localdb = null;
             Server?.Dispose();
             Environment.SetEnvironmentVariable(ServerUrlSetting, previousServerUrl);
             if (temporaryDataDirectory)
