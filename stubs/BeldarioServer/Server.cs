@@ -1,7 +1,7 @@
 // Stand-in for the maker's server behind ObviFen.BeldarioServerCom.UrlBase (the app's backend): an ASP.NET Core host on
 // 127.0.0.1 only. GET / answers the redirect check of BeldarioServerCom.GetInstance; every call is a multipart POST to
 // /index.php dispatched on its `action` field; a cookie marks the login session.
-// Start: dotnet run --project stubs/BeldarioServer [--urls http://127.0.0.1:PORT] [--min-app-version X.Y], or
+// Start: dotnet run --project stubs/BeldarioServer [--urls http://127.0.0.1:PORT] [--min-app-version X.Y] [--allow-offline], or
 // Server.Start(url) in-process.
 using System;
 using System.IO;
@@ -50,6 +50,14 @@ namespace BeldarioServer
             if (index >= 0 && index + 1 < args.Length)
             {
                 server.MinAppVersion = args[index + 1];
+            }
+            if (args.Contains("--allow-offline"))
+            {
+                // Every device's contract allows the app's stand-alone (offline) mode.
+                lock (server.store)
+                {
+                    server.store.Devices.ForEach(device => device.Contract.AllowOffline = true);
+                }
             }
             Console.WriteLine("Beldario server stand-in listening on " + server.Url + " (Ctrl+C stops it)");
             server.app.WaitForShutdown();

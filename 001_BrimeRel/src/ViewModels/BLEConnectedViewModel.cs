@@ -1019,7 +1019,7 @@ namespace BrimeRel.ViewModels
                 }
                 else
                 {
-                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), (result) => { EndDevicesCheck(result); }, null);
+                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndDevicesCheck, null);
                     App.servertimer.Start();
                     DeviceJsonResult rslt = new DeviceJsonResult();
                     rslt.Ok = false;
@@ -1408,7 +1408,7 @@ namespace BrimeRel.ViewModels
                 }
                 else
                 {
-                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverLongTimeout), (result2) => { EndCategoryList(result2); }, null);
+                    App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverLongTimeout), EndCategoryList, null);
                     App.servertimer.Start();
                     CareCategoryListJsonResult rslt = new CareCategoryListJsonResult();
                     rslt.Ok = false;

@@ -716,7 +716,6 @@ namespace BrimeRel.Models
 
 				}
 				reader.Close();
-				System.IO.File.Delete(path);
 			}
 			return shiftusure;
 		}
