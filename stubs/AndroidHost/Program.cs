@@ -14,7 +14,7 @@ namespace BrimeRel.Start
     public static class Program
     {
         const string Usage = "usage: AndroidHost [--data DIR] [--bluetooth on|off] [--network on|off] [--console on|off] [--link URI] [--logcat]\n"
-            + "commands: tap NAME|TEXT, hold SECONDS NAME|TEXT, type NAME TEXT, toggle NAME, back, wait SECONDS, answer yes|no, console on|off, show, quit";
+            + "commands: tap NAME|TEXT, hold SECONDS NAME|TEXT, type NAME TEXT, toggle NAME, back, wait SECONDS, answer yes|no, console on|off, home, notification ID, show, quit";
 
         public static int Main(string[] args)
         {
@@ -127,6 +127,16 @@ namespace BrimeRel.Start
                 case "console" when argument == "on" || argument == "off":
                     // The user switches the console on (or presses its button: it advertises again), or off.
                     Plugin.BluetoothLE.Server.BeldarioConsole.Advertising = argument == "on";
+                    return null;
+                case "home":
+                    // The home key: the app goes to the background (its activity stops; a started service runs on).
+                    Android.App.AndroidHost.Home();
+                    phone.Settle();
+                    return null;
+                case "notification" when int.TryParse(argument, out int id):
+                    // The user taps that notification of the status bar.
+                    Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Android.App.AndroidHost.TapNotification(id));
+                    phone.Settle();
                     return null;
                 case "show":
                     return null;

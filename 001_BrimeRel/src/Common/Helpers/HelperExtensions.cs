@@ -6,10 +6,10 @@ namespace BrimeRel
 {
     public static class HelperExtensions
     {
-        /// <summary>The bytes as hexadecimal text, "0A 1B 2C".</summary>
+        /// <summary>The bytes as hexadecimal text, "0A1B2C" (as SessionPageViewModel.StringToByteArray reads it back).</summary>
         public static string AsHexString(this byte[] data)
         {
-            return BitConverter.ToString(data).Replace("-", " ");
+            return Convert.ToHexString(data);
         }
 
         /// <summary>BeldarioServerCom.Callback as an extension: calls onFinish with the task's result.</summary>

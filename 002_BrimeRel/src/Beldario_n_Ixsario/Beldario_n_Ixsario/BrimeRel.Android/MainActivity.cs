@@ -173,7 +173,7 @@ namespace BrimeRel.Droid
                     if (data != null)
                     {
                         Log.Debug(LTAG, "ACTION_ALERT, data:" + data.AsHexString());
-                        Xamarin.Essentials.Preferences.Set(ACTION_ALERT, data.AsHexString());
+                        Xamarin.Essentials.Preferences.Set("SessionInfo", data.AsHexString());
                     }
                     else
                     {
