@@ -38,21 +38,12 @@ namespace BrimeRel.Tests
             LogIn(phone);
             Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
             phone.Run("tap Cares", "tap RECOVERY", "tap Legs recovery", "tap 10 min", "tap OK");
-            Advance(phone, 2);
+            OfflineModeTests.Advance(clock, phone, 2);
             Assert.Equal(ServerTraduction.GetValue("remainingtime") + " 10 min.", AndroidHost.Notifications.Single().Text);
             phone.Run("tap startPauseStopImage");
-            Advance(phone, 8);
+            OfflineModeTests.Advance(clock, phone, 8);
             phone.Run("home");
             return phone;
-        }
-
-        void Advance(Phone phone, int seconds)
-        {
-            for (int second = 0; second < seconds; second++)
-            {
-                clock.AdvanceBy(TimeSpan.FromSeconds(1));
-                phone.Settle();
-            }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reactive.Concurrency;
 using BrimeRel.Models;
 using BrimeRel.Start;
 using BrimeRel.Views;
@@ -11,11 +12,29 @@ using static BrimeRel.Tests.ConnectDeviceTests;
 namespace BrimeRel.Tests
 {
     /// <summary>J24: a device whose contract allows it switches the app to offline mode: the account, profiles, device
-    /// and cares kept in the phone's database, Home without login or network, sessions queued in server.txt and
-    /// replayed once the server is back.</summary>
+    /// and cares kept in the phone's database, Home without login or network, sessions and ratings kept there and
+    /// queued in server.txt, replayed once the server is back.</summary>
     [Collection("Forms")]
-    public class OfflineModeTests
+    public sealed class OfflineModeTests : IDisposable
     {
+        // The console's clock, moved by the test: a session's minutes pass at once.
+        readonly HistoricalScheduler clock = new HistoricalScheduler();
+
+        public void Dispose()
+        {
+            BeldarioConsole.Clock = Scheduler.Default;
+        }
+
+        // The console runs for that many seconds; the phone handles what it sent.
+        internal static void Advance(HistoricalScheduler clock, Phone phone, int seconds)
+        {
+            for (int second = 0; second < seconds; second++)
+            {
+                clock.AdvanceBy(TimeSpan.FromSeconds(1));
+                phone.Settle();
+            }
+        }
+
         // The seeded user logs in once (credits bought) with a device whose contract allows offline mode.
         static void SwitchToOffline(string data)
         {
@@ -48,15 +67,22 @@ namespace BrimeRel.Tests
             {
                 SwitchToOffline(data);
                 Assert.Equal("TRUE", File.ReadAllText(Path.Combine(data, "offline.txt")));
+                BeldarioConsole.Clock = clock;
                 using (Phone phone = OfflineHome(data))
                 {
                     Assert.True(Connected());
                     phone.Run("tap Cares", "tap Recovery", "tap Legs recovery", "tap 10 min", "tap OK");
-                    Assert.IsType<SessionPage>(phone.TopPage);
-                    Assert.Equal(11, App.localdb.GetLastHistoric(App.currentUser.ID)[0].SessionID);
+                    Advance(clock, phone, 2);
+                    phone.Run("tap startPauseStopImage");
+                    Advance(clock, phone, 8);
+                    clock.AdvanceBy(TimeSpan.FromSeconds(600));
+                    phone.Run("wait 1", "tap fivestars", "wait 1");
+                    Assert.IsType<RealHomePage>(phone.TopPage);
+                    HistoricItem session = App.localdb.GetLastHistoric(App.currentUser.ID).Single();
+                    Assert.Equal((11, 10, 600, 5), (session.SessionID, session.Duration, session.RealDuration, session.Rating));
                 }
-                // account 1, profile 1, care 11, device 1, 10 min, 0 s run, the date.
-                Assert.StartsWith("1,1,11,1,10,0,", File.ReadAllText(queue));
+                // account 1, profile 1, care 11, device 1, 10 min, 600 s run, the date, 5 stars.
+                Assert.Matches("^1,1,11,1,10,600,[0-9/: ]+,5;", File.ReadAllText(queue));
 
                 using (var phone = new Phone(data))
                 {
@@ -72,7 +98,7 @@ namespace BrimeRel.Tests
                     phone.Run("tap Settings", "back");
                     Assert.True(Until(phone, () => !File.Exists(queue)));
                     lock (phone.Server.Store)
-                        Assert.Contains(phone.Server.Store.Activities, activity => (activity.ProfilId, activity.CareId, activity.Duration) == (1, 11, 10));
+                        Assert.Contains(phone.Server.Store.Activities, activity => (activity.ProfilId, activity.CareId, activity.RealDuration, activity.Rating) == (1, 11, 600, 5));
                 }
             }
             finally
