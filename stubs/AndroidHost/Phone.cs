@@ -76,8 +76,10 @@ namespace BrimeRel.Start
                 {
                 }
             }
-            // Nor is there a page left from an earlier run's theme change (App.OnStart would take it for a restart).
+            // Nor is there a page left from an earlier run's theme change (App.OnStart would take it for a restart),
+            // nor a language an earlier run's link forced.
             App.lastPage = null;
+            BrimeRel.Droid.Localize.ForcedLanguage = null;
         }
 
         public string DataDirectory { get; }
@@ -196,10 +198,10 @@ namespace BrimeRel.Start
             return null;
         }
 
-        // The user types text into the entry of that name (replacing what it held).
+        // The user types text into the entry of that name, else the one showing that text (replacing what it held).
         public string Type(string name, string text)
         {
-            if (!(Find(name, byText: false) is Entry entry))
+            if (!(Find(name) is Entry entry))
                 return "no entry \"" + name + "\" on " + TopPage?.GetType().Name;
             if (!entry.IsEnabled)
                 return "\"" + name + "\" is disabled";
@@ -251,6 +253,17 @@ namespace BrimeRel.Start
             return null;
         }
 
+        // The user drags the slider of that name to the value.
+        public string Slide(string name, double value)
+        {
+            if (!(Find(name, byText: false) is Slider slider))
+                return "no slider \"" + name + "\" on " + TopPage?.GetType().Name;
+            if (!slider.IsEnabled)
+                return "\"" + name + "\" is disabled";
+            OnMainThread(() => ((IElementController)slider).SetValueFromRenderer(Slider.ValueProperty, value));
+            return null;
+        }
+
         // The hardware back key.
         public void Back()
         {
@@ -268,7 +281,7 @@ namespace BrimeRel.Start
         }
 
         // The visible element of that name on the top page (in an open popup first, the one drawn on top first), else
-        // (byText) of that text.
+        // (byText) of that text, else, for an element without a name, "Type" or "Type#N": the first or Nth of that type.
         public VisualElement Find(string nameOrText, bool byText = true)
         {
             Page page = TopPage;
@@ -278,19 +291,34 @@ namespace BrimeRel.Start
             List<VisualElement> popups = visible.OfType<PopupDialogView>().Where(popup => popup.IsOpen).Reverse()
                 .SelectMany(popup => Screen.VisibleTree(popup).OfType<VisualElement>()).ToList();
             IEnumerable<VisualElement> candidates = popups.Concat(visible);
+            string[] typeAndNumber = nameOrText.Split('#');
+            int number = 1;
             return candidates.FirstOrDefault(element => element.StyleId == nameOrText)
-                ?? (byText ? candidates.FirstOrDefault(element => string.Equals(Screen.TextOf(element), nameOrText, StringComparison.OrdinalIgnoreCase)) : null);
+                ?? (byText ? candidates.FirstOrDefault(element => string.Equals(Screen.TextOf(element), nameOrText, StringComparison.OrdinalIgnoreCase)) : null)
+                ?? (typeAndNumber.Length <= 2 && (typeAndNumber.Length == 1 || int.TryParse(typeAndNumber[1], out number))
+                    ? visible.Where(element => element.GetType().Name == typeAndNumber[0]).Skip(number - 1).FirstOrDefault() : null);
         }
 
         // The phone put away: the app's task is removed (its activities destroyed) and its process ends with what it left
         // on the main thread (timers, posted work, alerts), so that the next phone starts afresh.
         public void Dispose()
         {
-            if (AndroidHost.CurrentActivity != null)
-                OnMainThread(AndroidHost.RemoveTask);
+            try
+            {
+                if (AndroidHost.CurrentActivity != null)
+                    OnMainThread(AndroidHost.RemoveTask);
+            }
+            catch (Exception)
+            {
+                // The process is ending: work it had queued that fails on the way out (a Bluetooth write after the link
+                // was closed) ends with it, as on the phone.
+            }
             // The ended process's log file is closed: what the Bluetooth link still tells its listeners goes to no file.
             App.curlogFile = null;
             FormsHost.Reset();
+            // Nor its database connection (offline mode's SQLite file, opened once by the process).
+            App.localdb?.CloseConnection();
+            App.localdb = null;
             Server?.Dispose();
             Environment.SetEnvironmentVariable(ServerUrlSetting, previousServerUrl);
             if (temporaryDataDirectory)

@@ -161,6 +161,9 @@ namespace Plugin.BluetoothLE.Server
             }
         }
 
+        // Radio noise: the next frames the bootloader receives arrive damaged (their CRC-16 no longer matches).
+        public static int DamagedFlashFrames { get; set; }
+
         // ---- What the console holds ----
 
         // Whether phone and console are bonded (PairingRequest bonds; the "forget bond" frame unbonds).
@@ -519,7 +522,12 @@ namespace Plugin.BluetoothLE.Server
             var opCode = (eFlashCommandOpCode)(frame[0] - (byte)eDataType.SMARTDEVICE_TO_BLE_START);
             int count = frame[1];
             var response = eFlashResponse.OK;
-            if (frame.Length < count + 4 || Crc16(frame, 2, count) != ReadBigEndian(frame, 2 + count, 2))
+            bool damaged = DamagedFlashFrames > 0;
+            if (damaged)
+            {
+                DamagedFlashFrames--;
+            }
+            if (damaged || frame.Length < count + 4 || Crc16(frame, 2, count) != ReadBigEndian(frame, 2 + count, 2))
             {
                 response = eFlashResponse.CRC_Failed;
             }
@@ -558,6 +566,7 @@ namespace Plugin.BluetoothLE.Server
                 else
                 {
                     FlashedImage = image.Take(imageLength).ToArray();
+                    Versions = StampedVersion(FlashedImage, Versions.Split(':')[0]) + Versions.Substring(Versions.IndexOf(':'));
                     Link.Run(() =>
                     {
                         lock (Gate)
@@ -572,6 +581,14 @@ namespace Plugin.BluetoothLE.Server
                 response = eFlashResponse.Failed;
             }
             Send((byte)(eDataType.SMARTDEVICE_TO_BLE_START + (byte)opCode), (byte)response);
+        }
+
+        // The firmware version an image carries: its stamp "BeldarioFW_<version>_<build>" at the start (as the server's images
+        // and the files named so carry it); without one, the version it had.
+        static string StampedVersion(byte[] flashed, string previous)
+        {
+            string[] stamp = Encoding.ASCII.GetString(flashed, 0, Math.Min(flashed.Length, 32)).Split('\0')[0].Split('_');
+            return stamp.Length == 3 && stamp[0] == "BeldarioFW" && Version.TryParse(stamp[1], out _) ? stamp[1] : previous;
         }
 
         // CRC-16/CCITT-FALSE: polynomial 0x1021, initial 0xFFFF, no reflection, no final xor.
