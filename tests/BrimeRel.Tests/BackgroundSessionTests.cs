@@ -38,10 +38,10 @@ namespace BrimeRel.Tests
             LogIn(phone);
             Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
             phone.Run("tap Cares", "tap RECOVERY", "tap Legs recovery", "tap 10 min", "tap OK");
-            OfflineModeTests.Advance(clock, phone, 2);
+            SessionJobsTests.Advance(clock, phone, 2);
             Assert.Equal(ServerTraduction.GetValue("remainingtime") + " 10 min.", AndroidHost.Notifications.Single().Text);
             phone.Run("tap startPauseStopImage");
-            OfflineModeTests.Advance(clock, phone, 8);
+            SessionJobsTests.Advance(clock, phone, 8);
             phone.Run("home");
             return phone;
         }

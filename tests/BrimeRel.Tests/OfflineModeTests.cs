@@ -25,16 +25,6 @@ namespace BrimeRel.Tests
             BeldarioConsole.Clock = Scheduler.Default;
         }
 
-        // The console runs for that many seconds; the phone handles what it sent.
-        internal static void Advance(HistoricalScheduler clock, Phone phone, int seconds)
-        {
-            for (int second = 0; second < seconds; second++)
-            {
-                clock.AdvanceBy(TimeSpan.FromSeconds(1));
-                phone.Settle();
-            }
-        }
-
         // The seeded user logs in once (credits bought) with a device whose contract allows offline mode.
         static void SwitchToOffline(string data)
         {
@@ -72,9 +62,9 @@ namespace BrimeRel.Tests
                 {
                     Assert.True(Connected());
                     phone.Run("tap Cares", "tap Recovery", "tap Legs recovery", "tap 10 min", "tap OK");
-                    Advance(clock, phone, 2);
+                    SessionJobsTests.Advance(clock, phone, 2);
                     phone.Run("tap startPauseStopImage");
-                    Advance(clock, phone, 8);
+                    SessionJobsTests.Advance(clock, phone, 8);
                     clock.AdvanceBy(TimeSpan.FromSeconds(600));
                     phone.Run("wait 1", "tap fivestars", "wait 1");
                     Assert.IsType<RealHomePage>(phone.TopPage);

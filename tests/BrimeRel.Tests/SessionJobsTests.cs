@@ -51,12 +51,12 @@ namespace BrimeRel.Tests
         {
             OnDurations(phone, 1);
             phone.Run("tap 10 min", "tap OK");
-            Seconds(phone, 2);
+            Advance(clock, phone, 2);
             Assert.IsType<SessionPage>(phone.TopPage);
         }
 
         // The console runs for that many seconds; the phone handles what it sent.
-        void Seconds(Phone phone, int seconds)
+        internal static void Advance(HistoricalScheduler clock, Phone phone, int seconds)
         {
             for (int second = 0; second < seconds; second++)
             {
@@ -70,7 +70,7 @@ namespace BrimeRel.Tests
         {
             OnSessionPage(phone);
             phone.Run("tap startPauseStopImage");
-            Seconds(phone, 8);
+            Advance(clock, phone, 8);
             Assert.Equal(8, BeldarioConsole.State);
         }
 
@@ -171,21 +171,21 @@ namespace BrimeRel.Tests
                 Assert.NotNull(phone.Find(ServerTraduction.GetValue("putfinger")));
                 Assert.False(Enabled(phone, "startPauseStopImage"));
                 BeldarioConsole.HeartRate = 70;
-                Seconds(phone, 2);
+                Advance(clock, phone, 2);
                 Assert.Equal(4, BeldarioConsole.State);
                 Assert.Equal("70", ((Label)phone.Find("heartRateLabel")).Text);
 
                 // Play: the console inflates (no button), then treats; the remaining time counts down.
                 phone.Run("tap startPauseStopImage");
                 Assert.False(Enabled(phone, "startPauseStopImage"));
-                Seconds(phone, 9);
+                Advance(clock, phone, 9);
                 Assert.Equal("09:57", Remaining(phone));
 
                 // Pause, then resume: the console is paused, then inflates and treats again.
                 phone.Run("tap startPauseStopImage");
                 Assert.Equal(9, BeldarioConsole.State);
                 phone.Run("tap startImage");
-                Seconds(phone, 7);
+                Advance(clock, phone, 7);
                 Assert.Equal(8, BeldarioConsole.State);
                 Assert.Equal("09:56", Remaining(phone));
                 Assert.Equal(ServerTraduction.GetValue("remainingtime") + " 9 min.", Android.App.AndroidHost.Notifications.Single().Text);
