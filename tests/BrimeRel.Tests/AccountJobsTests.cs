@@ -5,6 +5,7 @@ using BrimeRel.Start;
 using BrimeRel.Views;
 using Xamarin.Essentials;
 using Xunit;
+using static BrimeRel.Tests.ConnectDeviceTests;
 using static BrimeRel.Tests.PhoneCommands;
 
 namespace BrimeRel.Tests
@@ -14,8 +15,6 @@ namespace BrimeRel.Tests
     [Collection("Forms")]
     public class AccountJobsTests
     {
-        static string Text(string key) => ServerTraduction.GetValue(key);
-
         // What the server now holds for the account the app is logged in to, asked with the app's own session.
         static ObviFen.Profil[] ServerProfiles() => Task.Run(() => App.com.ProfilsList()).Result.Profils.ToArray();
 

@@ -15,8 +15,6 @@ namespace BrimeRel.Tests
     [Collection("Forms")]
     public class AfterSalesJobsTests
     {
-        static string Text(string key) => ServerTraduction.GetValue(key);
-
         // The seeded account is the admin's (App.AdminEmail) on the server: logged in, connected, on the after-sales page.
         static void AfterSalesPage(Phone phone)
         {
@@ -144,8 +142,7 @@ namespace BrimeRel.Tests
             {
                 lock (phone.Server.Store)
                     phone.Server.Store.Languages[0].Urls["sav_phone"] = "+44 1632 960000";
-                LogIn(phone);
-                Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
+                LogInAndConnect(phone);
                 string screen = phone.Run("tap Settings", "tap " + Text("sav"));
 
                 Assert.Contains("Label \"+44 1632 960000\"", screen);

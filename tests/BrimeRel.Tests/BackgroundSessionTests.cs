@@ -35,8 +35,7 @@ namespace BrimeRel.Tests
         {
             var phone = new Phone();
             phone.Server.GrantCredits(Mac, 1);
-            LogIn(phone);
-            Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
+            LogInAndConnect(phone);
             phone.Run("tap Cares", "tap RECOVERY", "tap Legs recovery", "tap 10 min", "tap OK");
             SessionJobsTests.Advance(clock, phone, 2);
             Assert.Equal(ServerTraduction.GetValue("remainingtime") + " 10 min.", AndroidHost.Notifications.Single().Text);

@@ -24,6 +24,16 @@ namespace BrimeRel.Tests
             phone.Run("tap Accept", "type email " + PhoneCommands.Email, "type password " + PhoneCommands.Password, "tap connectbtn");
         }
 
+        // The seeded user logged in, Home connected to the console with no popup left.
+        internal static void LogInAndConnect(Phone phone)
+        {
+            LogIn(phone);
+            Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
+        }
+
+        // The app's text for that key (the server's translation, else its own).
+        internal static string Text(string key) => ServerTraduction.GetValue(key);
+
         // What the app itself sends the server (ObviFen, logged in as the seeded user), before the phone starts.
         internal static ObviFen.BeldarioServerCom SignedIn(Phone phone, out int device)
         {

@@ -23,12 +23,6 @@ namespace BrimeRel.Tests
             com.Logout().Wait();
         }
 
-        internal static void LogInAndConnect(Phone phone)
-        {
-            LogIn(phone);
-            Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
-        }
-
         [Fact]
         public void TileShowsTheLastActivityAndPlayRelaunchesIt()
         {

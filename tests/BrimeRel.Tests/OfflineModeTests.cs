@@ -33,8 +33,7 @@ namespace BrimeRel.Tests
                 lock (phone.Server.Store)
                     phone.Server.Store.Devices[0].Contract.AllowOffline = true;
                 phone.Server.GrantCredits(Mac, 5);
-                LogIn(phone);
-                Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
+                LogInAndConnect(phone);
             }
         }
 

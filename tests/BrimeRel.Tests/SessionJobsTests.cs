@@ -35,8 +35,7 @@ namespace BrimeRel.Tests
         static void Home(Phone phone, long credits)
         {
             phone.Server.GrantCredits(Mac, credits);
-            LogIn(phone);
-            Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
+            LogInAndConnect(phone);
         }
 
         // Home, then Cares, Recovery (two cares), its first care: the durations.

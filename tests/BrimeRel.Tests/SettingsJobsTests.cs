@@ -15,14 +15,11 @@ namespace BrimeRel.Tests
     [Collection("Forms")]
     public class SettingsJobsTests
     {
-        static string Text(string key) => ServerTraduction.GetValue(key);
-
         // The seeded user logged in, connected (J8), on Home.
         static Phone Home(string dataDirectory = null)
         {
             var phone = new Phone(dataDirectory);
-            LogIn(phone);
-            Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
+            LogInAndConnect(phone);
             return phone;
         }
 
