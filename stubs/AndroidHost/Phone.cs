@@ -31,6 +31,8 @@ namespace BrimeRel.Start
         public static readonly TimeSpan SettleLimit = TimeSpan.FromSeconds(15);
 
         readonly string previousServerUrl;
+        readonly System.Globalization.CultureInfo previousCulture = System.Globalization.CultureInfo.CurrentCulture;
+        readonly System.Globalization.CultureInfo previousUICulture = System.Globalization.CultureInfo.CurrentUICulture;
         readonly bool temporaryDataDirectory;
 
         // dataDirectory: the app's data folder; null gives a fresh one, removed on Dispose. The server stand-in starts
@@ -321,6 +323,8 @@ namespace BrimeRel.Start
             App.localdb = null;
             Server?.Dispose();
             Environment.SetEnvironmentVariable(ServerUrlSetting, previousServerUrl);
+            // Nor the language the app set on its main thread (the phone's language is read from this machine's).
+            (System.Globalization.CultureInfo.CurrentCulture, System.Globalization.CultureInfo.CurrentUICulture) = (previousCulture, previousUICulture);
             if (temporaryDataDirectory)
             {
                 try

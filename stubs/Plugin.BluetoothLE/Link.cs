@@ -2,6 +2,7 @@
 // results, notifications, scan results) runs on this one thread, in order, as a phone's Bluetooth callback thread would.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
@@ -11,8 +12,13 @@ namespace Plugin.BluetoothLE
 {
     static class Link
     {
-        public static readonly IScheduler Scheduler =
-            new EventLoopScheduler(start => new Thread(start) { Name = "Bluetooth LE link", IsBackground = true });
+        // The thread keeps the phone's language (this machine's), not the one the app set on the thread that first used
+        // the link (a thread starts with its starter's culture).
+        public static readonly IScheduler Scheduler = new EventLoopScheduler(start => new Thread(() =>
+        {
+            CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = CultureInfo.InstalledUICulture;
+            start();
+        }) { Name = "Bluetooth LE link", IsBackground = true });
 
         public static void Run(Action action, TimeSpan due = default)
         {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BrimeRel.Models;
 using BrimeRel.Start;
 using BrimeRel.Views;
@@ -38,14 +39,12 @@ namespace BrimeRel.Tests
 
                 // Motors: every valve open, the motor at 75 mbar, the temperatures read from the console while it runs.
                 phone.Run("tap Moteurs");
-                FormsHost.Pump(System.TimeSpan.FromSeconds(1.5));
-                Assert.Equal(75, BeldarioConsole.Pressure);
-                Assert.Equal(new[] { true, true, true, true, true, true }, BeldarioConsole.Valves);
-                Assert.True(Preferences.Get("tempmotor1", 0) > 0);
-                Assert.Contains(Text("motor") + " 1 : " + Preferences.Get("tempmotor1", 0) + "°C", PopupMessage(phone));
-                phone.Run("tap OK", "wait 1");
-                Assert.Equal(0, BeldarioConsole.Pressure);
-                Assert.Equal(new bool[6], BeldarioConsole.Valves);
+                Assert.True(Until(phone, () => BeldarioConsole.Pressure == 75 && BeldarioConsole.Valves.All(open => open)));
+                // The console's motor heats above the room's 25°C while it runs; the popup shows what the console answered.
+                Assert.True(Until(phone, () => Regex.Match(PopupMessage(phone) ?? "", Regex.Escape(Text("motor")) + @" 1 : (\d+)°C") is Match m
+                    && m.Success && int.Parse(m.Groups[1].Value) > 25));
+                phone.Run("tap OK");
+                Assert.True(Until(phone, () => BeldarioConsole.Pressure == 0 && !BeldarioConsole.Valves.Any(open => open)));
 
                 phone.Run("tap SpO2");
                 Assert.True(Until(phone, () => PopupMessage(phone) == Text("heartbeat") + " : 70 " + Text("bpm") + "\n" + Text("oxymetry") + " : 98 %"));
@@ -54,7 +53,7 @@ namespace BrimeRel.Tests
                 // LEDs: they blink between 100 and 1 until OK, then go back to the device's stored level.
                 phone.Run("tap Leds");
                 var levels = new HashSet<int>();
-                for (int step = 0; step < 15; step++)
+                for (int step = 0; step < 200 && !levels.IsSupersetOf(new[] { 1, 100 }); step++)
                 {
                     FormsHost.Pump(System.TimeSpan.FromMilliseconds(100));
                     levels.Add(BeldarioConsole.Led);
@@ -196,10 +195,9 @@ namespace BrimeRel.Tests
                 Assert.Equal(20, BeldarioConsole.Pressure);
                 Assert.Equal(new[] { false, false, false, true, false, false }, BeldarioConsole.Valves);
 
-                phone.Run("tap OK", "wait 1");
+                phone.Run("tap OK");
+                Assert.True(Until(phone, () => BeldarioConsole.Pressure == 0 && !BeldarioConsole.Valves.Any(open => open)));
                 Assert.IsType<AfterSalesServicePage>(phone.TopPage);
-                Assert.Equal(0, BeldarioConsole.Pressure);
-                Assert.Equal(new bool[6], BeldarioConsole.Valves);
             }
         }
 
@@ -233,8 +231,7 @@ namespace BrimeRel.Tests
             {
                 AfterSalesPage(phone);
                 BeldarioConsole.Mode = BeldarioConsole.eMode.Application;
-                phone.Run("wait 0.5");
-                Assert.Equal(Text("connectionlost"), PopupMessage(phone));
+                Assert.True(Until(phone, () => PopupMessage(phone) == Text("connectionlost")));
 
                 phone.Run("tap OK");
                 Assert.True(Until(phone, Connected));

@@ -72,14 +72,12 @@ namespace BrimeRel.Tests
                 Assert.True(com.DeviceSetParams(device, settings).Result.Ok);
                 BeldarioConsole.Audio = true;
                 LogIn(phone);
-                phone.Wait(TimeSpan.FromSeconds(6));
 
                 // The console's sound differs from the device's param: the app sets it, then reconnects when asked.
-                Assert.Equal(ServerTraduction.GetValue("audioset"), PopupMessage(phone));
+                Assert.True(Until(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("audioset")));
                 Assert.False(BeldarioConsole.Audio);
                 phone.Tap("OK");
-                phone.Wait(TimeSpan.FromSeconds(2));
-                Assert.Equal(ServerTraduction.GetValue("asktopressadvertising"), PopupMessage(phone));
+                Assert.True(Until(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("asktopressadvertising")));
                 phone.Tap("OK");
 
                 Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
@@ -103,12 +101,10 @@ namespace BrimeRel.Tests
                     phone.Server.Store.AllCares().SelectMany(item => item.Care.CarePoints).ToList().ForEach(point => point.SpareZone.Refzone = 3);
                 }
                 LogIn(phone);
-                phone.Wait(TimeSpan.FromSeconds(5));
+                Assert.True(Until(phone, () => Connected() && phone.Find("mask.cares.png") != null));
 
                 Assert.Equal(ThemeManager.Themes.Mask, ThemeManager.CurrentTheme());
                 Assert.IsType<Views.RealHomePage>(phone.TopPage);
-                Assert.NotNull(phone.Find("mask.cares.png"));
-                Assert.True(Connected());
             }
         }
 
@@ -123,8 +119,7 @@ namespace BrimeRel.Tests
                 {
                     int opened = BeldarioConsole.SettingsOpened;
                     LogIn(phone);
-                    phone.Wait(TimeSpan.FromSeconds(6));
-                    Assert.Equal(ServerTraduction.GetValue("errorblepermparam"), PopupMessage(phone));
+                    Assert.True(Until(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("errorblepermparam")));
                     Assert.Equal(opened + 1, BeldarioConsole.SettingsOpened);
                     Assert.False(Connected());
 
@@ -145,8 +140,7 @@ namespace BrimeRel.Tests
             {
                 BeldarioConsole.Advertising = false;
                 LogIn(phone);
-                phone.Wait(TimeSpan.FromSeconds(7));
-                Assert.Equal(ServerTraduction.GetValue("devicenotfound") + "\n" + ServerTraduction.GetValue("asktopressadvertising"), PopupMessage(phone));
+                Assert.True(Until(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("devicenotfound") + "\n" + ServerTraduction.GetValue("asktopressadvertising")));
 
                 // The user presses the console's button, then OK: the app scans again.
                 BeldarioConsole.Advertising = true;
@@ -167,9 +161,8 @@ namespace BrimeRel.Tests
                     phone.Server.Store.CareCategories[1].Cares[0].CarePoints.RemoveAt(1);
                 }
                 LogIn(phone);
-                phone.Wait(TimeSpan.FromSeconds(5));
 
-                Assert.Equal(ServerTraduction.GetValue("servercarenull"), PopupMessage(phone));
+                Assert.True(Until(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("servercarenull")));
                 Assert.Equal(new[] { 1 }, App.CategoryList.Select(category => category.CategoryID));
                 Assert.Equal(new[] { 11 }, App.CategoryList[0].ListCare.Select(care => care.SessionID));
                 Assert.False(Connected());

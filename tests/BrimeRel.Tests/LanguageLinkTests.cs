@@ -1,6 +1,5 @@
 using BrimeRel.Resources;
 using BrimeRel.Start;
-using Xamarin.Forms;
 using Xunit;
 
 namespace BrimeRel.Tests
@@ -10,12 +9,6 @@ namespace BrimeRel.Tests
     public class LanguageLinkTests
     {
         const string Link = "nordatra-open://setlanguage?language=";
-
-        public LanguageLinkTests()
-        {
-            // The app's own localization service (MyTimerTests registers one of its own in the same process).
-            DependencyService.Register<ILocalize, BrimeRel.Droid.Localize>();
-        }
 
         [Fact]
         public void FrenchLinkSetsTheCultureAndTheServersTexts()

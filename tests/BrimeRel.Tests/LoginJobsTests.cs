@@ -26,6 +26,7 @@ namespace BrimeRel.Tests
                 using (var phone = new Phone(data))
                 {
                     phone.Launch();
+                    Assert.Equal(phone.ServerUrl, ObviFen.BeldarioServerCom.UrlBase);
                     phone.Run("tap Read the privacy policy");
                     Assert.IsType<PrivacyPolicyPage>(phone.TopPage);
                     phone.Run("back", "tap Accept");

@@ -14,7 +14,7 @@ namespace BrimeRel.Tests
 {
     /// <summary>App.servertimer around a server request, as the view models use it.</summary>
     [Collection("Forms")]
-    public class MyTimerTests
+    public class MyTimerTests : IDisposable
     {
         private sealed class Log : ILogService
         {
@@ -23,21 +23,23 @@ namespace BrimeRel.Tests
             public void DeleteOldFile() { }
         }
 
-        private sealed class Localize : ILocalize
-        {
-            public CultureInfo GetCurrentCultureInfo() => CultureInfo.InvariantCulture;
-            public void SetLocale(CultureInfo ci) { }
-            public void ResetCultureInfo() { }
-        }
-
         private readonly TimeSpan wait = TimeSpan.FromMilliseconds(App.serverShortTimeout);
+        private readonly ILogService previousLog = App.Log;
+        private readonly Dictionary<string, string> previousTraductions = ServerTraduction.Current;
 
         public MyTimerTests()
         {
-            // What App.OnStart takes from the platform; no server translations yet, so the APP's own texts answer.
+            // What App.OnStart takes from the platform (the app's own localization service, as its [assembly: Dependency]
+            // registers it); no server translations yet, so the app's own texts answer.
             App.Log = new Log();
-            DependencyService.Register<ILocalize, Localize>();
+            DependencyService.Register<ILocalize, BrimeRel.Droid.Localize>();
             ServerTraduction.Current = null;
+        }
+
+        public void Dispose()
+        {
+            App.Log = previousLog;
+            ServerTraduction.Current = previousTraductions;
         }
 
         [Fact]

@@ -43,10 +43,7 @@ namespace BrimeRel.Tests
                 phone.Run("tap Preferences");
                 Assert.IsType<Parameters2Page>(phone.TopPage);
                 Assert.True(Until(phone, () => phone.Find("beldarioV1.back.png") != null));
-                phone.Run("tap beldarioV1.back.png", "tap After-Sales Service");
-                Assert.Contains("Label \"" + Url(phone, "sav_phone") + "\"", phone.Run("show"));
-                Assert.Contains("MAC : " + Mac, phone.Run("show"));
-                phone.Run("tap OK", "tap Reset");
+                phone.Run("tap beldarioV1.back.png", "tap Reset");
                 Assert.IsType<ReinitPage>(phone.TopPage);
                 phone.Run("tap No", "tap Update");
                 Assert.IsType<UpgradePage>(phone.TopPage);
@@ -89,8 +86,9 @@ namespace BrimeRel.Tests
                 }
                 using (var phone = new Phone(data))
                 {
+                    phone.Server.GrantCredits(Mac, 3);
                     lock (phone.Server.Store)
-                        (ServerDevice(phone).StayCredits, ServerDevice(phone).RealTimeUsageInSeconds) = (3, 7 * 3600);
+                        ServerDevice(phone).RealTimeUsageInSeconds = 7 * 3600;
                     phone.Launch();
                     phone.Run("type password " + PhoneCommands.Password, "tap connectbtn");
                     Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));

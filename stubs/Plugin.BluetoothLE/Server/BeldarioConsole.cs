@@ -300,8 +300,11 @@ namespace Plugin.BluetoothLE.Server
             }
         }
 
+        // Without its phone, the console stops its motor and closes its valves.
         internal static void OnDisconnected()
         {
+            Pressure = 0;
+            Array.Clear(valves, 0, valves.Length);
             subscribed = false;
             signalSent = null;
         }
