@@ -64,24 +64,15 @@ namespace BrimeRel.Start
                 ServerUrl = Server.Url;
             }
             Environment.SetEnvironmentVariable(ServerUrlSetting, ServerUrl);
-            // Each phone runs the app in a new process: the backend client the app keeps (its single instance) is made
-            // anew for this phone's server, as in a new process (with the network off, the app never gets to it; a
-            // server that does not answer, the app finds out about itself).
-            if (networkOn)
-            {
-                ObviFen.BeldarioServerCom.UrlBase = ServerUrl;
-                try
-                {
-                    ObviFen.BeldarioServerCom.GetInstance(true);
-                }
-                catch (AggregateException)
-                {
-                }
-            }
+            // Each phone runs the app in a new process: the backend client the app keeps (its single instance) is not
+            // made yet; the app makes it for this phone's server when it first needs it.
+            ObviFen.BeldarioServerCom.UrlBase = ServerUrl;
+            typeof(ObviFen.BeldarioServerCom).GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             // Nor is there a page left from an earlier run's theme change (App.OnStart would take it for a restart),
-            // nor a language an earlier run's link forced.
+            // nor a language an earlier run's link forced, nor the texts an earlier run's server sent.
             App.lastPage = null;
             BrimeRel.Droid.Localize.ForcedLanguage = null;
+            BrimeRel.Models.ServerTraduction.Current = null;
         }
 
         public string DataDirectory { get; }

@@ -281,6 +281,11 @@ namespace BeldarioServer
             {
                 return Refuse("Unknown profile.");
             }
+            // A customer's first profile is the account's main one: it stays as long as the account.
+            if (profil == store.Profils.First(item => item.CustomerId == session.CustomerId))
+            {
+                return Refuse("The main profile cannot be deleted.");
+            }
             store.Profils.Remove(profil);
             store.Activities.RemoveAll(activity => activity.ProfilId == profil.Id);
             return Ok();

@@ -87,13 +87,14 @@ namespace BrimeRel.Tests
                 phone.Run("touch canvasView 5 5");
                 Assert.Null(phone.Find(session));
                 TouchBar(phone, Assert.Single(Bars));
-                Assert.NotNull(phone.Find(session));
+                Xamarin.Forms.VisualElement shown = phone.Find(session);
+                Assert.NotNull(shown);
 
                 // The week before: the session shown and its play button go (the next-period arrow stays).
                 string screen = phone.Run("tap beldarioV1.previous.png");
                 Assert.Equal(new[] { 20 }, Durations);
                 Assert.Single(Bars);
-                Assert.Null(phone.Find(session));
+                Assert.False(shown.IsVisible);
                 Assert.Single(Regex.Matches(screen, "startSession"));
 
                 phone.Run("tap beldarioV1.startSession.png", "tap beldarioV1.startSession.png");

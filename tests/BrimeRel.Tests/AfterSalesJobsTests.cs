@@ -104,6 +104,7 @@ namespace BrimeRel.Tests
             {
                 try
                 {
+                    BeldarioConsole.Versions = "2.0:1"; // the sound is there from firmware 1.5 on
                     lock (phone.Server.Store)
                     {
                         phone.Server.Store.Devices[0].Params["PID_P"] = "0.8";
@@ -130,6 +131,7 @@ namespace BrimeRel.Tests
                 finally
                 {
                     BeldarioConsole.Audio = false;
+                    BeldarioConsole.Versions = "1.5:1";
                 }
             }
         }

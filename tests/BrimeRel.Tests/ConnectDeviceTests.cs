@@ -70,23 +70,31 @@ namespace BrimeRel.Tests
                 ObviFen.BeldarioServerCom com = SignedIn(phone, out int device);
                 var settings = new Dictionary<string, string> { ["ledstate"] = "40", ["PID_P"] = "0.8", ["PID_I"] = "2.5", ["audio"] = "False" };
                 Assert.True(com.DeviceSetParams(device, settings).Result.Ok);
-                BeldarioConsole.Audio = true;
-                LogIn(phone);
+                try
+                {
+                    BeldarioConsole.Audio = true;
+                    BeldarioConsole.Versions = "2.0:1"; // the console's sound is set from firmware 1.5 on
+                    LogIn(phone);
 
-                // The console's sound differs from the device's param: the app sets it, then reconnects when asked.
-                Assert.True(Until(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("audioset")));
-                Assert.False(BeldarioConsole.Audio);
-                phone.Tap("OK");
-                Assert.True(Until(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("asktopressadvertising")));
-                phone.Tap("OK");
+                    // The console's sound differs from the device's param: the app sets it, then reconnects when asked.
+                    Assert.True(Until(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("audioset")));
+                    Assert.False(BeldarioConsole.Audio);
+                    phone.Tap("OK");
+                    Assert.True(Until(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("asktopressadvertising")));
+                    phone.Tap("OK");
 
-                Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
-                Assert.True(BeldarioConsole.Bonded);
-                Assert.Equal(Mac, App.selectedDevice.MacAddress);
-                Assert.Equal(new[] { 40, 0.8, 2.5 }, new[] { BeldarioConsole.Led, BeldarioConsole.PidP, BeldarioConsole.PidI });
-                Assert.Equal(new[] { 1, 2, 3 }, App.CategoryList.Select(category => category.CategoryID));
-                Assert.Equal(new[] { 11, 12 }, App.CategoryList[0].ListCare.Select(care => care.SessionID));
-                Assert.NotNull(phone.Find("beldarioV1.logout.png"));
+                    Assert.True(Until(phone, () => Connected() && PopupMessage(phone) == null));
+                    Assert.True(BeldarioConsole.Bonded);
+                    Assert.Equal(Mac, App.selectedDevice.MacAddress);
+                    Assert.Equal(new[] { 40, 0.8, 2.5 }, new[] { BeldarioConsole.Led, BeldarioConsole.PidP, BeldarioConsole.PidI });
+                    Assert.Equal(new[] { 1, 2, 3 }, App.CategoryList.Select(category => category.CategoryID));
+                    Assert.Equal(new[] { 11, 12 }, App.CategoryList[0].ListCare.Select(care => care.SessionID));
+                    Assert.NotNull(phone.Find("beldarioV1.logout.png"));
+                }
+                finally
+                {
+                    (BeldarioConsole.Audio, BeldarioConsole.Versions) = (false, "1.5:1");
+                }
             }
         }
 

@@ -122,6 +122,10 @@ namespace BrimeRel.Tests
             {
                 phone.Launch();
                 Assert.Contains(ServerTraduction.GetValue("servernetworkerror"), phone.Run("tap Accept"));
+                // Retry after Connect: the server still cannot be reached, and the app says so again.
+                phone.Run("tap Cancel", "type email " + Email, "type password " + Password, "tap Connect", "tap " + ServerTraduction.GetValue("retry"), "wait 1");
+                Assert.Equal(ServerTraduction.GetValue("servernetworkerror"), ConnectDeviceTests.PopupMessage(phone));
+                Assert.True(phone.Running);
             }
             using (var phone = new Phone())
             {

@@ -156,11 +156,14 @@ namespace BrimeRel.Tests
 
                 phone.Run("tap Reset", "tap Yes");
                 Assert.True(Until(phone, () => phone.TopPage is LoginScreen));
-                Assert.DoesNotContain(store.Profils, profile => profile.CustomerId == customer);
+                // The server keeps the account's main profile: the account logs in again.
+                Assert.Equal("Alice", store.Profils.Single(profile => profile.CustomerId == customer).Firstname);
                 Assert.Empty(store.Activities);
                 Assert.Equal("100", ServerDevice(phone).Params["ledstate"]);
                 Assert.Equal(100, BeldarioConsole.Led);
                 Assert.Equal((true, true, 100), (Preferences.Get("notifstate", false), Preferences.Get("secureaccess", false), Preferences.Get("ledstate", 0)));
+                phone.Run("type email " + PhoneCommands.Email, "type password " + PhoneCommands.Password, "tap connectbtn");
+                Assert.IsType<RealHomePage>(phone.TopPage);
             }
         }
     }

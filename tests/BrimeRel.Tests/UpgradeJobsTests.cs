@@ -49,24 +49,36 @@ namespace BrimeRel.Tests
         }
 
         [Fact]
-        public void MainFirmwareFromTheServerIsFlashedThroughTheBootloader()
+        public void ServersBleChipOverDfuThenItsMainFirmwareThroughTheBootloaderThenHome()
         {
             using (var phone = new Phone())
             {
                 UpgradeViewModel upgrade = OnUpgradePage(phone);
                 Assert.Equal("1.5 (Ble:1.0)", upgrade.CurVersion);
-                Assert.Equal(ServerTraduction.GetValue("majdispo") + ": \nfw: 2.0 ", upgrade.MAJLabel);
+                Assert.Equal(ServerTraduction.GetValue("majdispo") + ": \nfw: 2.0 nrf: 2.0", upgrade.MAJLabel);
                 phone.Run("tap beldarioV1.session_start.png");
                 Assert.Equal(ServerTraduction.GetValue("upgradeconfirm"), PopupMessage(phone));
-                BeldarioConsole.DamagedFlashFrames = 2; // SetInfos is sent again
                 phone.Run("tap OK");
+
+                // The server's BLE package first, over DFU; then the main firmware, which the app keeps on the phone's storage.
+                Assert.True(Advancing(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("dfucompleted")));
+                Assert.Equal("2.0", BeldarioConsole.NrfVersion);
+                string file = Path.Combine(phone.DataDirectory, "sdcard", "BeldarioFW_2.0_1.bin");
+                byte[] image = phone.Server.Store.Firmwares[0].BuildFiles.First(build => build.Filename.EndsWith(".bin")).Bytes;
+                Assert.Equal(image, File.ReadAllBytes(file));
+                phone.Run("tap OK");
+                Assert.True(Advancing(phone, () => PopupMessage(phone) == ServerTraduction.GetValue("asktopressadvertising")));
+                phone.Run("tap OK");
+                Assert.True(Advancing(phone, () => phone.Find("beldarioV1.session_start.png") != null));
+                BeldarioConsole.DamagedFlashFrames = 2; // SetInfos is sent again
+                phone.Run("tap beldarioV1.session_start.png", "tap OK");
                 Assert.Equal(ServerTraduction.GetValue("switchtobootloader"), PopupMessage(phone));
 
-                Assert.True(Advancing(phone, () => BeldarioConsole.Versions == "2.0:1"));
-                byte[] image = phone.Server.Store.Firmwares[0].BuildFiles.First(file => file.Filename.EndsWith(".bin")).Bytes;
+                // The console restarts with it: Home connects to it at its new version; the file is deleted.
+                Assert.True(Advancing(phone, () => phone.TopPage is Views.RealHomePage && Connected()));
+                Assert.Equal("2.0:1", BeldarioConsole.Versions);
                 Assert.Equal(image, BeldarioConsole.FlashedImage);
-                Assert.Equal(image, File.ReadAllBytes(Path.Combine(phone.DataDirectory, "sdcard", "BeldarioFW_2.0_1.bin")));
-                Assert.Equal("100", upgrade.UpgradeProgress);
+                Assert.False(File.Exists(file));
                 Assert.False(Xamarin.Essentials.Preferences.Get("rebootneeded", true));
             }
         }
@@ -120,6 +132,8 @@ namespace BrimeRel.Tests
         {
             using (var phone = new Phone())
             {
+                lock (phone.Server.Store)
+                    phone.Server.Store.Firmwares[0].BuildFiles.RemoveAll(file => file.Filename.EndsWith(".zip")); // the main firmware alone
                 OnUpgradePage(phone);
                 BeldarioConsole.DamagedFlashFrames = 10;
                 phone.Run("tap beldarioV1.session_start.png", "tap OK");
@@ -146,7 +160,7 @@ namespace BrimeRel.Tests
             using (var phone = new Phone())
             {
                 lock (phone.Server.Store)
-                    phone.Server.Store.Firmwares[0].BuildFiles[0].Bytes[100] ^= 0xFF;
+                    phone.Server.Store.Firmwares[0].BuildFiles.ForEach(file => file.Bytes[100] ^= 0xFF);
                 UpgradeViewModel upgrade = OnUpgradePage(phone);
                 Assert.Equal(ServerTraduction.GetValue("fwcorrupted"), PopupMessage(phone));
                 Assert.Equal(ServerTraduction.GetValue("nomaj"), upgrade.MAJLabel);

@@ -2294,7 +2294,7 @@ namespace BrimeRel.Models
                     major = int.Parse(fw[0]);
                     minor = int.Parse(fw[1]);
                 }
-                if (major >= 1 && minor >= 5)
+                if (major > 1 || (major == 1 && minor >= 5))
                 {
                     EnableAudioTimeOut();
                     GetAudio();

@@ -942,6 +942,14 @@ namespace BrimeRel.ViewModels
             }
         }
 
+        public override void OnBleTimeOut()
+        {
+            if (state_m == eUpgradeState.DONE)
+                OnBleDisconnect(); // the console restarts with its new firmware: the link to its bootloader ends
+            else
+                base.OnBleTimeOut();
+        }
+
         public override void OnBleDisconnect()
         {
             IsNavigating_m = true;
@@ -1163,7 +1171,7 @@ namespace BrimeRel.ViewModels
                     string tmpversion = results[1];
                     LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "tmpversion:" + tmpversion);
                     string[] versions = tmpversion.Split(new char[1] { '.' });
-                    if (versions.Length == 2)
+                    if (versions.Length >= 2)
                     {
                         try
                         {
@@ -1606,6 +1614,9 @@ namespace BrimeRel.ViewModels
                                     System.Array.Copy(path_tmp, 0, rawData, 0, path_tmp.Length);
                                     fwfilename = fwfile.Filename;
                                     versionfw = vesiontmp;
+                                    filetodownload_m = App.myFileService.GetFwPath() + "/" + fwfile.Filename;
+                                    File.WriteAllBytes(filetodownload_m, rawData);
+                                    isfwupgrade_m = true;
                                     Device.BeginInvokeOnMainThread(() =>
                                     {
                                         NavBackImgSrc = BackImgSrc;
@@ -1617,6 +1628,11 @@ namespace BrimeRel.ViewModels
                                     System.Array.Copy(path_tmp, 0, bleData, 0, path_tmp.Length);
                                     blefiletodownload_m = App.myFileService.GetFwPath() + "/" + fwfile.Filename;
                                     versionnrf = vesiontmp;
+                                    if (App.Nrf != "")
+                                    {
+                                        File.WriteAllBytes(blefiletodownload_m, bleData);
+                                        isbleupgrade_m = true;
+                                    }
                                     Device.BeginInvokeOnMainThread(() =>
                                     {
                                         NavBackImgSrc = BackImgSrc;

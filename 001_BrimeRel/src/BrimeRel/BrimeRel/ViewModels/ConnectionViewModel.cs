@@ -238,13 +238,13 @@ namespace BrimeRel.ViewModels
             App.Log.Info(LTAG, "AppInstallCheck");
 
             isappchecking_m = true;
-            if (App.com == null) App.com = ObviFen.BeldarioServerCom.GetInstance();
             string mylang = "";
             if (App.isVelbeNix) mylang = "gb"; else mylang = App.appParam.Langue;
             if (mylang.Contains("TW")) mylang = "tw";
             LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "Request AppInstallCheck: mylang:" + mylang);
             try
             {
+                if (App.com == null) App.com = ObviFen.BeldarioServerCom.GetInstance();
                 IsWaiting = true;
                 ObviFen.BeldarioServerCom.Callback(App.com.AppInstallCheck(App.appParam.GUID, App.appParam.Manufacturer, App.appParam.OS, App.appParam.Model, App.appParam.Height, App.appParam.Width, App.appParam.AppVersion, mylang), EndCheckAppInstall);
                 App.servertimer = new MyTimer(TimeSpan.FromMilliseconds(App.serverShortTimeout), EndCheckAppInstall,

@@ -139,7 +139,7 @@ namespace BrimeRel.ViewModels
                     {
                         int major = Int32.Parse(tmp[0]);
                         int minor = Int32.Parse(tmp[1]);
-                        if (major >= 1 && minor >= 5)
+                        if (major > 1 || (major == 1 && minor >= 5))
                         {
                             return true;
                         }
