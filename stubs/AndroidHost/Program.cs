@@ -64,6 +64,15 @@ namespace BrimeRel.Start
             {
                 screen.WriteLine("phone data: " + phone.DataDirectory + (data == null ? " (fresh, removed at the end)" : ""));
                 screen.WriteLine("server: " + phone.ServerUrl + (!networkOn ? " (network off: nothing answers)" : phone.Server != null ? " (stand-in)" : ""));
+                // The app may end this process itself (System.Environment.Exit): the screen it leaves is printed on the way
+                // out, the phone put away, and the run ends as when the app ends its process otherwise.
+                EventHandler exiting = (sender, arguments) =>
+                {
+                    screen.Write(Screen.Describe(phone));
+                    phone.Dispose();
+                    Environment.ExitCode = 0;
+                };
+                AppDomain.CurrentDomain.ProcessExit += exiting;
                 try
                 {
                     phone.Launch(link);
@@ -92,6 +101,10 @@ namespace BrimeRel.Start
                 {
                     screen.WriteLine("(the app crashed) " + exception);
                     return 1;
+                }
+                finally
+                {
+                    AppDomain.CurrentDomain.ProcessExit -= exiting;
                 }
             }
             return 0;

@@ -1,7 +1,7 @@
 // The start, a stand-in for Android's part in running the app: the phone's screen as text. The pages under the top one
 // by name (the main page's, then the modal pages), then the top page's visible elements, each with its x:Name, type and
-// text or value (elements with neither are left out, their children kept), its open popups, then open alerts and the
-// status bar's notifications.
+// text or value (elements with neither are left out, their children kept), its open popups, then open alerts, the
+// status bar's notifications and what other apps opened (the store, settings, a browser).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -42,6 +42,8 @@ namespace BrimeRel.Start
             foreach (AndroidHost.ShownNotification notification in AndroidHost.Notifications)
                 text.AppendLine("notification " + notification.Id + " (" + notification.Channel + (notification.Ongoing ? ", ongoing" : "") + "): \""
                     + notification.Title + "\" \"" + notification.Text + "\"");
+            foreach (string opened in AndroidHost.OpenedElsewhere)
+                text.AppendLine("opened elsewhere: " + opened);
             return text.ToString();
         }
 

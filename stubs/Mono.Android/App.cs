@@ -215,8 +215,11 @@ namespace Android.App
 
         internal static Activity Top => s_task.Count > 0 ? s_task[s_task.Count - 1] : null;
 
+        // Another app's intent reaches the system at once: it opens even when the app's process ends right after.
         internal static void StartActivity(Context caller, Intent intent, int? requestCode)
         {
+            if (intent.ComponentType == null)
+                AndroidHost.RecordOpenedElsewhere(intent);
             MainLooper.Post(() => Start(caller as Activity, intent, requestCode));
         }
 
@@ -301,7 +304,6 @@ namespace Android.App
         // The stand-in phone's user comes back at once from a screen opened for a result, which is then Canceled.
         static void StartElsewhere(Activity caller, Intent intent, int? requestCode)
         {
-            AndroidHost.RecordOpenedElsewhere(intent);
             Activity top = Top;
             if (top == null)
                 return;

@@ -128,6 +128,18 @@ namespace BrimeRel.Tests
                 phone.Launch();
                 Assert.Contains(ServerTraduction.GetValue("appupgradereq"), phone.Run("tap Accept"));
                 Assert.Equal(AppParam.UpgradeState.YES, App.appParam.IsUpdateRequired);
+
+                // OK opens the store's page and ends the app's process (System.Environment.Exit): the start, run apart, shows it.
+                var start = new System.Diagnostics.ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "AndroidHost.dll"))
+                    { RedirectStandardInput = true, RedirectStandardOutput = true };
+                start.Environment[Phone.ServerUrlSetting] = phone.ServerUrl;
+                using (var host = System.Diagnostics.Process.Start(start))
+                {
+                    host.StandardInput.Write("tap Accept\ntap OK\n");
+                    host.StandardInput.Close();
+                    Assert.EndsWith("> tap OK\n(the app ended its process)\nopened elsewhere: android.intent.action.VIEW market://details?id=com.beldario.mybelvivex\n",
+                        host.StandardOutput.ReadToEnd());
+                }
             }
         }
 
