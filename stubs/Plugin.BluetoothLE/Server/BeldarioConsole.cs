@@ -73,6 +73,7 @@ namespace Plugin.BluetoothLE.Server
         static IScheduler clock = Scheduler.Default;
         static IDisposable ticks;
         static eMode mode = eMode.Application;
+        static bool advertising = true;
         static eConsoleBelvivexState state = eConsoleBelvivexState.IdleStateID;
         static bool subscribed;
         static bool? signalSent;
@@ -114,8 +115,23 @@ namespace Plugin.BluetoothLE.Server
 
         // ---- Settings of the simulated console ----
 
-        // Whether the console is on and in range (not advertising: BLEService's devicenotfound path).
-        public static bool Advertising { get; set; } = true;
+        // Whether the console is on and in range (not advertising: BLEService's devicenotfound path). Switched off, it
+        // drops its link.
+        public static bool Advertising
+        {
+            get => advertising;
+            set
+            {
+                lock (Gate)
+                {
+                    advertising = value;
+                    if (!value)
+                    {
+                        ConsoleDevice.Instance.Drop();
+                    }
+                }
+            }
+        }
 
         public static string MacAddress { get; set; } = "C0:FF:EE:00:00:01";
 
