@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Android.App;
 using Xamarin.Forms.Internals;
@@ -165,6 +166,8 @@ namespace BrimeRel.Start
                     return null;
                 case "notification" when int.TryParse(argument, out int id):
                     // The user taps that notification of the status bar.
+                    if (Android.App.AndroidHost.Notifications.All(notification => notification.Id != id))
+                        return "no notification " + id + " in the status bar";
                     Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Android.App.AndroidHost.TapNotification(id));
                     phone.Settle();
                     return null;
