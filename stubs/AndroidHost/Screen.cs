@@ -126,7 +126,7 @@ namespace BrimeRel.Start
             line.Append(element.GetType().Name);
             string shown = TextOf(element);
             if (shown != null)
-                line.Append(" \"").Append(shown.Replace("\n", "\\n")).Append('"');
+                line.Append(" \"").Append(shown.Replace("\r", "\\r").Replace("\n", "\\n")).Append('"');
             if (element is Entry entry && entry.IsPassword)
                 line.Append(" (password)");
             if (element is VisualElement visual && !visual.IsEnabled && (element is Button || element is ImageButton || element is InputView || element is Switch))
