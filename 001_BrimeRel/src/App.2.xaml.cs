@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 
-using BrimeRel.Services;
 using BrimeRel.Views;
 using Xamarin.Essentials;
 using BrimeRel.DependencyServices;
