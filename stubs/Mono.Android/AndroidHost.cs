@@ -128,13 +128,7 @@ namespace Android.App
         // The home key: the app goes to the background.
         public static void Home()
         {
-            MainLooper.Post(() => ActivityManager.SetForeground(false));
-        }
-
-        // The app brought back from the recent apps.
-        public static void ReturnToApp()
-        {
-            MainLooper.Post(() => ActivityManager.SetForeground(true));
+            MainLooper.Post(ActivityManager.Background);
         }
 
         // The app swiped away from the recent apps: its services' OnTaskRemoved, then its activities are destroyed.

@@ -236,15 +236,11 @@ namespace Android.App
             });
         }
 
-        // The home key (false) or the app brought back from the recent apps (true).
-        internal static void SetForeground(bool foreground)
+        // The home key: the app goes to the background.
+        internal static void Background()
         {
-            s_foreground = foreground;
-            if (Top == null)
-                return;
-            if (foreground)
-                Resume(Top);
-            else
+            s_foreground = false;
+            if (Top != null)
                 Stop(Top);
         }
 
