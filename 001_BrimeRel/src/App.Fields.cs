@@ -11,16 +11,17 @@ using ObviFen;
 
 namespace BrimeRel
 {
-    // The APP's shared state: the static members the code reads and writes as App.X and that no other App file declares.
+    // The APP's shared state, read and written as App.X: the dependency services, the server client and its timer, the
+    // account, user, device and care in use, the categories and cares, the app's flags, translations and files.
     // App.OnStart gives most of them their start values.
     public partial class App : Application
     {
         private const string TAG = "Beldario>>>App";
 
-        // Values no line of the code fixes (chosen here): the two server waits of MyTimer, in ms (the timer retries once
-        // after one wait and reports a timeout after three), the DES key of the saved password (Crypto takes its first
-        // 8 characters), the origin of the dates kept in the local database (HistoricItem.RunningDate, User.ModificationDate),
-        // and the account that sees the console's PID settings.
+        // The two server waits of MyTimer, in ms (the timer retries once after one wait and reports a timeout after
+        // three), the DES key of the saved password (Crypto takes its first 8 characters), the origin of the dates kept
+        // in the local database (HistoricItem.RunningDate, User.ModificationDate), and the account that sees the
+        // console's PID settings.
         public static int serverShortTimeout = 10000;
         public static int serverLongTimeout = 30000;
         public static string secretkey = "BrimeRel-DES-key";

@@ -7,10 +7,10 @@ using BrimeRel.Views.PopupDialogs;
 
 namespace BrimeRel
 {
-    // The loaders that App.InitializeComponent (BrimeRel/BrimeRel/App.xaml.cs) gives its control templates, over the
-    // bodies that the other App pieces hold: the popup dialog (App.2.xaml.cs), the page header (BrimeRel/BrimeRel/App.3.xaml.cs),
-    // the after-sales popup (BrimeRel/App.xaml.cs) and the list popup (App.3.xaml.cs, with its item template from
-    // MitatraMobileApp/App.xaml.cs); and the entry popup, which no piece holds.
+    // The loaders of App's control templates (App.InitializeComponent, BrimeRel/BrimeRel/App.xaml.cs): the popup dialog
+    // (its body in App.2.xaml.cs), the page header (BrimeRel/BrimeRel/App.3.xaml.cs), the after-sales popup
+    // (BrimeRel/App.xaml.cs), the list popup (App.3.xaml.cs, with the item template of MitatraMobileApp/App.xaml.cs)
+    // and the entry popup, built here.
     public partial class App : Application
     {
         private object LoadPopUpControlTemplate()

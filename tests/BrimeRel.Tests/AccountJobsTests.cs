@@ -10,8 +10,8 @@ using static BrimeRel.Tests.PhoneCommands;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>The account and profile jobs (notes/jobs.md J5-J7), run from the start on a new user's phone, then the
-    /// rules they rest on.</summary>
+    /// <summary>J5-J7: sign-up, the account's view and edit, the patient profiles (list, select, create, edit, delete),
+    /// run from the start on a new user's phone, then the rules they rest on.</summary>
     [Collection("Forms")]
     public class AccountJobsTests
     {

@@ -10,7 +10,7 @@ using static BrimeRel.Tests.ConnectDeviceTests;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>The settings jobs (notes/jobs.md J14-J17, J19): the settings hub and its password gating, the
+    /// <summary>The settings jobs (J14-J17, J19): the settings hub and its password gating, the
     /// preferences, the user guide, the shop, the re-initialisation; then the rules they rest on.</summary>
     [Collection("Forms")]
     public class SettingsJobsTests

@@ -1,7 +1,7 @@
 // Stand-in for the device behind Plugin.BluetoothLE: the simulated Beldario console (the GATT server at the other end of
 // the link), with the settings of the simulated phone and console. Host-facing: none of this is Plugin.BluetoothLE's
 // surface; tests, the Android stand-in and the start program set and read it. It answers, frame by frame, what BLEService
-// and the view models write (notes/jobs.md §B) and runs sessions on a clock a test can drive (Clock).
+// and the view models write (commands, flash frames, DFU requests) and runs sessions on a clock a test can drive (Clock).
 using System;
 using System.Collections.Generic;
 using System.Linq;

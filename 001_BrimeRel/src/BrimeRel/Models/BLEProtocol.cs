@@ -1,8 +1,8 @@
 namespace BrimeRel.Models
 {
-    // The byte values of the console protocol (notes/jobs.md §B), chosen once; the console stand-in
-    // (stubs/Plugin.BluetoothLE, BeldarioConsole) uses the same table. The underlying type stays int:
-    // the code tests received bytes with Enum.IsDefined(typeof(e...), (int)data[n]).
+    // The byte values of the console protocol: the frames the app writes to the console and those the console
+    // notifies. The console stand-in (stubs/Plugin.BluetoothLE, BeldarioConsole) uses the same table. The underlying
+    // type stays int: the code tests received bytes with Enum.IsDefined(typeof(e...), (int)data[n]).
 
     /// <summary>Frame header base, added to the opcode of a command.</summary>
     public enum eDataType

@@ -2,7 +2,7 @@ using BrimeRel.Models;
 
 namespace BrimeRel.Views
 {
-    // Members of the session page that its code-behind (SessionPage.xaml.cs) uses and no file declares.
+    // The session page's gauge length and drawing scale, for its code-behind (SessionPage.xaml.cs).
     public partial class SessionPage
     {
         /// <summary>The length the gauge turns over once (AngleToSecond, SecondToAngle), in seconds.</summary>

@@ -4,9 +4,9 @@ using BrimeRel.Models;
 
 namespace BrimeRel.Views.PopupDialogs
 {
-    // The members of the dialog that its subclasses and the view models use, which PopupDialogView.xaml.cs lacks: the
-    // dialog shows its content (DialogContent, set by the App's popup templates) at DialogMargin over a dimmed background,
-    // in the ContentView that hosts it (raised in the page's mainAbsoluteLayout while open).
+    // The dialog's content and its showing, for its subclasses and the view models: the dialog shows its content
+    // (DialogContent, set by the App's popup templates) at DialogMargin over a dimmed background, in the ContentView that
+    // hosts it (raised in the page's mainAbsoluteLayout while open).
     public partial class PopupDialogView
     {
         public static readonly BindableProperty IsModalProperty = BindableProperty.Create(nameof(IsModal), typeof(bool), typeof(PopupDialogView), true);
