@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Android.App;
 using Xamarin.Forms.Internals;
@@ -64,6 +65,15 @@ namespace BrimeRel.Start
             {
                 screen.WriteLine("phone data: " + phone.DataDirectory + (data == null ? " (fresh, removed at the end)" : ""));
                 screen.WriteLine("server: " + phone.ServerUrl + (!networkOn ? " (network off: nothing answers)" : phone.Server != null ? " (stand-in)" : ""));
+                // The app may end this process itself (System.Environment.Exit): the screen it leaves is printed on the way
+                // out, the phone put away, and the run ends as when the app ends its process otherwise.
+                EventHandler exiting = (sender, arguments) =>
+                {
+                    screen.Write(Screen.Describe(phone));
+                    phone.Dispose();
+                    Environment.ExitCode = 0;
+                };
+                AppDomain.CurrentDomain.ProcessExit += exiting;
                 try
                 {
                     phone.Launch(link);
@@ -92,6 +102,10 @@ namespace BrimeRel.Start
                 {
                     screen.WriteLine("(the app crashed) " + exception);
                     return 1;
+                }
+                finally
+                {
+                    AppDomain.CurrentDomain.ProcessExit -= exiting;
                 }
             }
             return 0;
@@ -152,6 +166,8 @@ namespace BrimeRel.Start
                     return null;
                 case "notification" when int.TryParse(argument, out int id):
                     // The user taps that notification of the status bar.
+                    if (Android.App.AndroidHost.Notifications.All(notification => notification.Id != id))
+                        return "no notification " + id + " in the status bar";
                     Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Android.App.AndroidHost.TapNotification(id));
                     phone.Settle();
                     return null;

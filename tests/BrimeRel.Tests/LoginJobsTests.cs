@@ -12,8 +12,8 @@ using static BrimeRel.Tests.PhoneCommands;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>The jobs of the login screen (notes/jobs.md J1-J4, J23), run from the start on a new user's phone, then
-    /// the rules they rest on.</summary>
+    /// <summary>J1-J4, J23: the privacy policy, the app's registration, login, the forgotten password, logout and quit,
+    /// run from the start on a new user's phone, then the rules they rest on.</summary>
     [Collection("Forms")]
     public class LoginJobsTests
     {
@@ -133,6 +133,18 @@ namespace BrimeRel.Tests
                 phone.Launch();
                 Assert.Contains(ServerTraduction.GetValue("appupgradereq"), phone.Run("tap Accept"));
                 Assert.Equal(AppParam.UpgradeState.YES, App.appParam.IsUpdateRequired);
+
+                // OK opens the store's page and ends the app's process (System.Environment.Exit): the start, run apart, shows it.
+                var start = new System.Diagnostics.ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "AndroidHost.dll"))
+                    { RedirectStandardInput = true, RedirectStandardOutput = true };
+                start.Environment[Phone.ServerUrlSetting] = phone.ServerUrl;
+                using (var host = System.Diagnostics.Process.Start(start))
+                {
+                    host.StandardInput.Write("tap Accept\ntap OK\n");
+                    host.StandardInput.Close();
+                    Assert.EndsWith("> tap OK\n(the app ended its process)\nopened elsewhere: android.intent.action.VIEW market://details?id=com.beldario.mybelvivex\n",
+                        host.StandardOutput.ReadToEnd());
+                }
             }
         }
 

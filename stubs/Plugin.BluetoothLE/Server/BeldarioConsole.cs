@@ -1,7 +1,7 @@
 // Stand-in for the device behind Plugin.BluetoothLE: the simulated Beldario console (the GATT server at the other end of
 // the link), with the settings of the simulated phone and console. Host-facing: none of this is Plugin.BluetoothLE's
 // surface; tests, the Android stand-in and the start program set and read it. It answers, frame by frame, what BLEService
-// and the view models write (notes/jobs.md §B) and runs sessions on a clock a test can drive (Clock).
+// and the view models write (commands, flash frames, DFU requests) and runs sessions on a clock a test can drive (Clock).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -73,6 +73,7 @@ namespace Plugin.BluetoothLE.Server
         static IScheduler clock = Scheduler.Default;
         static IDisposable ticks;
         static eMode mode = eMode.Application;
+        static bool advertising = true;
         static eConsoleBelvivexState state = eConsoleBelvivexState.IdleStateID;
         static bool subscribed;
         static bool? signalSent;
@@ -114,8 +115,23 @@ namespace Plugin.BluetoothLE.Server
 
         // ---- Settings of the simulated console ----
 
-        // Whether the console is on and in range (not advertising: BLEService's devicenotfound path).
-        public static bool Advertising { get; set; } = true;
+        // Whether the console is on and in range (not advertising: BLEService's devicenotfound path). Switched off, it
+        // drops its link.
+        public static bool Advertising
+        {
+            get => advertising;
+            set
+            {
+                lock (Gate)
+                {
+                    advertising = value;
+                    if (!value)
+                    {
+                        ConsoleDevice.Instance.Drop();
+                    }
+                }
+            }
+        }
 
         public static string MacAddress { get; set; } = "C0:FF:EE:00:00:01";
 
