@@ -123,7 +123,8 @@ namespace BrimeRel.Tests
                 phone.Launch();
                 Assert.Contains(ServerTraduction.GetValue("servernetworkerror"), phone.Run("tap Accept"));
                 // Retry after Connect: the server still cannot be reached, and the app says so again.
-                phone.Run("tap Cancel", "type email " + Email, "type password " + Password, "tap Connect", "tap " + ServerTraduction.GetValue("retry"), "wait 1");
+                phone.Run("tap Cancel", "type email " + Email, "type password " + Password, "tap Connect", "tap " + ServerTraduction.GetValue("retry"));
+                Assert.True(ConnectDeviceTests.Until(phone, () => phone.Find(ServerTraduction.GetValue("ok")) != null));
                 Assert.Equal(ServerTraduction.GetValue("servernetworkerror"), ConnectDeviceTests.PopupMessage(phone));
                 Assert.True(phone.Running);
             }
