@@ -496,9 +496,9 @@ namespace BrimeRel.Models
 
 											try
 											{
-												int height =Int32.Parse(App.currentAccount.ProfileList[i].Height);
+												int? height = App.currentAccount.ProfileList[i].Height != "" ? Int32.Parse(App.currentAccount.ProfileList[i].Height) : (int?)null;
 
-												int weight =Int32.Parse(App.currentAccount.ProfileList[i].Weight);
+												int? weight = App.currentAccount.ProfileList[i].Weight != "" ? Int32.Parse(App.currentAccount.ProfileList[i].Weight) : (int?)null;
 
 												await App.com.ProfilEdition(App.currentAccount.ProfileList[i].FirstName, App.currentAccount.ProfileList[i].LastName, null, null, App.currentAccount.ProfileList[i].Sexe, height,weight,App.currentAccount.ProfileList[i].Pathology);
 											}
@@ -627,6 +627,7 @@ namespace BrimeRel.Models
 						App.localdb.SaveDB();
 						
 						sa_updateStatus = eUpdateState.Device;
+						UpdateSA();
 					}
 					catch (Exception ex)
 					{
