@@ -59,7 +59,7 @@ namespace BrimeRel.Views.PopupDialogs
                                     ListView listView = p as ListView;
                                     if (listView.SelectedItem != null)
                                     {
-                                        this.focuson = (VisualElement)listView.SelectedItem;
+                                        this.focuson = (listView.SelectedItem as VisualElement) ?? listView;
                                     }
                                     else
                                     {
