@@ -212,6 +212,10 @@ namespace BrimeRel.Tests
                 string screen = phone.Run("type popUpEntry 000000", "tap OK");
                 Assert.Contains("popUpEntry CustomEntry \"\"", screen);
                 Assert.Contains(ServerTraduction.GetValue("saventryerror"), screen);
+
+                // Given up, the reset leaves Sign up to open the sign-up page.
+                phone.Run("tap Cancel", "tap Sign up");
+                Assert.IsType<CustomerPage>(phone.TopPage);
             }
         }
     }

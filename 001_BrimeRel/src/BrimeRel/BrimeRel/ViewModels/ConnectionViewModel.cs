@@ -225,6 +225,7 @@ namespace BrimeRel.ViewModels
 
             IsInputTransparent = true;
             wantnew_m = true;
+            EntryVisibility = false;
             if (isappchecking_m)
             {
                 return;
@@ -349,6 +350,9 @@ namespace BrimeRel.ViewModels
                     catch (Exception e)
                     {
                         LoggerHelper.Log(LoggerHelper.eLogLevel.Warn, LTAG, "Failed to get Urls : " + e.ToString());
+                        App.appParam.IsAppChecked = false;
+                        IsWaiting = false;
+                        IsInputTransparent = false;
                     }
                 }
             }
