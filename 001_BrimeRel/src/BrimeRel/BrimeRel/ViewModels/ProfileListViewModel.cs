@@ -294,6 +294,22 @@ namespace BrimeRel.ViewModels
             LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "OnProfileSelected!!");
         }
 
+        private static User CopyUser(User source)
+        {
+            return new User
+            {
+                ID = source.ID,
+                FirstName = source.FirstName,
+                LastName = source.LastName,
+                Height = source.Height,
+                Weight = source.Weight,
+                Sexe = source.Sexe,
+                Pathology = source.Pathology,
+                AccountID = source.AccountID,
+                ServerID = source.ServerID
+            };
+        }
+
         private void DeleteProfile()
         {
             // Send Proifle deletion to Server
@@ -579,7 +595,7 @@ namespace BrimeRel.ViewModels
             }
             else
             {
-                App.currentSelectedUser = App.currentUser;
+                App.currentSelectedUser = CopyUser(App.currentUser);
                 if (App.isVelbeNix)
                 {
                     CustomViewExtensions.Navigate(mPage, new RealHomePage());
@@ -641,7 +657,7 @@ namespace BrimeRel.ViewModels
                 }
                 else
                 {
-                    App.currentSelectedUser = App.currentUser;
+                    App.currentSelectedUser = CopyUser(App.currentUser);
                     CustomViewExtensions.Navigate(mPage, new RealHomePage());
                     return true;
                 }
