@@ -23,7 +23,7 @@ namespace BrimeRel.Views
                 var safeInsets = On<iOS>().SafeAreaInsets();
                 LoggerHelper.Log(LoggerHelper.eLogLevel.Info, nameof(CategoryPage), "safeInsets.Top: " + safeInsets.Top.ToString());
                 this.Padding = new Thickness(0, -safeInsets.Top, 0, 0);
-                if (-safeInsets.Top < 1)
+                if (safeInsets.Top < 1)
                 {
                     this.Padding = new Thickness(0, -20, 0, 0);
                 }
