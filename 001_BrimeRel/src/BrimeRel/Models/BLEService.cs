@@ -1704,7 +1704,6 @@ namespace BrimeRel.Models
                             EnableCharacTimeOut();
                             return false;
                         }
-                        return false;
                     }
                     if (device_m != null)
                     {
@@ -1893,6 +1892,7 @@ namespace BrimeRel.Models
         {
             LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "EnableCharacTimeOut");
             mTimeOutCounter = TimeOutDfu;
+            mElapseTimerCancellation?.Cancel();
             mElapseTimerCancellation = null;
 
             mElapseTimerCancellation = new CancellationTokenSource();
@@ -1964,7 +1964,7 @@ namespace BrimeRel.Models
                 if (mTimeOutCounter-- == 0)
                 {
                     LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "Timeout Audio");
-                    App.Audio = App.selectedDevice.Params["audio"];
+                    App.Audio = (App.selectedDevice.Params != null && App.selectedDevice.Params.ContainsKey("audio")) ? App.selectedDevice.Params["audio"] : "False";
                     OnComStateChange(eCommState.ComOK);
                     return false;
                 }
