@@ -1000,7 +1000,7 @@ namespace BrimeRel.ViewModels
 
                     App.currentActivity.Duration = SessionList[selectedLine].Duration;
                     App.currentActivity.SessionID = SessionList[selectedLine].SessionID;
-                    App.currentActivity.UserID = SessionList[selectedLine].ID;
+                    App.currentActivity.UserID = SessionList[selectedLine].UserID;
 
                     index = App.currentCare.Times.FindIndex(x => x.Time == App.currentActivity.Duration);
                     if (index < 0)
