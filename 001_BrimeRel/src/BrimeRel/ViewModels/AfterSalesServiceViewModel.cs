@@ -679,6 +679,12 @@ namespace BrimeRel.ViewModels
         {
             LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "PopupYes");
 
+            if (ItemSelected_m == null)
+            {
+                ActionPopUpTestClose();
+                return;
+            }
+
             if (ItemSelected_m.TestId == AfterSalesServiceTest.Test.LED)
             {
                 DisableTimer();
