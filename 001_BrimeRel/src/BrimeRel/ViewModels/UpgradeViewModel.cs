@@ -792,7 +792,7 @@ namespace BrimeRel.ViewModels
                                             }
                                             else
                                             {
-                                                packetnb_m = data[2];
+                                                packetnb_m = (ushort)(lastpacketreceivedok / 256 * 256 + data[2]);
                                                 fwByteArrayIndex_m = (packetnb_m - 1) * 64 * CHUNCKSIZE;
                                                 SendFWData();
                                             }
@@ -820,7 +820,7 @@ namespace BrimeRel.ViewModels
                                         LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "Send error: lastpacketrecivedok:" + lastpacketreceivedok.ToString() + "  packetnb_m:" + packetnb_m.ToString());
                                         if (data[2] != packetnb_m % 256)
                                         {
-                                            packetnb_m = (ushort)(lastpacketreceivedok % 256 * 256 + data[2]);
+                                            packetnb_m = (ushort)(lastpacketreceivedok / 256 * 256 + data[2]);
                                             fwByteArrayIndex_m = (packetnb_m - 1) * 64 * CHUNCKSIZE;
                                         }
                                         if (errorcnt > ERRORMAX)
