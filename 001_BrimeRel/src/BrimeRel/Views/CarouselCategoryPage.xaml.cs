@@ -236,7 +236,7 @@ namespace BrimeRel.Views
 
             LoggerHelper.Log(LoggerHelper.eLogLevel.Info, "CarouselCategory", "Select category :" + name);
 
-            Category category = App.CategoryList.Find(x => x.Name.ToUpper().Contains(name));
+            Category category = App.CategoryList.Find(x => x.Name.ToUpper() == name);
 
             if (category != null && category.CategoryID != 0)
             {
