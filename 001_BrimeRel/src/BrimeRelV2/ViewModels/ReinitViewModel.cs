@@ -478,6 +478,8 @@ namespace BrimeRel.ViewModels
                 App.servertimer?.Stop();
                 App.servertimer = null;
                 DisplayDialog(ServerTraduction.GetValue("error"), ServerTraduction.GetValue("servernetworkerror") + ex.ToString(), ServerTraduction.GetValue("ok"), null, null, null, false);
+                IsNavigating_m = false;
+                NavBackImgSrc = BackImgSrc;
                 BaseJsonResult emptyjsonresult = new BaseJsonResult();
                 emptyjsonresult.IsLogged = true;
                 emptyjsonresult.ConnectionError = true;
@@ -508,6 +510,7 @@ namespace BrimeRel.ViewModels
                 App.servertimer?.Stop();
                 App.servertimer = null;
                 IsNavigating_m = false;
+                NavBackImgSrc = BackImgSrc;
                 DisplayDialog(ServerTraduction.GetValue("error"), ServerTraduction.GetValue("servernetworkerror") + ex.ToString(), ServerTraduction.GetValue("ok"), null, null, null, false);
             }
         }
@@ -530,6 +533,8 @@ namespace BrimeRel.ViewModels
             {
                 DisplayDialog(ServerTraduction.GetValue("error"), ServerTraduction.GetValue("servernetworkerror") + ex.ToString(), ServerTraduction.GetValue("ok"), null, null, null, false);
                 LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "Request SetParam Failed: " + ex.ToString());
+                IsNavigating_m = false;
+                NavBackImgSrc = BackImgSrc;
                 DeviceJsonResult emptyjsonresult = new DeviceJsonResult();
                 emptyjsonresult.IsLogged = true;
                 emptyjsonresult.ConnectionError = true;
