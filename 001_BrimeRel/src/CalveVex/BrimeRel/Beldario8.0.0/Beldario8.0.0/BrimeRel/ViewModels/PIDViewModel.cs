@@ -232,7 +232,11 @@ namespace BrimeRel.ViewModels
 
         private void OnSendPID()
         {
-            Double tmp = Double.Parse(p_m);
+            Double tmp;
+            if (Double.TryParse(p_m, out tmp) == false)
+            {
+                return;
+            }
             byte[] data = new byte[9];
             data[0] = (byte)0; //0 = P
             Array.ConstrainedCopy(BitConverter.GetBytes(tmp), 0, data, 1, 8);
@@ -241,7 +245,10 @@ namespace BrimeRel.ViewModels
             Xamarin.Forms.Device.StartTimer(TimeSpan.FromMilliseconds(300), () =>
             {
                 data[0] = (byte)1; //1 = I
-                tmp = Double.Parse(i_m);
+                if (Double.TryParse(i_m, out tmp) == false)
+                {
+                    return (false);
+                }
                 Array.ConstrainedCopy(BitConverter.GetBytes(tmp), 0, data, 1, 8);
                 LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "offsetdata : " + tmp.ToString() + " data:" + BitConverter.ToString(data).Replace("-", " "));
                 BLEService.Instance.SendMainAppCommand(eCommandOpCode.ParamType, data);
@@ -404,6 +411,10 @@ namespace BrimeRel.ViewModels
                         {
                             mPage.Navigate(new AfterSalesServicePage());
                         }
+                    }
+                    else
+                    {
+                        mPage.Navigate(new AfterSalesServicePage());
                     }
                 }
             }
