@@ -99,14 +99,17 @@ namespace BrimeRel.Models
                     AcceptationCLUF = true,
                     AccountID = App.currentAccount.ProfileList[0].AccountID,
                     ApkDeleted = App.currentAccount.ProfileList[0].ApkDeleted,
-                    ServerID = App.currentAccount.ProfileList[0].ServerID
+                    ServerID = App.currentAccount.ProfileList[0].ServerID,
+                    ModificationDate = App.currentAccount.ProfileList[0].ModificationDate,
+                    BorderColor = App.currentAccount.ProfileList[0].BorderColor
                 };
                 App.currentAccount.ProfileList.RemoveAt(0);
                 App.currentAccount.ProfileList.Sort();
                 App.currentAccount.ProfileList.Insert(0, new User {
                     ID = tmp.ID,
                     FirstName = tmp.FirstName,
-                    LastName = tmp.LastName, Sexe = tmp.Sexe, Height = tmp.Height, Weight = tmp.Weight, Pathology = tmp.Pathology, AcceptationCLUF = true, ApkDeleted = tmp.ApkDeleted, ServerID = tmp.ServerID
+                    LastName = tmp.LastName, Sexe = tmp.Sexe, Height = tmp.Height, Weight = tmp.Weight, Pathology = tmp.Pathology, AcceptationCLUF = true, ApkDeleted = tmp.ApkDeleted, ServerID = tmp.ServerID,
+                    AccountID = tmp.AccountID, ModificationDate = tmp.ModificationDate, BorderColor = tmp.BorderColor
                 });
                 tmp = null;
                
