@@ -1166,14 +1166,14 @@ namespace BrimeRel.ViewModels
                             }
                             else
                             {
-                                System.IO.File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "server.txt"), line);
+                                System.IO.File.AppendAllText(Path.Combine(App.myFileService.GetPath(), "server.txt"), line + "\n");
                             }
                         }
                     }
                     catch (Exception ex)
                     {
                         LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "Exception with outdatetime: " + ex.ToString());
-                        System.IO.File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "server.txt"), line);
+                        System.IO.File.AppendAllText(Path.Combine(App.myFileService.GetPath(), "server.txt"), line + "\n");
                     }
                 }
 
@@ -1186,11 +1186,12 @@ namespace BrimeRel.ViewModels
                     }
                     else
                     {
-                        string filepath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "server.txt");
+                        string filepath = Path.Combine(App.myFileService.GetPath(), "server.txt");
                         for (int i = 0; i < App.activityprogresslist.Count(); i++)
                         {
-                            System.IO.File.AppendAllText(filepath, App.activityprogresslist[i]);
+                            System.IO.File.AppendAllText(filepath, App.activityprogresslist[i] + "\n");
                         }
+                        App.activityprogresslist.Clear();
                     }
                 }
                 else
