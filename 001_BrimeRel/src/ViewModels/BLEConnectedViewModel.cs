@@ -382,7 +382,8 @@ namespace BrimeRel.ViewModels
         public void StartConnection()
         {
             LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "StartConnection: bleComStatus_m :" + bleComStatus_m.ToString());
-            connectionerror = 0;
+            if (bleComStatus_m != eComBleState.Connecting)
+                connectionerror = 0;
 
             if (!BLEService.Instance.IsBLEEnabled())
             {
@@ -1488,6 +1489,7 @@ namespace BrimeRel.ViewModels
                                     DisplayDialog(ServerTraduction.GetValue("servererror"), ServerTraduction.GetValue("servercarenull"), ServerTraduction.GetValue("ok"), null, cmdKO_m, null, false);
                                     return;
                                 }
+                                continue;
                             }
                             BelvivexCare care = BelvivexCare.CareToBelvivexCare(c);
                             if (care != null)
@@ -1543,7 +1545,7 @@ namespace BrimeRel.ViewModels
                                     return;
                                 }
                                 //clean it
-                                if (tmpcarelist.Count > cc.Cares.Count)
+                                if (tmpcarelist != null && tmpcarelist.Count > cc.Cares.Count)
                                 {
                                     for (int i = 0; i < tmpcarelist.Count; i++)
                                     {
@@ -1578,7 +1580,7 @@ namespace BrimeRel.ViewModels
                                 DisplayDialog(ServerTraduction.GetValue("localdberror"), ServerTraduction.GetValue("carenotsaved"), ServerTraduction.GetValue("ok"), null, cmdKO_m, null, false);
                                 return;
                             }
-                            if (tmpcheck.Count > result.CareCategories.Count)
+                            if (tmpcheck != null && tmpcheck.Count > result.CareCategories.Count)
                             {
                                 for (int i = 0; i < tmpcheck.Count; i++)
                                 {
