@@ -176,10 +176,15 @@ namespace BrimeRel.ViewModels
                             }
                         }
                     }
+                    else
+                    {
+                        NextPage();
+                    }
                 }
                 catch (Exception e)
                 {
                     LoggerHelper.Log(LoggerHelper.eLogLevel.Warn, LTAG, "Failed to get Urls : " + e.ToString());
+                    NextPage();
                 }
             }
             else
