@@ -89,10 +89,8 @@ namespace BrimeRel.Droid
                 RootWorkItem.Services.Add<IBluetoothPacketProvider>(btPacketProvider);
             }
 
-			if ((int)global::Android.OS.Build.VERSION.SdkInt < 26)
+			if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26)
             {
-				return;
-            }
 			// Create the notification channel
 			String name = "Beldario";
 			String description = "Beldario channel";
@@ -122,6 +120,7 @@ namespace BrimeRel.Droid
 			notificationManager.CreateNotificationChannel(channel1);
 			notificationManager.CreateNotificationChannel(channel2);
             notificationManager.CreateNotificationChannel(channel3);
+            }
 
             startServiceIntent = new Intent(this, typeof(DependencyServices.ForegroundService));
             startServiceIntent.SetAction(MainActivity.ACTION_START_SERVICE);
@@ -163,7 +162,7 @@ namespace BrimeRel.Droid
                 {
                     Log.Debug(LTAG, "SERVICE_STOP_KEY");
                     //Service stopped: Service.ACTION_STOP_SERVICE => stop
-                    isStarted = true;
+                    isStarted = false;
                 }
                 //Grab session package from foreground service
                 else if (extras.ContainsKey(MainActivity.ACTION_ALERT))
