@@ -53,6 +53,8 @@ namespace BrimeRel.Droid.DependencyServices
         {
             zipfile_m = zipfile;
             App.Log.Debug(TAG, "duf zipfile : "+ zipfile_m);
+            if(_dfuServiceInitiator!=null && zipfile_m!="")
+                _dfuServiceInitiator.SetZip(zipfile_m);
         }
 
         public void StartUpdate()
