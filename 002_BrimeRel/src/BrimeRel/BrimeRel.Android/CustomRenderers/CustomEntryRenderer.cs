@@ -56,6 +56,8 @@ namespace BrimeRel.Droid.DependencyServices
 
         protected override void OnElementPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
+            base.OnElementPropertyChanged(sender, e);
+
             // put cursor at the end of the text
             Control.SetSelection(Control.Text.Length);
 
