@@ -86,7 +86,8 @@ namespace BrimeRel.Droid.DependencyServices
 
         protected override void OnLayout(bool changed, int left, int top, int right, int bottom)
         {
-            imgwidth = thisImageButton.Drawable.IntrinsicWidth; // create before onDraw called - but on first call 0
+            base.OnLayout(changed, left, top, right, bottom);
+            imgwidth = thisImageButton.Drawable?.IntrinsicWidth ?? 0; // create before onDraw called - but on first call 0
             SoundImageButton view = (Element as SoundImageButton);
         }
 
