@@ -604,7 +604,7 @@ namespace ObviFen
         {
             if (_instance == null || forceRenew)
             {
-                _instance = new BeldarioServerCom(GetRealUrl(UrlBase), TimeSpan.FromSeconds(Timeout));
+                _instance = new BeldarioServerCom(GetRealUrl(UrlBase), TimeSpan.FromMilliseconds(Timeout));
             }
 
             return _instance;
