@@ -44,7 +44,7 @@ namespace ObviFen
             AddHeader();
             Task<string> json = GetAsync(url);
             ClearHeader();
-            return await json;
+            return await json.ConfigureAwait(false);
         }
 
         public async Task<byte[]> GetFile(string url)
@@ -81,6 +81,7 @@ namespace ObviFen
                 try
                 {
                     HttpResponseMessage response = await _client.PostAsync(url, content).ConfigureAwait(false);
+                    response.EnsureSuccessStatusCode();
                     return await response.Content.ReadAsByteArrayAsync();
                 }
                 catch (Exception)
