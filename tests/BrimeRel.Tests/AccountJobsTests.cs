@@ -26,12 +26,19 @@ namespace BrimeRel.Tests
             return phone;
         }
 
-        // Logged in to the seeded account, on its account page. Home connects to the console first and opens the tapped
-        // tile once connected (J8); while the connection hangs, a user taps again, and Home lets the fourth tap through.
+        // Logged in to the seeded account, on its account page.
         static Phone AccountPage(string dataDirectory = null)
         {
             Phone phone = OnLoginScreen(dataDirectory);
-            phone.Run("type email " + Email, "type password " + Password, "tap Connect", "tap Account");
+            phone.Run("type email " + Email, "type password " + Password, "tap Connect");
+            return OpenAccount(phone);
+        }
+
+        // From Home to the account page. Home connects to the console first and opens the tapped tile once connected
+        // (J8); while the connection hangs, a user taps again, and Home lets the fourth tap through.
+        static Phone OpenAccount(Phone phone)
+        {
+            phone.Run("tap Account");
             for (int second = 0; second < 6 && phone.TopPage is RealHomePage; second++)
                 phone.Run("wait 1");
             for (int tap = 0; tap < 3 && phone.TopPage is RealHomePage; tap++)
@@ -96,6 +103,28 @@ namespace BrimeRel.Tests
                 phone.Run("tap " + Text("selectprofile"));
                 Assert.IsType<RealHomePage>(phone.TopPage);
                 Assert.Equal("Alice", App.currentUser.FirstName);
+            }
+        }
+
+        [Fact]
+        public void SelectingAnotherProfileLeavesTheCurrentOneAndTheList()
+        {
+            // Back from the list to the account page, then in the list again.
+            using (Phone phone = AccountPage())
+            {
+                phone.Run("tap Profiles", "tap " + Text("newuser"), "type lastname Martin", "type firstname bob", "tap savebtn",
+                    "back", "tap Profiles", "tap Bob", "back");
+                Assert.Equal("Alice", App.currentUser.FirstName);
+            }
+            // Right after the sign-up and its main profile.
+            using (Phone phone = SignUpPage())
+            {
+                phone.Run("type lastname Martin", "type firstname Lucy", "type email lucy@example.org", "type password secret12",
+                    "type password2 secret12", "tap savebtn", "type height 170", "tap savebtn");
+                OpenAccount(phone).Run("tap Profiles", "tap " + Text("newuser"), "type lastname Martin", "type firstname bob",
+                    "tap savebtn", "tap Bob");
+                Assert.Equal(new[] { "Lucy", "Bob" }, App.currentAccount.ProfileList.Select(profile => profile.FirstName));
+                Assert.Equal("Lucy", App.currentUser.FirstName);
             }
         }
 

@@ -1209,8 +1209,8 @@ namespace BrimeRel.ViewModels
                 if (App.currentAccount.ProfileList.Count == 1)
                 {
                     LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "Navigate to ProfilePageModif");
-                    App.currentUser = App.currentAccount.ProfileList[0];
-                    App.currentSelectedUser = App.currentAccount.ProfileList[0];
+                    App.currentUser = ProfileListViewModel.CopyUser(App.currentAccount.ProfileList[0]);
+                    App.currentSelectedUser = ProfileListViewModel.CopyUser(App.currentAccount.ProfileList[0]);
                     mPage.Navigate(new RealProfileEditionPage(ProfileViewModel.ProfileType.Modification));
                 }
                 else

@@ -294,7 +294,7 @@ namespace BrimeRel.ViewModels
             LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "OnProfileSelected!!");
         }
 
-        private static User CopyUser(User source)
+        internal static User CopyUser(User source)
         {
             return new User
             {
