@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using HolEntity = ObviFen;
 using Xamarin.Forms;
 using BrimeRel.Views;
 using BrimeRel.Models;
@@ -532,7 +531,7 @@ namespace BrimeRel.ViewModels
                 }
                 return true;
             }
-            private void EndLogin(HolEntity.CustomerJsonResult result)
+            private void EndLogin(ObviFen.CustomerJsonResult result)
             {
                 LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "EndLogin");
                 IsWaiting = false;
@@ -652,7 +651,7 @@ namespace BrimeRel.ViewModels
                     }
                 }
             }
-            private void EndProfilList(HolEntity.ProfilsListJsonResult profilListResult)
+            private void EndProfilList(ObviFen.ProfilsListJsonResult profilListResult)
             {
                 LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, profilListResult.Msg);
                 IsWaiting = false;
@@ -678,7 +677,7 @@ namespace BrimeRel.ViewModels
                         DisplayDialog(ServerTraduction.GetValue("servererror"), ServerTraduction.GetValue("servernoprofillist"), ServerTraduction.GetValue("ok"), null, null, null,false);
                         return;
                     }
-                    foreach (HolEntity.Profil pr in profilListResult.Profils)
+                    foreach (ObviFen.Profil pr in profilListResult.Profils)
                     {
                         User user = new User()
                         {
@@ -749,7 +748,7 @@ namespace BrimeRel.ViewModels
                     DisplayDialog(ServerTraduction.GetValue("servererror"), profilListResult.Msg, ServerTraduction.GetValue("ok"), null, null, null,false);
                 }
             }
-            private void EndPathologiesList(HolEntity.PathologiesListJsonResult result)
+            private void EndPathologiesList(ObviFen.PathologiesListJsonResult result)
             {
                 LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "EndPathologiesList");
                 IsWaiting = false;
@@ -763,7 +762,7 @@ namespace BrimeRel.ViewModels
                 }
                 App.servertimer?.Stop();
                 App.servertimer = null;
-                pathologyList_m = new List<HolEntity.Pathology>();
+                pathologyList_m = new List<ObviFen.Pathology>();
                 if (result.Ok)
                 {
                     pathologyList_m = result.Pathologies;
@@ -897,7 +896,7 @@ namespace BrimeRel.ViewModels
                     });
                 }
             }
-            private void EndPasswordReset(HolEntity.BaseJsonResult result)
+            private void EndPasswordReset(ObviFen.BaseJsonResult result)
             {
 
                 LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "EndPasswordReset");
@@ -1017,7 +1016,7 @@ namespace BrimeRel.ViewModels
                     IsInputTransparent = false;
                 }
             }
-            private void EndPasswordResetValidation(HolEntity.BaseJsonResult result)
+            private void EndPasswordResetValidation(ObviFen.BaseJsonResult result)
             {
                 LoggerHelper.Log(LoggerHelper.eLogLevel.Info, LTAG, "EndPasswordResetValidation");
                 IsWaiting = false;
