@@ -20,7 +20,7 @@ namespace BrimeRel
     public partial class App : Application
     {
         public static LocalizationResourceManager LocalizationResourceManager { get; set; }
-        private sealed partial class j
+        private sealed partial class PopUpListTemplate
         {
             internal object LoadDataTemplate()
             {
@@ -100,7 +100,7 @@ namespace BrimeRel
                 popupListListView.RowHeight = (int)rowHeight;
 
                 var itemTemplate = new DataTemplate();
-                var itemTemplateLoader = new k();
+                var itemTemplateLoader = new PopUpListItemTemplate();
                 itemTemplateLoader.parentValues = new object[] { itemTemplate, popupListListView, contentLayout, dialogLayout, popUpListDialog }.Concat(parentValues).ToArray();
                 itemTemplateLoader.root = root;
                 ((Xamarin.Forms.Internals.IDataTemplate)itemTemplate).LoadTemplate = itemTemplateLoader.LoadDataTemplate;

@@ -30,18 +30,18 @@ namespace BrimeRel
 
         private object LoadPopUpListControlTemplate()
         {
-            return new j { root = this }.LoadDataTemplate();
+            return new PopUpListTemplate { root = this }.LoadDataTemplate();
         }
 
         // The list popup's loader (App.3.xaml.cs) reads the objects above it and the App it belongs to.
-        private sealed partial class j
+        private sealed partial class PopUpListTemplate
         {
             internal object[] parentValues = new object[0];
             internal App root;
         }
 
         // The list popup's item template.
-        private sealed class k
+        private sealed class PopUpListItemTemplate
         {
             internal object[] parentValues;
             internal App root;
