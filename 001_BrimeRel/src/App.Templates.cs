@@ -8,8 +8,8 @@ using BrimeRel.Views.PopupDialogs;
 namespace BrimeRel
 {
     // The loaders of App's control templates (App.InitializeComponent, BrimeRel/BrimeRel/App.xaml.cs): the popup dialog
-    // (its body in App.2.xaml.cs), the page header (BrimeRel/BrimeRel/App.3.xaml.cs), the after-sales popup
-    // (BrimeRel/App.xaml.cs), the list popup (App.3.xaml.cs, with the item template of MitatraMobileApp/App.xaml.cs)
+    // (its body in App.PopUpDefaultDialog.cs), the page header (BrimeRel/BrimeRel/App.NavigationTitle.cs), the after-sales popup
+    // (BrimeRel/App.xaml.cs), the list popup (App.PopUpListDialog.cs, with the item template of MitatraMobileApp/App.xaml.cs)
     // and the entry popup, built here.
     public partial class App : Application
     {
@@ -33,7 +33,7 @@ namespace BrimeRel
             return new PopUpListTemplate { root = this }.LoadDataTemplate();
         }
 
-        // The list popup's loader (App.3.xaml.cs) reads the objects above it and the App it belongs to.
+        // The list popup's loader (App.PopUpListDialog.cs) reads the objects above it and the App it belongs to.
         private sealed partial class PopUpListTemplate
         {
             internal object[] parentValues = new object[0];
