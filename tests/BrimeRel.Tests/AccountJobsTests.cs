@@ -10,7 +10,7 @@ using static BrimeRel.Tests.PhoneCommands;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>J5-J7: sign-up, the account's view and edit, the patient profiles (list, select, create, edit, delete),
+    /// <summary>Sign-up, the account's view and edit, the patient profiles (list, select, create, edit, delete),
     /// run from the start on a new user's phone, then the rules they rest on.</summary>
     [Collection("Forms")]
     public class AccountJobsTests
@@ -34,8 +34,8 @@ namespace BrimeRel.Tests
             return OpenAccount(phone);
         }
 
-        // From Home to the account page. Home connects to the console first and opens the tapped tile once connected
-        // (J8); while the connection hangs, a user taps again, and Home lets the fourth tap through.
+        // From Home to the account page. Home connects to the console first and opens the tapped tile once connected;
+        // while the connection hangs, a user taps again, and Home lets the fourth tap through.
         static Phone OpenAccount(Phone phone)
         {
             phone.Run("tap Account");

@@ -13,7 +13,7 @@ using static BrimeRel.Tests.LastActivityTests;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>J13: the activity history (a month's or a week's chart, a bar's session) and the relaunch of a past care.</summary>
+    /// <summary>The activity history (a month's or a week's chart, a bar's session) and the relaunch of a past care.</summary>
     [Collection("Forms")]
     public class ActivityHistoryTests
     {

@@ -12,7 +12,7 @@ using static BrimeRel.Tests.ConnectDeviceTests;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>J20-J22: the after-sales entry (contact, self-tests), the valve test, PID and audio; then their rules.</summary>
+    /// <summary>The after-sales entry (contact, self-tests), the valve test, PID and audio; then their rules.</summary>
     [Collection("Forms")]
     public class AfterSalesJobsTests
     {

@@ -12,7 +12,7 @@ using static BrimeRel.Tests.ConnectDeviceTests;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>J25: a session goes on with the app in the background: the foreground service's notification tells
+    /// <summary>A session goes on with the app in the background: the foreground service's notification tells
     /// its end or interruption, and tapping it brings the session page back with what the notification carried.</summary>
     [Collection("Forms")]
     public sealed class BackgroundSessionTests : IDisposable

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>J8: Home connects to the console: scan, the server's approval, cares, the BLE chain, the device params.</summary>
+    /// <summary>Home connects to the console: scan, the server's approval, cares, the BLE chain, the device params.</summary>
     [Collection("Forms")]
     public class ConnectDeviceTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>J26: the app opened from the link nordatra-open://setlanguage?language=XX takes that language.</summary>
+    /// <summary>The app opened from the link nordatra-open://setlanguage?language=XX takes that language.</summary>
     [Collection("Forms")]
     public class LanguageLinkTests
     {

@@ -9,7 +9,7 @@ using static BrimeRel.Tests.ConnectDeviceTests;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>J12: Home's last-activity tile, and its play button relaunching that care through the credit check.</summary>
+    /// <summary>Home's last-activity tile, and its play button relaunching that care through the credit check.</summary>
     [Collection("Forms")]
     public class LastActivityTests
     {

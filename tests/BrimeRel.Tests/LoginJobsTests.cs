@@ -12,7 +12,7 @@ using static BrimeRel.Tests.PhoneCommands;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>J1-J4, J23: the privacy policy, the app's registration, login, the forgotten password, logout and quit,
+    /// <summary>The privacy policy, the app's registration, login, the forgotten password, logout and quit,
     /// run from the start on a new user's phone, then the rules they rest on.</summary>
     [Collection("Forms")]
     public class LoginJobsTests

@@ -11,7 +11,7 @@ using static BrimeRel.Tests.ConnectDeviceTests;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>J24: a device whose contract allows it switches the app to offline mode: the account, profiles, device
+    /// <summary>A device whose contract allows it switches the app to offline mode: the account, profiles, device
     /// and cares kept in the phone's database, Home without login or network, sessions and ratings kept there and
     /// queued in server.txt, replayed once the server is back.</summary>
     [Collection("Forms")]

@@ -13,7 +13,7 @@ using static BrimeRel.Tests.ConnectDeviceTests;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>J9 choose a category, care and duration; J10 run the session on the console; J11 rate it.</summary>
+    /// <summary>Choose a category, care and duration; run the session on the console; rate it.</summary>
     [Collection("Forms")]
     public sealed class SessionJobsTests : IDisposable
     {

@@ -10,12 +10,12 @@ using static BrimeRel.Tests.ConnectDeviceTests;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>The settings jobs (J14-J17, J19): the settings hub and its password gating, the
+    /// <summary>The settings jobs: the settings hub and its password gating, the
     /// preferences, the user guide, the shop, the re-initialisation; then the rules they rest on.</summary>
     [Collection("Forms")]
     public class SettingsJobsTests
     {
-        // The seeded user logged in, connected (J8), on Home.
+        // The seeded user logged in, connected, on Home.
         static Phone Home(string dataDirectory = null)
         {
             var phone = new Phone(dataDirectory);

@@ -13,7 +13,7 @@ using static BrimeRel.Tests.ConnectDeviceTests;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>J18: Settings → Update: the firmware found on the server or the phone's storage, the main chip flashed
+    /// <summary>Settings → Update: the firmware found on the server or the phone's storage, the main chip flashed
     /// through its bootloader, the BLE chip through Nordic DFU.</summary>
     [Collection("Forms")]
     public class UpgradeJobsTests : IDisposable
