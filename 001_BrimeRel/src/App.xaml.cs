@@ -544,7 +544,7 @@ namespace BrimeRel
                 {
                     MainPage = new NavigationPage(new RealActivityPage());
                 }
-                else if (lastPage.ToString().Contains("SessionPage"))
+                else if (lastPage.ToString().Contains("SessionPage") && !lastPage.ToString().Contains("EndSessionPage"))
                 {
                     MainPage = new NavigationPage(new SessionPage());
                 }

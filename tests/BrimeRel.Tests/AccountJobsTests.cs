@@ -171,6 +171,19 @@ namespace BrimeRel.Tests
                 Assert.Contains(Text("firstnamenotvalid"), phone.Run("type lastname Mar<tin", "tap savebtn"));
                 Assert.Contains(Text("lastnamenotvalid"), phone.Run("tap OK", "type firstname Bob", "tap savebtn"));
                 Assert.IsType<RealProfileEditionPage>(phone.TopPage);
+
+                // A height that is not a whole number is refused with the error, the form left to correct.
+                phone.Run("tap OK", "type lastname Martin", "type height 170.5", "tap savebtn");
+                Assert.StartsWith(Text("servernetworkerror"), PopupMessage(phone));
+                phone.Run("tap OK", "type height 170");
+                // Without network, Cancel on the error gives the form back.
+                EssentialsHost.NetworkAccess = NetworkAccess.None;
+                phone.Run("tap savebtn");
+                Assert.True(Until(phone, () => PopupMessage(phone) == Text("servernetworkerror")));
+                phone.Run("tap " + Text("cancel"));
+                Assert.False(phone.Find("height").InputTransparent);
+                EssentialsHost.NetworkAccess = NetworkAccess.Internet;
+                Assert.IsType<RealProfileEditionPage>(phone.TopPage);
                 Assert.Single(ServerProfiles());
             }
         }

@@ -1,11 +1,13 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using BrimeRel.Models;
 using BrimeRel.Start;
 using BrimeRel.Views;
 using Xamarin.Forms;
 using Xunit;
 using static BrimeRel.Tests.ConnectDeviceTests;
+using static BrimeRel.Tests.PhoneCommands;
 
 namespace BrimeRel.Tests
 {
@@ -42,6 +44,24 @@ namespace BrimeRel.Tests
                 Assert.NotNull(phone.Find("Relax"));
                 Assert.Equal("10:00", ((Label)phone.Find("elapseTimeLabel")).Text);
                 Assert.Equal(new[] { 21, 10 }, new[] { App.currentActivity.SessionID, App.currentActivity.Duration });
+            }
+        }
+
+        [Fact]
+        public void HomeAsksAgainForALastActivityRecordedSinceTheConnection()
+        {
+            using (var phone = new Phone())
+            {
+                phone.Server.GrantCredits(Mac, 1);
+                LogInAndConnect(phone);
+                Assert.Null(phone.Find("beldarioV1.startSession.png"));
+
+                // A care recorded meanwhile (with the app's own session), then Home shown again.
+                int device = App.selectedDevice.Id.Value;
+                Assert.True(Task.Run(() => App.com.ActivityCreation(App.currentUser.ID, 21, device, 10,
+                    dateStart: new DateTime(2024, 3, 5, 18, 30, 0))).Result.Ok);
+                phone.Run("tap Account", "back", "wait 1");
+                Assert.NotNull(phone.Find(new DateTime(2024, 3, 5).ToLongDateString()));
             }
         }
 

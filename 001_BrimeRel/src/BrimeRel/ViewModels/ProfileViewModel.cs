@@ -746,7 +746,7 @@ namespace BrimeRel.ViewModels
 
                                 }, () =>
                                 {
-                                    IsInputTransparent = true;
+                                    IsInputTransparent = false;
 
                                     NavBackImgSrc = BackImgSrc;
 
@@ -1083,27 +1083,26 @@ namespace BrimeRel.ViewModels
                 sex = ProfilModel.SexDictionary.FirstOrDefault(x => x.Value == SexEntryText).Key;
             }
 
-            int? size = null;
-            if (height_m != "")
-            {
-                size = int.Parse(height_m);
-            }
-
-            int? weight = null;
-            if (weight_m != "")
-            {
-                weight = int.Parse(weight_m);
-            }
-
-            int? patho = null;
-            if (pathologyentrytext_m.Trim() != "")
-            {
-                patho = ProfilModel.PathologyDictionary.FirstOrDefault(x => x.Value == PathologyEntryText).Key;
-            }
-
-
             try
             {
+                int? size = null;
+                if (height_m != "")
+                {
+                    size = int.Parse(height_m);
+                }
+
+                int? weight = null;
+                if (weight_m != "")
+                {
+                    weight = int.Parse(weight_m);
+                }
+
+                int? patho = null;
+                if (pathologyentrytext_m.Trim() != "")
+                {
+                    patho = ProfilModel.PathologyDictionary.FirstOrDefault(x => x.Value == PathologyEntryText).Key;
+                }
+
 
                 char[] letters = firstname_m.ToCharArray();
                 letters[0] = char.ToUpper(letters[0]);

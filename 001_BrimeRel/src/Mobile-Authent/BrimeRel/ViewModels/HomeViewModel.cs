@@ -1234,8 +1234,8 @@ namespace BrimeRel.ViewModels
                     DateTime runtime = result.Activity.DateStart;
                     HistoricItem historic = new HistoricItem()
                     {
-                        RunningDate = (int)(rundate.Ticks - App.DateRef.Ticks),
-                        RunningTime = (int)(runtime.Ticks - rundate.Ticks),
+                        RunningDate = rundate.Ticks - App.DateRef.Ticks,
+                        RunningTime = runtime.Ticks - rundate.Ticks,
                         ID = 0,
                         Duration = result.Activity.Duration,
                         Rating = 0,
